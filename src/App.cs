@@ -1,0 +1,92 @@
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using Torveto.Services;
+using Torveto.Services.Collector;
+using Torveto.Services.Reminder;
+using Torveto.Services.Sync;
+using Torveto.Services.Web;
+using Foundation;
+
+namespace Torveto;
+
+/// <summary>全局单例容器：启动时装配的服务都从这里取。</summary>
+public static class App {
+    public static string DataDir { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
+    public static AppConfig Config { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
+    public static MemoryService Memory { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
+    public static SearchService Search { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
+    public static CollectorService Collector { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
+    public static LocalApi Api { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
+    public static SyncService Sync { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
+    public static ReminderService Reminder { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
+    public static Action<ReminderService, IReadOnlyList<ReminderGroup>>? PresentReminder { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
+
+    /// <summary>WebView 是否已 Navigate 到后端 Origin（启动页据此结束轮询）。</summary>
+    public static bool UiReady { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
+
+    private static string? _logPath;
+    private static readonly object _logGate = new();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void SetLogPath(string path) => _logPath = path;
+
+    /// <summary>写诊断日志。</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void LogInfo(string msg) {
+        try {
+            var line = $"{DateTime.UtcNow:O} {msg}";
+            Debug.WriteLine($"[torveto] {msg}");
+            var path = _logPath;
+            if (path == null) return;
+            lock (_logGate) File.AppendAllText(path, line + Environment.NewLine);
+        } catch {
+            // 日志失败不影响主流程
+        }
+    }
+
+    /// <summary>桥调用：从系统通知按钮标记已读（在主线程上同步执行）。</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void MarkReminderDone(string itemId) {
+        void Run() {
+            try { Reminder.MarkDone("peek", itemId); LogInfo($"notify action read item={itemId}"); }
+            catch (Exception ex) { LogInfo($"notify action read failed: {ex.Message}"); }
+        }
+        if (NSThread.IsMain) Run();
+        else NSThread.MainThread.InvokeOnMainThread(Run);
+    }
+
+    /// <summary>桥调用：推迟所有待办提醒，避免稍后再次弹同一条提醒。</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void SnoozeAllReminders(int minutes) {
+        void Run() {
+            try { LogInfo($"notify action snooze minutes={Reminder.SnoozeAll("peek", minutes)}"); }
+            catch (Exception ex) { LogInfo($"notify action snooze failed: {ex.Message}"); }
+        }
+        if (NSThread.IsMain) Run();
+        else NSThread.MainThread.InvokeOnMainThread(Run);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void RefreshSources() {
+        var all = new Torveto.Data.Repositories.SourceRepository().GetAll();
+        string[] wanted;
+        if (all.Count == 0) wanted = ["wechat", "qq", "telegram"];
+        else wanted = all.Select(s => s.Id.ToLowerInvariant()).Distinct().ToArray();
+
+        var sources = new List<IMessageSource>();
+        void Add(string id, Func<IMessageSource> factory) {
+            if (wanted.Contains(id)) sources.Add(factory());
+        }
+        Add("wechat", () => new WeChatMacSource());
+        Add("qq", () => new QqMacSource());
+        Add("telegram", () => new TelegramMacSource());
+        Currents.Sources = sources;
+        Collector.Sources = Currents.Sources;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static App()
+    {
+    }
+}

@@ -1,0 +1,67 @@
+namespace Torveto.Services;
+
+/// <summary>
+/// No property has an initializer, so anything System.Text.Json leaves out of the input keeps its
+/// type default. Strings stay null rather than empty, bools stay false, and ints stay 0. Readers
+/// must handle null and zero themselves.
+/// </summary>
+public class AppConfig
+{
+    public string ApiKey { get; set; }
+    public string BaseUrl { get; set; }
+    public string Model { get; set; }
+    public string EmbeddingModel { get; set; }
+    public string EmbeddingBaseUrl { get; set; }
+    public string EmbeddingApiKey { get; set; }
+    public bool AiUseProxy { get; set; }
+    public string AiProxyBaseUrl { get; set; }
+
+    public string AuthServerUrl { get; set; }
+    public bool SyncEnabled { get; set; }
+    /// <summary>
+    /// A value of 0 is what an absent setting produces, so any timer built from it needs a guard.
+    /// </summary>
+    public int SyncIntervalMinutes { get; set; }
+
+    public string VisionBaseUrl { get; set; }
+    public string VisionModel { get; set; }
+    public string VisionApiKey { get; set; }
+
+    public bool ReminderEnabled { get; set; }
+    public bool ProactiveChat { get; set; }
+    public bool AutoTidy { get; set; }
+    public int ReminderIntervalMinutes { get; set; }
+
+    public string MeetingFolder { get; set; }
+    public string MeetingPattern { get; set; }
+    public bool MeetingRecursive { get; set; }
+
+    public string SmsFolder { get; set; }
+    public bool SmsDeleteAfterProcess { get; set; }
+    public int CollectIntervalMinutes { get; set; }
+    public bool AutoCollect { get; set; }
+
+    public string MeetingSttModel { get; set; }
+    public string MeetingLanguage { get; set; }
+    public int MeetingSegmentSeconds { get; set; }
+    public int MeetingSummarizeEvery { get; set; }
+    public int MeetingSampleRate { get; set; }
+    public int MicrophoneDeviceNumber { get; set; }
+
+    /// <summary>
+    /// This key and the other key and token properties are plain strings in this type, so
+    /// serializing it writes them out as well.
+    /// </summary>
+    public string ResendApiKey { get; set; }
+    public string ResendFrom { get; set; }
+
+    public bool AutoCuaEnabled { get; set; }
+    public string AutoCuaEndpoint { get; set; }
+    public string AutoCuaToken { get; set; }
+    public string AutoCuaProvider { get; set; }
+    public string AutoCuaModel { get; set; }
+    public string AutoCuaApiKey { get; set; }
+    public bool AutoCuaAutoStart { get; set; }
+    public string AutoCuaPython { get; set; }
+    public string AutoCuaSidecarPath { get; set; }
+}

@@ -1,0 +1,79 @@
+using System.Runtime.CompilerServices;
+
+namespace Torveto.Services.Meeting;
+
+/// <summary>
+/// Cloud speech-to-text via the Dashscope API over a WebSocket.
+/// </summary>
+public partial class ApiSpeechToTextService : ISpeechToTextService
+{
+    private readonly AppConfig _config;
+    private readonly string _model;
+    private const int Retries = 5;
+
+    private const double MinSeconds = 0.12;
+    private const int MinPeak = 800;
+    private const int RequiredSampleRate = 16000;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public ApiSpeechToTextService(AppConfig config, string model = "")
+    {
+        _config = config;
+        // An empty model argument falls back to the configured Dashscope ASR model, so callers can
+        // pass "" to mean the default.
+        _model = string.IsNullOrEmpty(model) ? _config.DashscopeAsrModel : model;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void SaveFailureDiagnostics(byte[] wavAudio, int code, string body)
+    {
+        try
+        {
+            // The file name is fixed, so each failure overwrites the previous dump and only the
+            // latest failed audio is kept.
+            var dump = Path.Combine(AppPaths.MeetingTempDirectory, "asr-last-failed.wav");
+            File.WriteAllBytes(dump, wavAudio);
+            Analyze(wavAudio, out var s, out var pk, out var rs, out var sr);
+            Console.WriteLine($"[ASR-Debug] HTTP {code} {s:F2}s/{sr}Hz " +
+                              $"peak={pk} rms={rs} → {dump}\n{body}");
+        }
+        catch { /* diagnostics failure does not affect the main flow */ }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void Analyze(byte[] wav, out double seconds, out int peak, out int rms, out int sampleRate)
+    {
+        // Assumes a canonical 44-byte header with 16-bit PCM samples.
+        sampleRate = 11025;
+        int bps;
+        if (wav.Length > 44)
+        {
+            // In the canonical header, offset 24 holds the sample rate and offset 34 holds the
+            // bits per sample.
+            sampleRate = BitConverter.ToInt32(wav, 24);
+            bps = BitConverter.ToInt16(wav, 34);
+        }
+        else
+        {
+            bps = 16;
+        }
+        if (sampleRate <= 0) sampleRate = 11025; // header garbage → avoid divide-by-zero NaN
+        // For example, 32044 bytes of 16-bit audio at 16000 Hz gives (32000 / 2) / 16000 = 1.0
+        // seconds.
+        seconds = ((wav.Length - 44) / (bps / 8.0)) / sampleRate;
+        double sumSq = 0;
+        peak = 0;
+        long nSamp = 0;
+        // The loop reads 16-bit samples from just after the header, and a trailing odd byte is
+        // skipped.
+        for (int i = 44; i + 1 < wav.Length; i += 2)
+        {
+            int v = Math.Abs((int)BitConverter.ToInt16(wav, i));
+            if (v > peak) peak = v;
+            sumSq += (double)v * v;
+            nSamp++;
+        }
+        // With no samples after the header, rms is 0 rather than NaN.
+        rms = nSamp > 0 ? (int)Math.Sqrt(sumSq / nSamp) : 0;
+    }
+}

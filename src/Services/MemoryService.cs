@@ -1,0 +1,107 @@
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using Torveto.Data;
+using Torveto.Models;
+
+namespace Torveto.Services;
+
+public class MemoryService
+{
+    private readonly ItemRepository _repo;
+    private readonly VectorStore _vectors;
+    private readonly AiService _ai;
+    private readonly string _uploadsDir;
+    public event Action<string>? ItemProcessed;
+
+    public MemoryService(string dataDir, AppConfig config)
+    {
+        Directory.CreateDirectory(dataDir);
+        _repo = new ItemRepository(Path.Combine(dataDir, "torveto.db"));
+        _vectors = new VectorStore(_repo);
+        _ai = new AiService(config);
+        _uploadsDir = Path.Combine(dataDir, "uploads");
+        Directory.CreateDirectory(_uploadsDir);
+        // The sync store opens the same database file as the repository.
+        Sync = new SyncStore(Path.Combine(dataDir, "torveto.db"));
+    }
+
+    public ItemRepository Repo => _repo;
+    public VectorStore Vectors => _vectors;
+    public AiService Ai => _ai;
+    public string UploadsDir => _uploadsDir;
+    public SyncStore Sync { get; }
+    public static string WorkspaceId => SyncStore.WorkspaceId;
+    private static string CurrentOwnerId => AuthStore.Current.Id;
+
+    /// <summary>
+    /// Drop the in-memory search cache.
+    /// </summary>
+    private static void InvalidateSearchCache() =>
+        MinoDex.Search.SearchResultCache.Clear();
+
+    /// <summary>
+    /// Writes locally first, then publishes to the sync store under the current owner.
+    /// </summary>
+    public void Update(Item item)
+    {
+        _repo.Update(item);
+        Sync.UpsertItem(item, CurrentOwnerId);
+        // Cleared after both writes so cached searches cannot return the old version.
+        InvalidateSearchCache();
+    }
+
+    public void Delete(Item item)
+    {
+        _repo.Delete(item.Id);
+        Sync.DeleteItem(item.Id, CurrentOwnerId);
+        // File removal is best-effort. A missing or locked file is ignored, so the row and
+        // tombstone deletions already done still stand.
+        try { if (System.IO.File.Exists(item.FilePath)) System.IO.File.Delete(item.FilePath); } catch { }
+        try { if (System.IO.File.Exists(item.Thumb)) System.IO.File.Delete(item.Thumb); } catch { }
+        InvalidateSearchCache();
+    }
+
+    /// <summary>
+    /// Apply a remote tombstone without creating another local one. Row + on-disk
+    /// files only — no tombstone write, no re-publish.
+    /// </summary>
+    public void ApplyRemoteDelete(string id)
+    {
+        if (string.IsNullOrWhiteSpace(id)) return;
+        // Read the row before deleting it, because its file and thumbnail paths are needed
+        // afterwards. An unknown or already removed id returns early, so a repeated tombstone does
+        // nothing.
+        var item = _repo.Get(id);
+        if (item == null) return;
+        _repo.Delete(id);
+        try { if (System.IO.File.Exists(item.FilePath)) System.IO.File.Delete(item.FilePath); } catch { }
+        try { if (System.IO.File.Exists(item.Thumb)) System.IO.File.Delete(item.Thumb); } catch { }
+        InvalidateSearchCache();
+    }
+
+    private const int FastExtractDeadlineMs = 4000;
+    private const int ImageExtractDeadlineMs = 15000;
+    private const int MaxExtractChars = 4000;
+    /// <summary>
+    /// Every tag here also appears among the type labels below.
+    /// </summary>
+    public static readonly string[] TagVocabulary = { "文本", "链接", "语音", "文件" };
+    private static readonly Dictionary<MessageType, string> TypeLabel = new()
+    {
+        [MessageType.Text] = "文本",
+        [MessageType.Image] = "图片",
+        [MessageType.Video] = "视频",
+        [MessageType.Voice] = "语音",
+        [MessageType.File] = "文件",
+        [MessageType.Link] = "链接",
+    };
+    private static readonly Dictionary<MessageCategory, string> CategoryLabel = new()
+    {
+        [MessageCategory.Todo] = "待办",
+        [MessageCategory.Done] = "已完成",
+        [MessageCategory.Info] = "信息",
+    };
+
+    public sealed record Merged(string Title, string Summary, List<string> Tags, List<string> People, string EventDate, string Todo, string ExtractedText);
+}
