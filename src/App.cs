@@ -21,6 +21,18 @@ public static class App {
     public static SyncService Sync { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
     public static ReminderService Reminder { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
     public static Action<ReminderService, IReadOnlyList<ReminderGroup>>? PresentReminder { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
+    public static List<IMessageSource> Sources { get; set; } = new();
+    public static EventBus EventBus { get; } = new();
+    public static SyncPeer? ConnectedPeer { get; set; }
+    public static SyncPeer? OpenClawPeer { get; set; }
+    public static Torveto.Data.RelationRepository Relations { get; } = new();
+    /// <summary>数据库文件路径：SyncStore 与 MemoryService 打开的是同一个库。</summary>
+    public static string Backups => Path.Combine(DataDir, "torveto.db");
+    public static MainViewController? MainController { get; set; }
+    public static AiService Ai => Memory.Ai;
+    public static Torveto.Services.Meeting.IAudioRecorder Recorder => new Torveto.Services.Meeting.IosAudioRecorder(Memory.Meeting);
+    public static Torveto.Services.Meeting.IStreamingSpeechToText MakeStreamingStt() =>
+        new Torveto.Services.Meeting.RotatingStreamingSpeechToText(Config, "", TimeSpan.FromMinutes(25));
 
     /// <summary>WebView 是否已 Navigate 到后端 Origin（启动页据此结束轮询）。</summary>
     public static bool UiReady { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
@@ -49,7 +61,7 @@ public static class App {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void MarkReminderDone(string itemId) {
         void Run() {
-            try { Reminder.MarkDone("peek", itemId); LogInfo($"notify action read item={itemId}"); }
+            try { Reminder.Complete(itemId); LogInfo($"notify action read item={itemId}"); }
             catch (Exception ex) { LogInfo($"notify action read failed: {ex.Message}"); }
         }
         if (NSThread.IsMain) Run();
@@ -81,8 +93,8 @@ public static class App {
         Add("wechat", () => new WeChatMacSource());
         Add("qq", () => new QqMacSource());
         Add("telegram", () => new TelegramMacSource());
-        Currents.Sources = sources;
-        Collector.Sources = Currents.Sources;
+        App.Sources = sources;
+        Collector.SetSources(App.Sources);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

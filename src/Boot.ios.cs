@@ -5,6 +5,8 @@ using System.Text.Json;
 using Torveto.Data;
 using Torveto.Services;
 using Torveto.Services.Collector;
+using Torveto.Services.Reminder;
+using Torveto.Services.Sync;
 using Torveto.Services.Web;
 using Foundation;
 using BackgroundTasks;
@@ -44,17 +46,15 @@ public static partial class BootiOS {
 
             App.Config = AppConfig.Load(App.DataDir);
             App.LogInfo("iOS config loaded");
-            App.Memory = new MemoryService(
-                Path.Combine(App.DataDir, Constants.MemorySqlite),
-                Path.Combine(App.DataDir, Constants.RagIndexSqlite));
+            App.Memory = new MemoryService(App.DataDir, App.Config);
             App.Memory.Initialize();
             App.LogInfo("iOS memory ready");
-            App.Search = new SearchService(App.Memory);
-            Currents.Sources = new List<IMessageSource>();
+            App.Search = new SearchService(App.Memory.Repo, App.Memory.Vectors, App.Memory.Ai);
+            App.Sources = new List<IMessageSource>();
             App.Collector = new CollectorService(App.Memory);
-            App.Collector.EventBus = Currents.EventBus;
+            App.Collector.EventBus = App.EventBus;
             App.RefreshSources();
-            App.Sync = new SyncService(App.Memory) { EventBus = Currents.EventBus, Collector = App.Collector };
+            App.Sync = new SyncService(App.Memory) { EventBus = App.EventBus, Collector = App.Collector };
             App.Reminder = new ReminderService(App.Memory);
             App.PresentReminder = (_, groups) => IosNotifications.ShowReminder(App.Reminder, groups);
             App.LogInfo("iOS services ready");
@@ -62,12 +62,12 @@ public static partial class BootiOS {
 
             string deviceId;
             try { deviceId = IosKeychain.GetOrCreateDeviceId(); } catch { deviceId = App.Config.DeviceId; }
-            Currents.EventBus.EncryptionKeyResolver = () => {
+            App.EventBus.EncryptionKeyResolver = () => {
                 if (App.Sync.IsLocked()) App.Sync.Unlock();
                 return App.Sync.GetKey() ?? throw new InvalidOperationException("端到端加密密钥不可用。");
             };
-            if (Currents.ConnectedPeer is { IsConfigured: true } peer) Currents.EventBus.AttachPeer(peer, deviceId);
-            if (Currents.OpenClawPeer is { IsConfigured: true } claw) Currents.EventBus.AttachPeer(claw, deviceId);
+            if (App.ConnectedPeer is { IsConfigured: true } peer) App.EventBus.AttachPeer(peer, deviceId);
+            if (App.OpenClawPeer is { IsConfigured: true } claw) App.EventBus.AttachPeer(claw, deviceId);
             App.LogInfo("iOS event bus ready");
 
             _server = new WebServer(App.Api, [], BackendFilesDir(), port: WebServer.BackendPort, bindHost: "127.0.0.1");
@@ -75,10 +75,13 @@ public static partial class BootiOS {
             App.LogInfo($"iOS backend started {Origin}");
             lock (_gate) Ready = true;
             App.LogInfo("iOS boot ready");
+            _ready.TrySetResult();
         }
         catch (Exception ex) {
             App.LogInfo($"iOS boot failed: {ex}");
             lock (_gate) LastError = ex.Message;
+            _bootError = ex;
+            _ready.TrySetResult();
         }
     }
 
@@ -96,11 +99,12 @@ public static partial class BootiOS {
 }
 
 /// <summary>JS → Native 通道。</summary>
-public sealed class HostBridge : NSObject, IWKScriptMessageHandler {
+public sealed partial class HostBridge : NSObject, IWKScriptMessageHandler {
     private readonly Action<string> _onMessage;
-    public HostBridge(Action<string> onMessage) => _onMessage = onMessage;
+    public HostBridge(Action<string> onHostMessage) => _onMessage = onHostMessage;
 
     [Preserve(Conditional = false)]
     public void DidReceiveScriptMessage(WKUserContentController userContentController, WKScriptMessage message) {
+        _onMessage(message.Body?.ToString() ?? "");
     }
 }

@@ -62,7 +62,7 @@ public static class IosReminderScheduler
     {
         // Without notification permission nothing is scheduled or removed, so pending
         // notifications stay as they were until permission exists.
-        if (!IosNotificationMirror.HasPermission) return;
+        if (!Torveto.Services.IosNotifications.HasPermission) return;
         var now = DateTimeOffset.UtcNow;
         // Include PendingConfirm so a just-fired (or scheduled) reminder stays mirrored
         // on iOS even if the desktop user is still looking at it.
@@ -72,6 +72,6 @@ public static class IosReminderScheduler
             .ToList();
         // Only reminders whose fire time is still in the future are passed, so a reminder that is
         // due now or already past drops out here.
-        IosNotificationMirror.ReconcilePending(todo);
+        Torveto.Services.IosNotifications.ReconcilePending(todo);
     }
 }

@@ -58,7 +58,7 @@ public sealed class MainViewController : UIViewController
         // main queue because the handlers touch UIKit.
         _bridge = new HostBridge(onHostMessage: json =>
             DispatchQueue.MainQueue.DispatchAsync(() => OnHostMessage(json)));
-        _recorder = new RecordingHost(_bridge);
+        _recorder = new RecordingHost(_bridge.PushJson);
 
         BuildWebView();
         BuildHint();
@@ -69,8 +69,8 @@ public sealed class MainViewController : UIViewController
         {
             // The wait is skipped when the backend already failed, and otherwise capped at 3
             // seconds, so the page always loads even if the listener never reports ready.
-            if (BackendHost.Instance.Error is null)
-                await BackendHost.Instance.WaitReadyAsync(TimeSpan.FromSeconds(3)).ConfigureAwait(false);
+            if (BootiOS.Error is null)
+                await BootiOS.WaitReadyAsync(TimeSpan.FromSeconds(3)).ConfigureAwait(false);
             DispatchQueue.MainQueue.DispatchAsync(LoadWeb);
         });
 
@@ -127,6 +127,7 @@ public sealed class MainViewController : UIViewController
         if (OperatingSystem.IsIOSVersionAtLeast(16, 4))
             _web.Inspectable = true;
 
+        _bridge.WebView = _web;
         View.AddSubview(_web);
     }
 
@@ -172,9 +173,9 @@ public sealed class MainViewController : UIViewController
 
     private void LoadWeb()
     {
-        if (BackendHost.Instance.Error is not null)
-            System.Console.Error.WriteLine($"[boot] backend not running: {BackendHost.Instance.Error}");
-        var diag = BackendHost.Instance.Diagnostics;
+        if (BootiOS.Error is not null)
+            System.Console.Error.WriteLine($"[boot] backend not running: {BootiOS.Error}");
+        var diag = BootiOS.Diagnostics;
         if (!string.IsNullOrEmpty(diag))
         {
             foreach (var line in diag.Split('\n'))
@@ -195,7 +196,7 @@ public sealed class MainViewController : UIViewController
 
     private void ShowBootError()
     {
-        var error = BackendHost.Instance.Error;
+        var error = BootiOS.Error;
         ShowAlert("後端啟動失敗",
             error is not null ? $"{error.Message}\n\n{error.StackTrace}" : "本地服務未能啟動。");
     }
@@ -295,6 +296,9 @@ public sealed class MainViewController : UIViewController
         }
     }
 
+    /// <summary>在系统浏览器中打开外部链接（LocalApi 的 open-external）。</summary>
+    internal void PresentExternalUrl(System.Uri uri, string mode) => throw new NotImplementedException("issue 3");
+
     private void OpenExternal(string json)
     {
         var url = HostBridge.ParseObject(json).GetStringOrNull("url");
@@ -391,7 +395,7 @@ public sealed class MainViewController : UIViewController
 
     private void ShowDataDir()
     {
-        var dir = BackendHost.DataDir ?? "-";
+        var dir = BootiOS.DataDir ?? "-";
         ShowAlert("本地数据目录", dir);
     }
 
@@ -408,7 +412,7 @@ public sealed class MainViewController : UIViewController
         Console.Error.WriteLine($"[boot] navigation failed: {message}");
         // A backend start failure shows the full error instead of the retry panel, because
         // retrying would hit the same dead backend.
-        if (BackendHost.Instance.Error is not null)
+        if (BootiOS.Error is not null)
         {
             ShowBootError();
             return;

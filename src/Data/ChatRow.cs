@@ -3,6 +3,17 @@ using System;
 namespace Torveto.Data;
 
 /// <summary>
-/// Keeps the stored timestamp text beside its parsed UTC value.
+/// One chat message as sync carries it.
 /// </summary>
-public sealed record ChatRow(string Id, string Role, string Content, DateTime CreatedAtUtc, string CreatedAtRaw);
+public sealed record ChatRow
+{
+    public string Id { get; set; } = "";
+    public string Role { get; set; } = "";
+    public string Content { get; set; } = "";
+    public string? ClientMsg { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public DateTime UpdatedAt { get; set; }
+    public bool Deleted { get; set; }
+    public DateTime? DeletedAt { get; set; }
+    public long Seq { get; set; }
+}

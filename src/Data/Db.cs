@@ -25,6 +25,8 @@ public static partial class Db
 
     public static string DbPath { get; private set; } = null!;
 
+    private static readonly object InitGate = new();
+
     // Set at Initialize — FTS5 presence governs keyword-search strategy.
     public static bool FtsAvailable { get; private set; }
 
@@ -256,6 +258,136 @@ CREATE TABLE IF NOT EXISTS sync_tombstone (
         // v5: V 模型统一 retention — meeting.created_at_iso 本就是 TEXT，
         // 新客户端只用 SQLite datetime() 函数做比较，无需再做列类型改造。
         if (GetUserVersion(con) < 4) SetUserVersion(con, 4);
+        // v6: what the repositories and LocalApi read and write — item.updated_at / done,
+        // meeting.ai_digest_status, the mems / chats / source tables — and user_id in front of
+        // the keys of the per-user tables (their upserts name ON CONFLICT(user_id, …)).
+        TryAddColumn(con, "updated_at", "ALTER TABLE item ADD COLUMN updated_at TEXT;");
+        TryAddColumn(con, "done", "ALTER TABLE item ADD COLUMN done INTEGER NOT NULL DEFAULT 0;");
+        TryAddColumn(con, "ai_digest_status", "ALTER TABLE meeting ADD COLUMN ai_digest_status TEXT;");
+        CreateLocalTables(con);
+        MigrateUserScope(con);
+        if (GetUserVersion(con) < 5) SetUserVersion(con, 5);
+    }
+
+    /// <summary>
+    /// Opens a new connection to the database Initialize set up; the caller disposes it.
+    /// </summary>
+    public static SqliteConnection Open()
+    {
+        if (DbPath is null) throw new InvalidOperationException("Db.Initialize has not run.");
+        var con = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = DbPath }.ToString());
+        con.Open();
+        return con;
+    }
+
+    /// <summary>
+    /// For the repositories' constructors, which take the database file (or its directory): runs
+    /// Initialize on that directory unless DbPath already points at its torveto.db.
+    /// </summary>
+    public static void EnsureInitialized(string path)
+    {
+        var dir = Directory.Exists(path) ? path : Path.GetDirectoryName(Path.GetFullPath(path))!;
+        lock (InitGate)
+        {
+            if (DbPath is not null && Path.GetFullPath(DbPath) == Path.GetFullPath(Path.Combine(dir, "torveto.db"))) return;
+            Initialize(dir);
+        }
+    }
+
+    public static int GetUserVersion(SqliteConnection con)
+    {
+        using var cmd = new SqliteCommand("PRAGMA user_version;", con);
+        return Convert.ToInt32(cmd.ExecuteScalar() ?? 0);
+    }
+
+    private static void CreateLocalTables(SqliteConnection con)
+    {
+        // mems: self-review notes (LocalApi.StartHousekeeping); chats: chat log (LocalApi.SaveChatMessage,
+        // created_at in Unix seconds); source: the message sources the collector polls.
+        const string ddl = """
+CREATE TABLE IF NOT EXISTS mems (
+  id INTEGER PRIMARY KEY AUTOINCREMENT,
+  cat TEXT NOT NULL,
+  note TEXT,
+  created_at TEXT
+);
+CREATE INDEX IF NOT EXISTS idx_mems_cat ON mems(cat);
+CREATE TABLE IF NOT EXISTS chats (
+  id TEXT PRIMARY KEY,
+  role TEXT NOT NULL,
+  content TEXT NOT NULL,
+  created_at INTEGER NOT NULL,
+  question TEXT
+);
+CREATE INDEX IF NOT EXISTS idx_chats_created ON chats(created_at);
+CREATE TABLE IF NOT EXISTS source (
+  id TEXT PRIMARY KEY,
+  created_at TEXT NOT NULL
+);
+""";
+        new SqliteCommand(ddl, con).ExecuteNonQuery();
+    }
+
+    /// <summary>
+    /// Gated at user_version 5. SQLite cannot change a primary key in place, so, as in
+    /// MigrateMeetingPlain, each table without user_id is renamed, recreated with user_id in front
+    /// of its old key, copied (rowid included, so item_fts still matches item) and dropped; copied
+    /// rows get user_id ''. One transaction, so a failure leaves every table as it was.
+    /// </summary>
+    private static void MigrateUserScope(SqliteConnection con)
+    {
+        if (GetUserVersion(con) >= 5) return;
+        using var tx = con.BeginTransaction();
+        foreach (var (table, key) in new[]
+                 {
+                     ("item", "id"), ("note", "id"), ("todo", "id"), ("file", "id"), ("item_relation", "id"),
+                     ("sync_meta", "key"), ("sync_cursor", "kind"), ("synced_ack_file", "file_id"), ("sync_tombstone", "item_id"),
+                 })
+            AddUserIdToKey(con, tx, table, key);
+        tx.Commit();
+    }
+
+    private static void AddUserIdToKey(SqliteConnection con, SqliteTransaction tx, string table, string key)
+    {
+        var columns = new System.Collections.Generic.List<string>();
+        var defs = new System.Collections.Generic.List<string>();
+        using (var info = new SqliteCommand($"PRAGMA table_info({table});", con, tx))
+        using (var rdr = info.ExecuteReader())
+        {
+            while (rdr.Read())
+            {
+                var name = rdr.GetString(1);
+                if (name == "user_id") return;
+                columns.Add($"\"{name}\"");
+                defs.Add($"\"{name}\" {rdr.GetString(2)}"
+                    + (rdr.GetInt32(3) == 1 || name == key ? " NOT NULL" : "")
+                    + (rdr.IsDBNull(4) ? "" : " DEFAULT " + rdr.GetString(4)));
+            }
+        }
+        // The indexes go with the dropped table, so their DDL is read before the rename (which
+        // would point it at the old name) and run again on the new table.
+        var indexes = new System.Collections.Generic.List<string>();
+        using (var idx = new SqliteCommand("SELECT sql FROM sqlite_master WHERE type = 'index' AND tbl_name = @t AND sql IS NOT NULL;", con, tx))
+        {
+            idx.Parameters.AddWithValue("@t", table);
+            using var rdr = idx.ExecuteReader();
+            while (rdr.Read()) indexes.Add(rdr.GetString(0));
+        }
+        var list = string.Join(",", columns);
+        using (var rebuild = new SqliteCommand($@"ALTER TABLE {table} RENAME TO {table}_old;
+CREATE TABLE {table} (
+  user_id TEXT NOT NULL DEFAULT '',
+  {string.Join(",\n  ", defs)},
+  PRIMARY KEY (user_id, {key})
+);
+INSERT INTO {table} (rowid,{list}) SELECT rowid,{list} FROM {table}_old;
+DROP TABLE {table}_old;", con, tx))
+            rebuild.ExecuteNonQuery();
+        foreach (var ddl in indexes)
+        {
+            using var cmd = new SqliteCommand(ddl, con, tx);
+            cmd.ExecuteNonQuery();
+        }
     }
 
     private static void MigrateReference(SqliteConnection con)

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Text.Json;
 using Torveto.Models;
 using Microsoft.Data.Sqlite;
 
@@ -17,6 +19,74 @@ public class ItemRepository
     /// </summary>
     private string Uid => Storage.UserRemoteScope.Of(_scopeUser, Sync.TorvetoDataPaths.Current);
     public const string TodoFilter = "待办";
+
+    /// <summary>
+    /// Takes the database file (or its directory); see Db.EnsureInitialized.
+    /// </summary>
+    public ItemRepository(string dbPath) => Db.EnsureInitialized(dbPath);
+
+    /// <summary>This user's item with the given id, or null.</summary>
+    public Item? Get(string id)
+    {
+        using var con = Db.Open();
+        using var cmd = new SqliteCommand(@"
+SELECT id, content, type, burn_after_reading, reminded_at, created_at, source_hash, title, tags, meta,
+       index_status, index_error, path, updated_at, done
+FROM item WHERE user_id = @uid AND id = @id;
+", con);
+        cmd.Parameters.AddWithValue("@uid", Uid);
+        cmd.Parameters.AddWithValue("@id", id);
+        using var r = cmd.ExecuteReader();
+        if (!r.Read()) return null;
+        var item = Item.FromMetaJson(r.IsDBNull(9) ? null : r.GetString(9));
+        item.UserId = Uid;
+        item.Id = r.GetString(0);
+        item.Content = r.GetString(1);
+        item.Type = r.GetString(2);
+        item.BurnAfterReading = r.GetInt64(3) != 0;
+        item.RemindedAt = r.IsDBNull(4) ? null : ParseTime(r.GetString(4));
+        item.CreatedAt = ParseTime(r.GetString(5));
+        item.SourceHash = r.GetString(6);
+        item.Title = r.IsDBNull(7) ? null : r.GetString(7);
+        item.Tags = JsonSerializer.Deserialize<List<string>>(r.GetString(8));
+        item.IndexStatus = r.GetString(10);
+        item.IndexError = r.IsDBNull(11) ? null : r.GetString(11);
+        item.Path = r.IsDBNull(12) ? null : r.GetString(12);
+        item.UpdatedAt = r.IsDBNull(13) ? item.CreatedAt : ParseTime(r.GetString(13));
+        item.Done = r.GetInt64(14) != 0;
+        return item;
+    }
+
+    /// <summary>Rewrites this user's row for item.Id (created_at stays) and bumps updated_at.</summary>
+    public void Update(Item item)
+    {
+        using var con = Db.Open();
+        using var cmd = new SqliteCommand(@"
+UPDATE item SET content = @content, type = @type, burn_after_reading = @burn, reminded_at = @remindedAt,
+                source_hash = @sh, title = @title, tags = @tags, meta = @meta, index_status = @is,
+                index_error = @ie, path = @path, done = @done, updated_at = @updated
+WHERE user_id = @uid AND id = @id;
+", con);
+        Bind(cmd, item);
+        cmd.Parameters.AddWithValue("@uid", Uid);
+        cmd.Parameters.AddWithValue("@ie", item.IndexError is null ? DBNull.Value : item.IndexError);
+        cmd.Parameters.AddWithValue("@done", item.Done ? 1 : 0);
+        cmd.Parameters.AddWithValue("@updated", Timestamp.Now());
+        cmd.ExecuteNonQuery();
+    }
+
+    public void Delete(string id)
+    {
+        using var con = Db.Open();
+        using var cmd = new SqliteCommand("DELETE FROM item WHERE user_id = @uid AND id = @id;", con);
+        cmd.Parameters.AddWithValue("@uid", Uid);
+        cmd.Parameters.AddWithValue("@id", id);
+        cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>Reads both the Db.IsoFormat text and the text SQLite parameters give a DateTime, as UTC.</summary>
+    private static DateTime ParseTime(string s) =>
+        DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
 
     /// <summary>
     /// Upsert by Apple-side sourceHash (v1.4.18, v3 "update-in-place" fix). Unique on

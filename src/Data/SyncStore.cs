@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Microsoft.Data.Sqlite;
+using Torveto.Models;
 
 namespace Torveto.Data;
 
@@ -19,6 +21,38 @@ public sealed partial class SyncStore
     /// </summary>
     public static readonly string[] CursorKinds = { "item", "note", "todo", "meeting" };
 
+    /// <summary>
+    /// Takes the database file (or its directory); see Db.EnsureInitialized.
+    /// </summary>
+    public SyncStore(string dbPath) => Db.EnsureInitialized(dbPath);
+
+    private SyncStore() { }
+
+    /// <summary>The user_id this store works under when no scope user is set.</summary>
+    public static string WorkspaceId => Storage.UserRemoteScope.Of(null, Sync.TorvetoDataPaths.Current);
+
+    /// <summary>A connection to the same database; the caller disposes it.</summary>
+    public SqliteConnection AcquireDb() => Db.Open();
+
+    /// <summary>A store over the same tables, scoped to ownerId.</summary>
+    private SyncStore For(string ownerId) => new() { ScopeUserId = ownerId };
+
+    private static string Iso(DateTime utc) =>
+        (utc.Kind == DateTimeKind.Local ? utc.ToUniversalTime() : utc).ToString(Db.IsoFormat, CultureInfo.InvariantCulture);
+
+    // ------------------------------------------------------------------
+    // items (the rows themselves are ItemRepository's)
+    // ------------------------------------------------------------------
+
+    /// <summary>
+    /// The row is already written; publishing it under ownerId means no remote delete is owed for
+    /// it any longer, so its tombstone goes.
+    /// </summary>
+    public void UpsertItem(Item item, string ownerId) => For(ownerId).ClearTombstones(new[] { item.Id! });
+
+    /// <summary>Records under ownerId that the server still has to delete this item.</summary>
+    public void DeleteItem(string id, string ownerId) => For(ownerId).AddTombstone(id, DateTime.UtcNow);
+
     // ------------------------------------------------------------------
     // sync_meta
     // ------------------------------------------------------------------
@@ -33,6 +67,17 @@ public sealed partial class SyncStore
         cmd.Parameters.AddWithValue("@k", key);
         cmd.Parameters.AddWithValue("@v", value);
         cmd.ExecuteNonQuery();
+    }
+
+    /// <summary>The sync_meta value for key, or null.</summary>
+    public string? GetSetting(string key)
+    {
+        using var con = Db.Open();
+        const string sql = "SELECT value FROM sync_meta WHERE user_id = @u AND key = @k";
+        using var cmd = new SqliteCommand(sql, con);
+        cmd.Parameters.AddWithValue("@u", Uid);
+        cmd.Parameters.AddWithValue("@k", key);
+        return cmd.ExecuteScalar() as string;
     }
 
     public void DeleteMeta(string key)

@@ -17,7 +17,9 @@ public enum MessageCategory
     Logistics,
     Work,
     Personal,
-    Promotion
+    Promotion,
+    Done,
+    Info
 }
 
 /// <summary>
@@ -38,7 +40,14 @@ public enum MessageType
     MeetingRecord,
     SMS,
     WeChat,
-    Feishu
+    Feishu,
+    MeetingNote,
+    Text,
+    Image,
+    Video,
+    Voice,
+    File,
+    Link
 }
 
 public static class RrfFusion

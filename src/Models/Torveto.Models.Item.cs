@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.Json.Serialization.Metadata;
 using System.Runtime.CompilerServices;
 
 namespace Torveto.Models;
@@ -15,33 +19,41 @@ public class Item
 
     public string? Id
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? Title
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? Content
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? Summary
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -50,89 +62,111 @@ public class Item
     /// </summary>
     public List<string>? Tags
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public List<string>? People
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? EventDate
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? Todo
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? FileName
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? StoredName
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? MimeType
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? Status
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? ContentType
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? SourceType
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? IndexStatus
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -142,17 +176,21 @@ public class Item
     /// </summary>
     public DateTime? IndexedAt
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? IndexError
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -162,41 +200,51 @@ public class Item
     /// </summary>
     public DateTime CreatedAt
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public DateTime UpdatedAt
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? Origin
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? SourceId
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? UserId
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -206,7 +254,7 @@ public class Item
     public bool HasFile
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get;
+        get => !string.IsNullOrEmpty(StoredName) || !string.IsNullOrEmpty(FilePath);
     }
 
     /// <summary>
@@ -215,12 +263,81 @@ public class Item
     public string? SearchText
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get;
+        get => string.Join("\n", new[] { Title, Summary, Content, Tags is null ? null : string.Join(" ", Tags) }
+            .Where(s => !string.IsNullOrWhiteSpace(s))) is { Length: > 0 } text ? text : null;
     }
+
+    // Columns of the item table (ItemRepository).
+    public string? SourceHash { get; set; }
+    public string? Type { get; set; }
+    public bool BurnAfterReading { get; set; }
+    public DateTime? RemindedAt { get; set; }
+    public string? Path { get; set; }
+    public bool Done { get; set; }
+
+    // Kept in the item's meta JSON (MetaToJson).
+    public string? FilePath { get; set; }
+    public string? Thumb { get; set; }
+    public ItemKind Kind { get; set; }
+    public string? Reminder { get; set; }
+    public DateTime? Due { get; set; }
+    public string? Category { get; set; }
+    public string? AppleEventid { get; set; }
+    public string? AppleCalendarId { get; set; }
+    public string? Label { get; set; }
+    public string? Time { get; set; }
+    public string? Until { get; set; }
+    public string? Location { get; set; }
+    public string? NotesText { get; set; }
+    public string? Recurrence { get; set; }
+    public bool Deleted { get; set; }
+    public DateTime? DeletedAt { get; set; }
+    public bool Starred { get; set; }
+    public bool P2p { get; set; }
+    public long Seq { get; set; }
+    public string? RemindedJson { get; set; }
+    public string? ProjectName { get; set; }
+    public string? ChecklistJson { get; set; }
+    public string? Links { get; set; }
+    public string? AttachmentsJson { get; set; }
+
+    /// <summary>The tags column: a JSON array, "[]" when Tags is null.</summary>
+    public string TagsToJson() => JsonSerializer.Serialize(Tags ?? new List<string>(), ListJson);
+
+    /// <summary>
+    /// The meta column: every property that has no column of its own and is not at its default,
+    /// or null when there is none. The same item always gives the same text.
+    /// </summary>
+    public string? MetaToJson()
+    {
+        var json = JsonSerializer.Serialize(this, ListJson);
+        return json == "{}" ? null : json;
+    }
+
+    /// <summary>
+    /// Reverse of MetaToJson; the caller sets the column-backed properties. Meta that does not parse
+    /// gives an item with defaults.
+    /// </summary>
+    public static Item FromMetaJson(string? meta)
+    {
+        if (string.IsNullOrEmpty(meta)) return new Item();
+        try { return JsonSerializer.Deserialize<Item>(meta, ListJson) ?? new Item(); }
+        catch (JsonException) { return new Item(); }
+    }
+
+    /// <summary>JSON names of the properties that ItemRepository stores in columns, not in meta.</summary>
+    private static readonly HashSet<string> ColumnNames = new()
+    {
+        "id", "content", "type", "burnAfterReading", "remindedAt", "createdAt", "updatedAt", "sourceHash",
+        "title", "tags", "indexStatus", "indexError", "path", "done", "userId", "hasFile", "searchText",
+    };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Item()
     {
+        // The index_status column is NOT NULL and starts at 'pending'.
+        IndexStatus = "pending";
+        CreatedAt = UpdatedAt = DateTime.UtcNow;
     }
 
     /// <summary>
@@ -230,5 +347,24 @@ public class Item
     [MethodImpl(MethodImplOptions.NoInlining)]
     static Item()
     {
+        ListJson = new JsonSerializerOptions
+        {
+            PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+            DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingDefault,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+            Converters = { new JsonStringEnumConverter() },
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver
+            {
+                Modifiers =
+                {
+                    ti =>
+                    {
+                        if (ti.Type != typeof(Item)) return;
+                        foreach (var p in ti.Properties.Where(p => ColumnNames.Contains(p.Name)).ToList())
+                            ti.Properties.Remove(p);
+                    }
+                }
+            }
+        };
     }
 }

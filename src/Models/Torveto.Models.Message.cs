@@ -14,27 +14,33 @@ public class CollectedMessage
     [JsonPropertyName("Id")]
     public string Id
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("Type")]
     public MessageType Type
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("Source")]
     public string Source
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -44,27 +50,33 @@ public class CollectedMessage
     [JsonPropertyName("SourceId")]
     public string? SourceId
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("From")]
     public string From
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("To")]
     public string To
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -74,18 +86,22 @@ public class CollectedMessage
     [JsonPropertyName("Subject")]
     public string? Subject
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("Body")]
     public string Body
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -96,9 +112,11 @@ public class CollectedMessage
     [JsonPropertyName("OccurredAt")]
     public DateTimeOffset OccurredAt
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -109,45 +127,55 @@ public class CollectedMessage
     [JsonPropertyName("CollectedAt")]
     public DateTimeOffset CollectedAt
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("Status")]
     public MessageStatus Status
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("Attachments")]
     public List<string> Attachments
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("Category")]
     public MessageCategory Category
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("Tags")]
     public List<string> Tags
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -157,24 +185,57 @@ public class CollectedMessage
     [JsonPropertyName("Entities")]
     public Dictionary<string, List<string>> Entities
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     [JsonPropertyName("Metadata")]
     public Dictionary<string, string> Metadata
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
+
+    /// <summary>
+    /// ISO 8601 text of when the message was sent; the collector rewrites it to UTC.
+    /// </summary>
+    [JsonPropertyName("TimestampUtc")]
+    public string TimestampUtc { get; set; } = "";
+
+    /// <summary>
+    /// "pending" until the message has been analysed.
+    /// </summary>
+    [JsonPropertyName("AnalysisStatus")]
+    public string AnalysisStatus { get; set; } = "pending";
+
+    /// <summary>Another name for Id; not stored on its own.</summary>
+    [JsonIgnore]
+    public string MessageId { get => Id; set => Id = value; }
+
+    /// <summary>Another name for Body; not stored on its own.</summary>
+    [JsonIgnore]
+    public string Content { get => Body; set => Body = value; }
+
+    /// <summary>Another name for From; not stored on its own.</summary>
+    [JsonIgnore]
+    public string Author { get => From; set => From = value; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public CollectedMessage()
     {
+        Id = Source = From = To = Body = "";
+        Attachments = new();
+        Tags = new();
+        Entities = new();
+        Metadata = new();
     }
 }
 
@@ -186,9 +247,11 @@ public class AnalysisResult
 {
     public MessageCategory Category
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -198,30 +261,43 @@ public class AnalysisResult
     /// </summary>
     public double Confidence
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public List<string> Tags
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public Dictionary<string, List<string>> Entities
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
+
+    /// <summary>
+    /// What the rule-based analyzer's patterns found, keyed like Entities.
+    /// </summary>
+    public Dictionary<string, List<string>> RuleBasedExtraction { get; set; } = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public AnalysisResult()
     {
+        Tags = new();
+        Entities = new();
     }
 }

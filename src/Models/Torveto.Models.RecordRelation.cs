@@ -13,17 +13,21 @@ public class RecordRelation
 
     public string RelationId
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? UserId
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
@@ -33,73 +37,106 @@ public class RecordRelation
     /// </summary>
     public string FromRecordId
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string ToRecordId
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     /// <summary>相关、来源、延续、矛盾、归属</summary>
     public string RelationType
     {
+        get;
         // Values are expected to be one of the RelationTypes constants.
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? ProjectId
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public string? EventId
     {
+        get => _eventId;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            _eventId = value;
         }
     }
 
     public DateTime CreatedAt
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public DateTime UpdatedAt
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
 
     public DateTime? DeletedAt
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
+            field = value;
         }
     }
+
+    /// <summary>The wire name of RelationId; both read and write the same value.</summary>
+    public string Id
+    {
+        get => RelationId;
+        set => RelationId = value;
+    }
+
+    /// <summary>The wire name of RelationType; both read and write the same value.</summary>
+    public string Kind
+    {
+        get => RelationType;
+        set => RelationType = value;
+    }
+
+    public bool Deleted { get; set; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public RecordRelation()
     {
+        RelationId = FromRecordId = ToRecordId = RelationType = "";
     }
 }
 
@@ -128,5 +165,6 @@ public static class RelationTypes
     [MethodImpl(MethodImplOptions.NoInlining)]
     static RelationTypes()
     {
+        All = new[] { RelatedTo, DerivedFrom, Continues, Contradicts, BelongsTo };
     }
 }

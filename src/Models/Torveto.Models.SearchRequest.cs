@@ -27,70 +27,86 @@ public sealed record SearchFilters
     private Type EqualityContract
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get;
+        get => typeof(SearchFilters);
     }
 
     public DateTime? From
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
+            field = value;
         }
     }
 
     public DateTime? To
     {
+        get;
         [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
+            field = value;
         }
     }
 
     public string? ContentType
     {
+        get => _contentType;
         [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
+            _contentType = value;
         }
     }
 
     public string? SourceType
     {
+        get => _sourceType;
         [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
+            _sourceType = value;
         }
     }
 
     public string? Tag
     {
+        get => _tag;
         [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
+            _tag = value;
         }
     }
 
     public bool TodoOnly
     {
+        get => _todoOnly;
         [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
+            _todoOnly = value;
         }
     }
 
     public string? ProjectId
     {
+        get => _projectId;
         [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
+            _projectId = value;
         }
     }
 
     public string? EventId
     {
+        get => _eventId;
         [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
+            _eventId = value;
         }
     }
 
@@ -101,12 +117,21 @@ public sealed record SearchFilters
     public bool IsEmpty
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get;
+        get => From is null && To is null && string.IsNullOrEmpty(ContentType) && string.IsNullOrEmpty(SourceType)
+            && string.IsNullOrEmpty(Tag) && !TodoOnly && string.IsNullOrEmpty(ProjectId) && string.IsNullOrEmpty(EventId);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public SearchFilters(DateTime? From = default, DateTime? To = default, string? ContentType = default, string? SourceType = default, string? Tag = default, bool TodoOnly = false, string? ProjectId = default, string? EventId = default)
     {
+        this.From = From;
+        this.To = To;
+        this.ContentType = ContentType;
+        this.SourceType = SourceType;
+        this.Tag = Tag;
+        this.TodoOnly = TodoOnly;
+        this.ProjectId = ProjectId;
+        this.EventId = EventId;
     }
 
     /// <summary>
@@ -116,6 +141,14 @@ public sealed record SearchFilters
     [MethodImpl(MethodImplOptions.NoInlining)]
     private SearchFilters(SearchFilters original)
     {
+        From = original.From;
+        To = original.To;
+        _contentType = original._contentType;
+        _sourceType = original._sourceType;
+        _tag = original._tag;
+        _todoOnly = original._todoOnly;
+        _projectId = original._projectId;
+        _eventId = original._eventId;
     }
 
     /// <summary>
@@ -125,5 +158,13 @@ public sealed record SearchFilters
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Deconstruct(out DateTime? From, out DateTime? To, out string? ContentType, out string? SourceType, out string? Tag, out bool TodoOnly, out string? ProjectId, out string? EventId)
     {
+        From = this.From;
+        To = this.To;
+        ContentType = this.ContentType;
+        SourceType = this.SourceType;
+        Tag = this.Tag;
+        TodoOnly = this.TodoOnly;
+        ProjectId = this.ProjectId;
+        EventId = this.EventId;
     }
 }

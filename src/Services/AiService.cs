@@ -36,12 +36,12 @@ public class AiService
     /// <summary>
     /// Needs both the switch and a key that is not blank.
     /// </summary>
-    public bool Enabled => _config.AiEnabled && !string.IsNullOrWhiteSpace(_config.AiKey);
+    public bool Enabled => _config.AiEnabled && !string.IsNullOrWhiteSpace(_config.ApiKey);
 
     private string ProxyBase => (_config.AiProxyBaseUrl).TrimEnd('/');
     private string ProxyToken => ProxyTokenProvider?.Invoke()?.Trim() ?? "";
 
-    public string VisionKey => _config.VisionKey;
+    public string VisionKey => _config.VisionApiKey;
     public string VisionBaseUrl => _config.VisionBaseUrl;
     public string VisionModelName => _config.VisionModel;
     public bool VisionEnabled => _config.VisionEnabled;
@@ -58,6 +58,10 @@ public class AiService
     {
         return await PostChatAsync(new[] { new { role = "user", content = userContent } }, jsonMode, ct, maxTokens);
     }
+
+    /// <summary>会议纪要：转写全文（和已有纪要）交给 ChatAsync，返回纪要原文。</summary>
+    public Task<string> RunMeetingSummaryAsync(string transcript, string? previousSummary, string systemPrompt, CancellationToken ct) =>
+        throw new NotImplementedException("issue 4");
 
     /// <summary>Semantic chunk-vector version (Phase 4): EmbeddingModelName + Dim.</summary>
     public const int EmbeddingVersion = 1;
@@ -78,7 +82,7 @@ public class AiService
     {
         var payload = new Dictionary<string, object?>
         {
-            ["model"] = _config.AiModel,
+            ["model"] = _config.Model,
             ["messages"] = messages,
             ["temperature"] = _config.AiTemperature
         };
@@ -86,7 +90,7 @@ public class AiService
         if (maxTokens.HasValue) payload["max_tokens"] = maxTokens.Value;
         if (jsonMode) payload["response_format"] = new { type = "json_object" };
 
-        return PostWithPolicyAsync(_config.AiBaseUrl, _config.AiKey, payload, Http, ct);
+        return PostWithPolicyAsync(_config.BaseUrl, _config.ApiKey, payload, Http, ct);
     }
 
     private async Task<List<float[]>> PostEmbeddingsAsync(IReadOnlyList<string> texts, CancellationToken ct)
@@ -122,8 +126,8 @@ public class AiService
                 using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
                 cts.CancelAfter(TimeSpan.FromSeconds(_config.AiRetryPolicy.RequestTimeoutSeconds));
                 using var req = new HttpRequestMessage(HttpMethod.Post, $"{_config.EmbeddingBaseUrl.TrimEnd('/')}/embeddings");
-                if (!string.IsNullOrWhiteSpace(_config.AiKey))
-                    req.Headers.TryAddWithoutValidation("Authorization", $"Bearer {_config.AiKey}");
+                if (!string.IsNullOrWhiteSpace(_config.ApiKey))
+                    req.Headers.TryAddWithoutValidation("Authorization", $"Bearer {_config.ApiKey}");
                 var token = ProxyToken;
                 if (!string.IsNullOrEmpty(token))
                     req.Headers.TryAddWithoutValidation("X-Auth-Token", token);

@@ -1,12 +1,46 @@
+using System.Text.Json;
+
 namespace Torveto.Services;
 
 /// <summary>
 /// No property has an initializer, so anything System.Text.Json leaves out of the input keeps its
 /// type default. Strings stay null rather than empty, bools stay false, and ints stay 0. Readers
 /// must handle null and zero themselves.
+/// Load fills in the BuildDefaults values and AiRetryPolicy.
 /// </summary>
 public class AppConfig
 {
+    /// <summary>The settings file in the data directory: this type as plain JSON.</summary>
+    public const string FileName = "settings.json";
+
+    /// <summary>
+    /// Reads dataDir/settings.json; a missing file gives the defaults, and a field the file leaves
+    /// out (or sets to null) takes its default.
+    /// </summary>
+    public static AppConfig Load(string dataDir)
+    {
+        var path = Path.Combine(dataDir, FileName);
+        var c = File.Exists(path) ? JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(path)) : null;
+        c ??= new AppConfig();
+        c.ApiKey ??= BuildDefaults.ApiKey;
+        c.BaseUrl ??= BuildDefaults.BaseUrl;
+        c.Model ??= BuildDefaults.Model;
+        c.EmbeddingModel ??= BuildDefaults.EmbeddingModel;
+        c.MeetingSttModel ??= BuildDefaults.SttModel;
+        c.AiRetryPolicy ??= new AiRetryPolicy();
+        return c;
+    }
+
+    public bool AiEnabled { get; set; }
+    public double AiTemperature { get; set; }
+    public AiRetryPolicy AiRetryPolicy { get; set; }
+    public bool EmbeddingEnabled { get; set; }
+    /// <summary>0 leaves the dimensions out of embedding requests.</summary>
+    public int EmbeddingDimensions { get; set; }
+    public bool VisionEnabled { get; set; }
+    /// <summary>Stored device id, used when the keychain cannot give one.</summary>
+    public string DeviceId { get; set; }
+
     public string ApiKey { get; set; }
     public string BaseUrl { get; set; }
     public string Model { get; set; }
@@ -17,6 +51,8 @@ public class AppConfig
     public string AiProxyBaseUrl { get; set; }
 
     public string AuthServerUrl { get; set; }
+    /// <summary>Cloud relay base URL; empty means BuildDefaults.RelayBase (HostBridge).</summary>
+    public string RelayBase { get; set; }
     public bool SyncEnabled { get; set; }
     /// <summary>
     /// A value of 0 is what an absent setting produces, so any timer built from it needs a guard.
@@ -64,4 +100,10 @@ public class AppConfig
     public bool AutoCuaAutoStart { get; set; }
     public string AutoCuaPython { get; set; }
     public string AutoCuaSidecarPath { get; set; }
+}
+
+public class AiRetryPolicy
+{
+    /// <summary>Time limit of one AI request attempt.</summary>
+    public int RequestTimeoutSeconds { get; set; } = 60;
 }

@@ -3,6 +3,9 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using Torveto.Data;
 using Torveto.Models;
+using Torveto.Services.Analyzers;
+using Torveto.Services.Meeting;
+using Torveto.Services.Reminder;
 
 namespace Torveto.Services;
 
@@ -18,7 +21,7 @@ public class MemoryService
     {
         Directory.CreateDirectory(dataDir);
         _repo = new ItemRepository(Path.Combine(dataDir, "torveto.db"));
-        _vectors = new VectorStore(_repo);
+        _vectors = new VectorStore(dataDir);
         _ai = new AiService(config);
         _uploadsDir = Path.Combine(dataDir, "uploads");
         Directory.CreateDirectory(_uploadsDir);
@@ -32,13 +35,13 @@ public class MemoryService
     public string UploadsDir => _uploadsDir;
     public SyncStore Sync { get; }
     public static string WorkspaceId => SyncStore.WorkspaceId;
-    private static string CurrentOwnerId => AuthStore.Current.Id;
+    private static string CurrentOwnerId => MultiUser.AuthService.CurrentUserId ?? MultiUser.AuthService.LocalUserId;
 
     /// <summary>
     /// Drop the in-memory search cache.
     /// </summary>
     private static void InvalidateSearchCache() =>
-        MinoDex.Search.SearchResultCache.Clear();
+        App.Search?.InvalidateCache();
 
     /// <summary>
     /// Writes locally first, then publishes to the sync store under the current owner.
@@ -102,6 +105,28 @@ public class MemoryService
         [MessageCategory.Done] = "已完成",
         [MessageCategory.Info] = "信息",
     };
+
+    public ObservationPipeline ObservationPipeline { get; } = new();
+    public SynthesisPipeline SynthesisPipeline { get; } = new();
+    public Microsoft.Data.Sqlite.SqliteConnection Db => throw new NotImplementedException("issue 4");
+    public MeetingSettings Meeting => throw new NotImplementedException("issue 4");
+
+    public void Initialize() => throw new NotImplementedException("issue 4");
+    public Memory Load() => throw new NotImplementedException("issue 4");
+    public Dictionary<string, ReminderService.State> GetState() => throw new NotImplementedException("issue 4");
+    public void SaveState(Dictionary<string, ReminderService.State> states) => throw new NotImplementedException("issue 4");
+    public void LogItemEvent(string itemId, string kind, string text) => throw new NotImplementedException("issue 4");
+    public IReadOnlyList<Memory.ItemEvent> RecentEvents() => throw new NotImplementedException("issue 4");
+    public IEnumerable<string> RepliesFor(string itemId, string kind, string question, int limit) => throw new NotImplementedException("issue 4");
+    public Memory.Profile GetProfile() => throw new NotImplementedException("issue 4");
+    public void SaveProfile(Memory.Profile profile) => throw new NotImplementedException("issue 4");
+    public void ApplyLearnPatterns(string? patternsJson) => throw new NotImplementedException("issue 4");
+    public void ReceiveChat(ChatRow row) => throw new NotImplementedException("issue 4");
+    public int Adapt() => throw new NotImplementedException("issue 4");
+    public int DebugCountState() => throw new NotImplementedException("issue 4");
+    public int DebugCountSummaries() => throw new NotImplementedException("issue 4");
+    public string SaveMeeting(Memory.SavedMeeting meeting) => throw new NotImplementedException("issue 4");
+    public void AppendTranscriptSegment(DateTimeOffset sessionStart, string text, long timestamp) => throw new NotImplementedException("issue 4");
 
     public sealed record Merged(string Title, string Summary, List<string> Tags, List<string> People, string EventDate, string Todo, string ExtractedText);
 }

@@ -30,6 +30,8 @@ public class CollectorService : IDisposable
 
     public event Action<string>? Log;
 
+    public Torveto.Services.Sync.EventBus? EventBus { get; set; }
+
     public bool Running { get; private set; }
 
     public IReadOnlyList<IMessageSource> Sources => _sources;

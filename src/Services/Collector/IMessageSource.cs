@@ -8,11 +8,9 @@ namespace Torveto.Services.Collector;
 
 public interface IMessageSource
 {
+    bool IsEnabled { get; }
+    string PluginId { get; }
     string Name { get; }
-    MessageType Type { get; }
-    /// <summary>
-    /// A null time means no previous collection, so the source collects without a lower bound.
-    /// </summary>
-    Task<IEnumerable<CollectedMessage>> CollectAsync(DateTimeOffset? lastCollectionTime, CancellationToken ct = default);
-    Task<bool> TestConnectionAsync(CancellationToken ct = default);
+    Task<IEnumerable<CollectedMessage>> FetchNewAsync(CancellationToken ct = default);
+    void MarkPolled();
 }

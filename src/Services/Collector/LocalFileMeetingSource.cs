@@ -6,7 +6,7 @@ namespace Torveto.Services.Collector;
 /// A demo/default message source that scans a local folder for recently modified
 /// .md or .txt files and treats each as a MeetingNote.
 /// </summary>
-public partial class LocalFileMeetingSource : IMessageSource
+public partial class LocalFileMeetingSource : MessageSourceBase, IMessageSource
 {
     public string WatchFolder { get; }
     public string FilePattern { get; }

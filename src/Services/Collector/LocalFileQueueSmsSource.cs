@@ -2,7 +2,7 @@ using Torveto.Models;
 
 namespace Torveto.Services.Collector;
 
-public class LocalFileQueueSmsSource : IMessageSource
+public class LocalFileQueueSmsSource : MessageSourceBase, IMessageSource
 {
     public string DropFolder { get; }
     public bool DeleteAfterProcess { get; }
@@ -18,6 +18,9 @@ public class LocalFileQueueSmsSource : IMessageSource
         DropFolder = dropFolder;
         DeleteAfterProcess = deleteAfterProcess;
     }
+
+    public Task<IEnumerable<CollectedMessage>> FetchNewAsync(CancellationToken ct = default) =>
+        throw new NotImplementedException("issue 8");
 
     // Tiny JSON shape we recognize in a dropped file.
     private class SmsPayload

@@ -19,6 +19,9 @@ public class RuleBasedAnalyzer
     private static readonly Regex CodeRx = new(@"\b(pin|code|otp|kod|verifikasi|tac)[:\s-]*([a-zA-Z0-9\- ]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex TrackingRx = new(@"\b([a-z]{2}\d{9,18}\s?[a-z]{2}|[gG][A-Z]{2}\d{11}|J&T[\d]+|[^\s]+\s*kg)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
+    public AnalysisResult Analyze(CollectedMessage message) =>
+        throw new NotImplementedException("issue 8");
+
     private static void Add(AnalysisResult r, string key, IEnumerable<string> values)
     {
         // Blank values are dropped and duplicates removed. A key is added only when something is

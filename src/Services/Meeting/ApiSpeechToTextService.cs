@@ -21,7 +21,7 @@ public partial class ApiSpeechToTextService : ISpeechToTextService
         _config = config;
         // An empty model argument falls back to the configured Dashscope ASR model, so callers can
         // pass "" to mean the default.
-        _model = string.IsNullOrEmpty(model) ? _config.DashscopeAsrModel : model;
+        _model = string.IsNullOrEmpty(model) ? _config.MeetingSttModel : model;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 
 namespace Torveto.Services.Meeting;
 
-public enum RecordingState { Idle, Recording, Stopping }
+public enum RecordingState { Idle, Recording, Stopping, Preparing }
 
 public interface IAudioRecorder : IDisposable
 {

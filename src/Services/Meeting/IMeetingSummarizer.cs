@@ -9,5 +9,5 @@ public interface IMeetingSummarizer
     /// The previous summary is passed in so the summary can be built on rather than rewritten from
     /// scratch.
     /// </summary>
-    Task<string> SummarizeAsync(string fullTranscript, string previousSummary, CancellationToken cancellationToken = default);
+    Task<string> GetRawAsync(string fullTranscript, string? previousSummary, CancellationToken cancellationToken = default);
 }

@@ -80,8 +80,8 @@ public class MeetingNotesSession : IAsyncDisposable
         AiService ai,
         ISpeechToTextService? stt = null)
         : this(settings,
-               AppServices.Recorder, // 静态属性：通用 IAudioRecorder
-               stt ?? new AliyunSpeechToTextService(ai, settings.LanguageCode),
+               App.Recorder, // 静态属性：通用 IAudioRecorder
+               stt ?? new ApiSpeechToTextService(ai.Config),
                new MeetingSummarizer(ai)) { }
 
     public MeetingNotesSession(
@@ -96,16 +96,16 @@ public class MeetingNotesSession : IAsyncDisposable
         _stt        = speechToText;
         _summarizer = summarizer;
         // 流式通道：开启 + 工厂可用时才创建
-        _streaming  = streaming ?? (settings.UseStreaming && XunfeiStreamingSttService.IsConfigured
-            ? AppServices.MakeStreamingStt() : null);
+        _streaming  = streaming ?? (settings.UseStreaming && ApiStreamingSpeechToText.IsConfigured
+            ? App.MakeStreamingStt() : null);
 
         SessionStart = DateTimeOffset.Now;
         _recorder.SegmentReady += OnSegmentReady;
         if (_streaming != null)
         {
-            _streaming.PartialReceived  += (_, t) => OnStreamingPartial(t);
-            _streaming.SentenceReceived += (_, s) => OnStreamingSentence(s);
-            _streaming.Error            += (_, e) => OnStreamingError(e);
+            _streaming.PartialText       += OnStreamingPartial;
+            _streaming.SentenceFinalized += OnStreamingSentence;
+            _streaming.Error             += OnStreamingError;
         }
     }
 
@@ -130,22 +130,22 @@ public class MeetingNotesSession : IAsyncDisposable
             try
             {
                 // PCM 回调先挂上
-                pcmSource.OnPcm = OnPcmChunk;
+                pcmSource.PcmChunkReady += OnPcmChunk;
                 // 启动实时流式 WebSocket
-                await _streaming.StartStreamAsync(_cts.Token);
+                await _streaming.StartAsync(_settings.Language, _cts.Token);
                 _streamingActive = true;
             }
             catch (Exception ex)
             {
                 // The PCM hook is detached so no audio is pushed into a stream that never opened.
-                pcmSource.OnPcm = null;
+                pcmSource.PcmChunkReady -= OnPcmChunk;
                 OnStreamingError(ex);
             }
         }
 
         // 音频录制：每录满 SendEverySeconds 秒 OnSegmentReady 收到一段；
         // 流式模式下若讯飞没连上，仍用分段音频兜底。
-        await _recorder.StartAsync(_settings.SendEverySeconds, _cts.Token);
+        await _recorder.StartAsync(_cts.Token);
         State = RecordingState.Recording;
     }
 
@@ -204,7 +204,7 @@ public class MeetingNotesSession : IAsyncDisposable
     private void OnPcmChunk(byte[] pcm)
     {
         // 把麦克风 PCM 实时喂给讯飞流式转写
-        _streaming?.PushPcm(pcm);
+        _streaming?.Push(pcm);
     }
 
     private void OnStreamingPartial(string text)
@@ -269,7 +269,7 @@ public class MeetingNotesSession : IAsyncDisposable
         TranscriptUpdated?.Invoke(this, seg);
 
         // 持久化字幕（会复盘加载完整字幕）
-        AppServices.Memory.AppendTranscriptSegment(
+        App.Memory.AppendTranscriptSegment(
             SessionStart, seg.Text, seg.Timestamp.ToUnixTimeSeconds());
 
         Debug.WriteLine($"[会记] 添加字幕成功: {seg.Text}");
@@ -357,7 +357,7 @@ public class MeetingNotesSession : IAsyncDisposable
         try
         {
             var sw = Stopwatch.StartNew();
-            var text = await _stt.TranscribeAsync(segment.AudioData, ct);
+            var text = await _stt.TranscribeAsync(segment.WavBytes, _settings.Language, ct);
             Debug.WriteLine($"[会记] 转写耗时 {sw.ElapsedMilliseconds}ms");
             if (string.IsNullOrWhiteSpace(text))
                 return null;
@@ -382,8 +382,8 @@ public class MeetingNotesSession : IAsyncDisposable
             Debug.WriteLine($"[会记] 添加字幕成功: {text}");
             Debug.WriteLine($"[会记] 准备持久化会议记忆: SessionStart={SessionStart}, Text={text}, Timestamp={segment.StartTime}");
 
-            AppServices.Memory.AppendTranscriptSegment(
-                SessionStart, text, new DateTimeOffset(segment.StartTime).ToUnixTimeSeconds());
+            App.Memory.AppendTranscriptSegment(
+                SessionStart, text, segment.StartTime.ToUnixTimeSeconds());
 
             Debug.WriteLine($"[会记] 持久化成功: {text}（用于会议记忆）");
 

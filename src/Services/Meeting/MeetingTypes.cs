@@ -15,6 +15,11 @@ public sealed class MeetingSettings
     public int MicrophoneDeviceNumber { get; init; } = 0;
     public string Language { get; init; } = "zh";
     public string SttModel { get; init; } = "small";
+    public bool UseStreaming { get; init; }
+    public string SystemPrompt { get; init; } = MeetingSummarizer.DefaultSystemPrompt;
+
+    /// <summary>按当前设置读出会记参数；error 说明哪项设置无效而用了默认值。</summary>
+    public static MeetingSettings Load(out string? error) => throw new NotImplementedException("issue 6");
 }
 
 public class AudioSegment
@@ -26,15 +31,30 @@ public class AudioSegment
     /// </summary>
     public double DurationSeconds { get; set; }
     public DateTimeOffset StartTime { get; set; }
+    public DateTimeOffset EndTime => StartTime.AddSeconds(DurationSeconds);
 }
 
-public class TranscriptSegment
+public record TranscriptSegment
 {
-    public int SegmentIndex { get; set; }
-    public DateTimeOffset StartTime { get; set; }
+    public TranscriptSegment() { }
+
+    public TranscriptSegment(int index, DateTimeOffset timestamp, DateTimeOffset endTime, string text)
+    {
+        Index = index;
+        Timestamp = timestamp;
+        DurationSeconds = (endTime - timestamp).TotalSeconds;
+        Text = text;
+    }
+
+    public int Index { get; set; }
+    public DateTimeOffset Timestamp { get; set; }
     public double DurationSeconds { get; set; }
     public string Text { get; set; } = "";
     public long TranscriptionLatencyMs { get; set; }
+    /// <summary>流式识别的任务 id 与句子在音频里的起止毫秒。</summary>
+    public string TaskId { get; set; } = "";
+    public int BeginMs { get; set; }
+    public int EndMs { get; set; }
 }
 
 public class MeetingSummary
@@ -44,4 +64,9 @@ public class MeetingSummary
     public string FullTranscript { get; set; } = "";
     public string Summary { get; set; } = "";
     public bool IsFinal { get; set; }
+    /// <summary>模型返回的纪要原文，下一轮增量更新时原样交回。</summary>
+    public string RawText { get; set; } = "";
+    public string ActionItemsText { get; set; } = "";
+
+    public static MeetingSummary Parse(string raw) => throw new NotImplementedException("issue 6");
 }

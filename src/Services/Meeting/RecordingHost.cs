@@ -11,7 +11,7 @@ namespace Torveto.Services.Meeting;
 ///   推送:  {type:"meeting-status", kind, elapsed, ...}
 ///   命令:  'start-recording' / 'stop-recording'
 /// </summary>
-public sealed class RecordingHost : IAsyncDisposable
+public sealed partial class RecordingHost : IAsyncDisposable
 {
     private readonly Action<string> _pushJson;     // 推到 JS：window.reply(json)
     private MeetingNotesSession? _session;
@@ -119,8 +119,8 @@ public sealed class RecordingHost : IAsyncDisposable
         Push(); // 先把当前状态推到界面
         try
         {
-            var torveto = AppServices.Memory;
-            var session = new MeetingNotesSession(torveto.Meeting, AppServices.Ai);
+            var torveto = App.Memory;
+            var session = new MeetingNotesSession(torveto.Meeting, App.Ai);
             session.TranscriptUpdated  += (s, t) => OnTranscript(s!, t);
             session.LiveTranscriptUpdated += (s, t) => OnLiveTranscript(s!, t);
             session.SummaryUpdated     += (s, m) => OnSummary(s!, m);
@@ -149,7 +149,7 @@ public sealed class RecordingHost : IAsyncDisposable
         try
         {
             var summary = await session.StopAsync(); // 等待最终纪要
-            var torveto = AppServices.Memory;
+            var torveto = App.Memory;
 
             _saved = torveto.SaveMeeting(new Torveto.Services.Memory.SavedMeeting
             {

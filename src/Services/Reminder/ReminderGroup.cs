@@ -1,4 +1,4 @@
 namespace Torveto.Services.Reminder;
 
 /// <summary>Group heads shared by the menu, the panel and the edit sheet.</summary>
-public sealed record ReminderGroup(string Category, IReadOnlyList<ReminderItem> Items);
+public sealed partial record ReminderGroup(string Category, IReadOnlyList<ReminderItem> Items);

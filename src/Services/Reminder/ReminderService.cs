@@ -5,9 +5,9 @@ using Torveto.Models;
 
 namespace Torveto.Services.Reminder;
 
-public sealed record ReminderItem(Item Item, DateTime? NextAt, string Mode, int RemindedCount, string LastDecision);
+public sealed partial record ReminderItem(Item Item, DateTime? NextAt, string Mode, int RemindedCount, string LastDecision);
 
-public sealed class ReminderService : IDisposable
+public sealed partial class ReminderService : IDisposable
 {
     /// <summary>
     /// State is the stored per-item reminder record. NextAt is null when nothing is scheduled, and

@@ -138,7 +138,7 @@ public sealed partial class SyncService
     {
         _endpoint = endpoint;
         _memory = memory;
-        _store = memory.SyncStore;
+        _store = memory.Sync;
         _http = new HttpClient
         {
             Timeout = TimeSpan.FromSeconds(30),

@@ -34,7 +34,7 @@ public sealed class LocalApi
     private sealed record OpenTodo(string Id, string Title, string Todo, string Category, bool Habit);
     private sealed record DoneTodo(string Id, string Text, DateTime DoneAt, string How);
 
-    private Torveto.Data.RelationRepository Relations => AppState.Relations;
+    private Torveto.Data.RelationRepository Relations => App.Relations;
     private readonly MemoryService _memory;
     private readonly SearchService _search;
     private readonly ItemRepository _repo;
@@ -53,7 +53,7 @@ public sealed class LocalApi
         // With the core active its token is shared; otherwise 24 random bytes give a fresh
         // 48-character lowercase hex token on each construction.
         _token = Torveto.Services.Core.TorvetoCore.IsActive ? Torveto.Services.Core.TorvetoCore.LocalToken : Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
-        _sync = new SyncStore(AppState.Backups);
+        _sync = new SyncStore(App.Backups);
         LoadStaticFiles();
     }
 
@@ -75,7 +75,7 @@ public sealed class LocalApi
             foreach (var key in new[] { "baseUrl", "base_url", "url" })
             {
                 if (n?[key] is JsonValue v && v.TryGetValue<string>(out var url) && Uri.TryCreate(url.Trim(), UriKind.Absolute, out var uri) && (uri.Scheme == "http" || uri.Scheme == "https"))
-                { AppState.Relations.SetKv("torveto_api_base", uri.GetLeftPart(UriPartial.Authority)); return; }
+                { App.Relations.SetKv("torveto_api_base", uri.GetLeftPart(UriPartial.Authority)); return; }
             }
         } catch (Exception ex) { Console.Error.WriteLine("[native-session] " + ex.Message); }
     }
@@ -86,7 +86,7 @@ public sealed class LocalApi
         // reach the controller.
         if (!Uri.TryCreate(url?.Trim() ?? "", UriKind.Absolute, out var uri)
             || uri.Scheme is not ("http" or "https")) return;
-        AppState.MainController?.PresentExternalUrl(uri, "auto");
+        App.MainController?.PresentExternalUrl(uri, "auto");
     }
 
     // ==================== 启动 ====================
@@ -106,7 +106,7 @@ public sealed class LocalApi
                 // distinct note survives once. Rows whose note is NULL form one group, so only one
                 // of them is kept.
                 var sql = "DELETE FROM mems WHERE cat=@cat AND id NOT IN (SELECT MIN(id) FROM mems WHERE cat=@cat GROUP BY note)";
-                var cmd = new SqliteCommand(sql, AppState.Memory.Db);
+                var cmd = new SqliteCommand(sql, App.Memory.Db);
                 cmd.Parameters.AddWithValue("@cat", v);
                 cmd.ExecuteNonQuery();
             }

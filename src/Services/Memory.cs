@@ -1,0 +1,43 @@
+using System.Text.Json.Nodes;
+using Torveto.Models;
+using Torveto.Services.Meeting;
+
+namespace Torveto.Services;
+
+/// <summary>
+/// 记忆快照：MemoryService.Load() 读出的当前条目，以及记忆层共用的小类型。
+/// </summary>
+public partial class Memory
+{
+    private readonly List<Item> _items;
+
+    public Memory(List<Item> items) => _items = items;
+
+    public IEnumerable<Item> ActiveItems() => throw new NotImplementedException("issue 4");
+
+    public Item? GetItem(string id) => throw new NotImplementedException("issue 4");
+
+    /// <summary>时区偏移（分钟）；既接受数字也接受 "+08:00" 这样的字符串，其它值为 null。</summary>
+    public static int? ParseTimezoneOffset(JsonNode? node) => throw new NotImplementedException("issue 4");
+
+    /// <summary>一场会记落盘所需的全部内容。</summary>
+    public sealed class SavedMeeting
+    {
+        public DateTimeOffset StartTime { get; init; }
+        public DateTimeOffset EndTime { get; init; }
+        public MeetingSummary? Summary { get; init; }
+        public string RawTranscript { get; init; } = "";
+    }
+
+    /// <summary>同步过来的用户画像。</summary>
+    public sealed class Profile
+    {
+        public long UpdatedAtSeq { get; set; }
+        public JsonObject? Setting { get; set; }
+        public int? TzOffset { get; set; }
+        public string? UserLetter { get; set; }
+    }
+
+    /// <summary>条目事件日志的一行。</summary>
+    public sealed record ItemEvent(string ItemId, string Kind, string? Tone, DateTime At);
+}

@@ -1,0 +1,6 @@
+namespace Torveto.Services;
+
+public static class YMigrations
+{
+    public static void Run() => throw new NotImplementedException("issue 7");
+}
