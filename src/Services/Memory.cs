@@ -17,9 +17,6 @@ public partial class Memory
 
     public Item? GetItem(string id) => throw new NotImplementedException("issue 4");
 
-    /// <summary>时区偏移（分钟）；既接受数字也接受 "+08:00" 这样的字符串，其它值为 null。</summary>
-    public static int? ParseTimezoneOffset(JsonNode? node) => throw new NotImplementedException("issue 4");
-
     /// <summary>一场会记落盘所需的全部内容。</summary>
     public sealed class SavedMeeting
     {
@@ -27,15 +24,6 @@ public partial class Memory
         public DateTimeOffset EndTime { get; init; }
         public MeetingSummary? Summary { get; init; }
         public string RawTranscript { get; init; } = "";
-    }
-
-    /// <summary>同步过来的用户画像。</summary>
-    public sealed class Profile
-    {
-        public long UpdatedAtSeq { get; set; }
-        public JsonObject? Setting { get; set; }
-        public int? TzOffset { get; set; }
-        public string? UserLetter { get; set; }
     }
 
     /// <summary>条目事件日志的一行。</summary>

@@ -9,7 +9,7 @@ using Torveto.Services.Reminder;
 
 namespace Torveto.Services;
 
-public class MemoryService
+public partial class MemoryService
 {
     private readonly ItemRepository _repo;
     private readonly VectorStore _vectors;
@@ -106,10 +106,7 @@ public class MemoryService
         [MessageCategory.Info] = "信息",
     };
 
-    public ObservationPipeline ObservationPipeline { get; } = new();
-    public SynthesisPipeline SynthesisPipeline { get; } = new();
     public Microsoft.Data.Sqlite.SqliteConnection Db => throw new NotImplementedException("issue 4");
-    public MeetingSettings Meeting => throw new NotImplementedException("issue 4");
 
     public void Initialize() => throw new NotImplementedException("issue 4");
     public Memory Load() => throw new NotImplementedException("issue 4");
@@ -118,15 +115,6 @@ public class MemoryService
     public void LogItemEvent(string itemId, string kind, string text) => throw new NotImplementedException("issue 4");
     public IReadOnlyList<Memory.ItemEvent> RecentEvents() => throw new NotImplementedException("issue 4");
     public IEnumerable<string> RepliesFor(string itemId, string kind, string question, int limit) => throw new NotImplementedException("issue 4");
-    public Memory.Profile GetProfile() => throw new NotImplementedException("issue 4");
-    public void SaveProfile(Memory.Profile profile) => throw new NotImplementedException("issue 4");
-    public void ApplyLearnPatterns(string? patternsJson) => throw new NotImplementedException("issue 4");
-    public void ReceiveChat(ChatRow row) => throw new NotImplementedException("issue 4");
-    public int Adapt() => throw new NotImplementedException("issue 4");
-    public int DebugCountState() => throw new NotImplementedException("issue 4");
-    public int DebugCountSummaries() => throw new NotImplementedException("issue 4");
-    public string SaveMeeting(Memory.SavedMeeting meeting) => throw new NotImplementedException("issue 4");
-    public void AppendTranscriptSegment(DateTimeOffset sessionStart, string text, long timestamp) => throw new NotImplementedException("issue 4");
 
     public sealed record Merged(string Title, string Summary, List<string> Tags, List<string> People, string EventDate, string Todo, string ExtractedText);
 }

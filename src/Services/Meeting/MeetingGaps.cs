@@ -53,5 +53,12 @@ public sealed partial class RecordingHost
     public bool RecordingPermissionPending { get; private set; }
 
     /// <summary>页面消息入口：host:recording-start / host:recording-stop 转成录音命令。</summary>
-    public void Handle(string type, string json, Action<string, object> post) => throw new NotImplementedException("issue 6");
+    public void Handle(string type, string json, Action<string, object> post)
+    {
+        switch (type)
+        {
+            case "host:recording-start": HandleCommand("start-recording"); break;
+            case "host:recording-stop": HandleCommand("stop-recording"); break;
+        }
+    }
 }

@@ -1,0 +1,18 @@
+using System.Text.Json.Nodes;
+
+namespace Torveto.Services;
+
+public partial class Memory
+{
+    /// <summary>时区偏移（分钟）；既接受数字也接受 "+08:00" 这样的字符串，其它值为 null。</summary>
+    public static int? ParseTimezoneOffset(JsonNode? node) => throw new NotImplementedException("issue 9");
+
+    /// <summary>同步过来的用户画像。</summary>
+    public sealed class Profile
+    {
+        public long UpdatedAtSeq { get; set; }
+        public JsonObject? Setting { get; set; }
+        public int? TzOffset { get; set; }
+        public string? UserLetter { get; set; }
+    }
+}
