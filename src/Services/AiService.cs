@@ -60,8 +60,14 @@ public class AiService
     }
 
     /// <summary>会议纪要：转写全文（和已有纪要）交给 ChatAsync，返回纪要原文。</summary>
-    public Task<string> RunMeetingSummaryAsync(string transcript, string? previousSummary, string systemPrompt, CancellationToken ct) =>
-        throw new NotImplementedException("issue 4");
+    public Task<string> RunMeetingSummaryAsync(string transcript, string? previousSummary, string systemPrompt, CancellationToken ct)
+    {
+        // With a previous summary the model updates it instead of starting again from the transcript.
+        var user = previousSummary is null
+            ? $"会议转写全文：\n{transcript}"
+            : $"已有纪要：\n{previousSummary}\n\n会议转写全文：\n{transcript}";
+        return ChatAsync(new[] { new ChatMessage("system", systemPrompt), new ChatMessage("user", user) }, false, ct);
+    }
 
     /// <summary>Semantic chunk-vector version (Phase 4): EmbeddingModelName + Dim.</summary>
     public const int EmbeddingVersion = 1;

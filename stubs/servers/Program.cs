@@ -2,6 +2,7 @@
 // Not the real services: each route does the plain work its caller needs and nothing more.
 // Each stand-in maps its routes in its own file (a StubRoutes.Map* part):
 //   Relay.cs    /low-power          the cloud relay's page that the web shell loads first
+//   Ai.cs       /ai/chat/completions, /ai/embeddings   the OpenAI-compatible AI service
 // Start: dotnet run --project stubs/servers -- --urls http://127.0.0.1:5400
 var app = WebApplication.CreateBuilder(args).Build();
 StubRoutes.MapAll(app);
