@@ -6,6 +6,13 @@ namespace Torveto;
 
 [Register("AppDelegate")]
 public class AppDelegate : UIApplicationDelegate {
+    /// <summary>Background tasks must be registered before launch ends; the reminder buttons are registered with them.</summary>
+    public override bool FinishedLaunching(UIApplication application, NSDictionary launchOptions) {
+        Services.IosBackgroundRefresh.Register();
+        Services.IosNotifications.RegisterCategories();
+        return true;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DidDiscardSceneSessions(UIApplication application, NSSet<UISceneSession> sceneSessions) {
     }

@@ -45,8 +45,9 @@ public static class FileBackup {
 
 public static class AppEnv {
     public static class IosPlatform {
-        /// <summary>app 的文档目录；这里是用户的主目录。</summary>
-        public static string ResolveDataRoot() => Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+        /// <summary>app 的文档目录（这里是用户的 Documents，不存在时创建）。</summary>
+        public static string ResolveDataRoot() =>
+            Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
     }
 }
 

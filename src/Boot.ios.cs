@@ -61,6 +61,7 @@ public static partial class BootiOS {
             IosNotifications.Bootstrap();
 
             string deviceId;
+            IosKeychain.SelfTest();
             try { deviceId = IosKeychain.GetOrCreateDeviceId(); } catch { deviceId = App.Config.DeviceId; }
             App.EventBus.EncryptionKeyResolver = () => {
                 if (App.Sync.IsLocked()) App.Sync.Unlock();
@@ -70,6 +71,7 @@ public static partial class BootiOS {
             if (App.OpenClawPeer is { IsConfigured: true } claw) App.EventBus.AttachPeer(claw, deviceId);
             App.LogInfo("iOS event bus ready");
 
+            App.Api = new LocalApi(App.Memory, App.Search, App.Memory.Repo);
             _server = new WebServer(App.Api, [], BackendFilesDir(), port: WebServer.BackendPort, bindHost: "127.0.0.1");
             _server.RunAsync();
             App.LogInfo($"iOS backend started {Origin}");

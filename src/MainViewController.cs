@@ -53,6 +53,7 @@ public sealed class MainViewController : UIViewController
     {
         base.ViewDidLoad();
         View!.BackgroundColor = UIColor.Black;
+        App.MainController = this;
 
         // Script messages may arrive off the main thread; every host message is marshalled to the
         // main queue because the handlers touch UIKit.
@@ -78,7 +79,7 @@ public sealed class MainViewController : UIViewController
         try
         {
             UNUserNotificationCenter.Current.GetNotificationSettings(settings =>
-                OnNotificationStatus(settings.AuthorizationStatus));
+                DispatchQueue.MainQueue.DispatchAsync(() => OnNotificationStatus(settings.AuthorizationStatus)));
         }
         catch (Exception ex)
         {
@@ -297,13 +298,14 @@ public sealed class MainViewController : UIViewController
     }
 
     /// <summary>在系统浏览器中打开外部链接（LocalApi 的 open-external）。</summary>
-    internal void PresentExternalUrl(System.Uri uri, string mode) => throw new NotImplementedException("issue 3");
+    internal void PresentExternalUrl(System.Uri uri, string mode) =>
+        DispatchQueue.MainQueue.DispatchAsync(() => UIApplication.SharedApplication.OpenUrl(new NSUrl(uri.AbsoluteUri)));
 
     private void OpenExternal(string json)
     {
         var url = HostBridge.ParseObject(json).GetStringOrNull("url");
         // Only absolute URIs are opened; relative or malformed values are dropped without a reply.
-        if (!System.Uri.TryCreate(url, System.UriKind.Absolute, out _)) return;
+        if (!System.Uri.IsWellFormedUriString(url, System.UriKind.Absolute)) return;
         DispatchQueue.MainQueue.DispatchAsync(() =>
         {
             UIApplication.SharedApplication.OpenUrl(new NSUrl(url));

@@ -21,6 +21,7 @@ public class SceneDelegate : UIResponder, IUIWindowSceneDelegate
             // own ViewDidLoad startup.
             Window.RootViewController = new MainViewController();
             Window.MakeKeyAndVisible();
+            MacIslandController.Install();
         }
     }
 
@@ -32,7 +33,8 @@ public class SceneDelegate : UIResponder, IUIWindowSceneDelegate
     public void WillResignActive(UIScene scene) { }
 
     [Export("sceneDidEnterBackground:")]
-    public void DidEnterBackground(UIScene scene) { }
+    public void DidEnterBackground(UIScene scene) =>
+        Services.IosBackgroundRefresh.Schedule();
 
     [Export("sceneDidDisconnect:")]
     public void DidDisconnect(UIScene scene) { }

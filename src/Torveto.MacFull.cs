@@ -4,6 +4,7 @@ using CoreGraphics;
 using Foundation;
 using UIKit;
 using Torveto.Models;
+using Torveto.Services;
 
 namespace Torveto;
 
@@ -31,40 +32,83 @@ public sealed class MacIslandController : IDisposable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Install()
     {
+        // A second Install keeps the panel that is already there.
+        _instance ??= new MacIslandController();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private MacIslandController()
     {
+        _window = new UIWindow(new CGRect(0, 0, 360, 72)) { Hidden = true, BackgroundColor = UIColor.SecondarySystemBackground };
+        _window.Layer.CornerRadius = 18;
+        _title = new UILabel(new CGRect(16, 10, 280, 24)) { Font = UIFont.SystemFontOfSize(15) };
+        _subtitle = new UILabel(new CGRect(16, 38, 280, 20)) { Font = UIFont.SystemFontOfSize(12) };
+        _badge = new UILabel(new CGRect(300, 22, 44, 28)) { TextAlignment = UITextAlignment.Center };
+        _window.AddSubview(_title);
+        _window.AddSubview(_subtitle);
+        _window.AddSubview(_badge);
+        Position();
+        AppEvents.ItemIngested += OnItem;
+        AppEvents.SyncStateChanged += OnSync;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Position()
     {
+        // Centred at the top of the 390-point screen, below the status bar.
+        _window!.Frame = new CGRect((390 - 360) / 2.0, 12, 360, 72);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnItem(string title, string id)
     {
+        // Events come from the collector and sync threads; the panel is UIKit, so it is updated on
+        // the main thread.
+        NSThread.MainThread.BeginInvokeOnMainThread(() =>
+        {
+            _badge!.Text = "新";
+            Show(string.IsNullOrWhiteSpace(title) ? id : title, "已收录", 4);
+        });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnSync(bool syncing, string detail)
     {
+        NSThread.MainThread.BeginInvokeOnMainThread(() =>
+        {
+            _badge!.Text = syncing ? "⟳" : "✓";
+            Show(syncing ? "同步中" : "同步完成", detail, syncing ? 30 : 3);
+        });
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Show(string title, string subtitle, int seconds)
     {
+        _title!.Text = title;
+        _subtitle!.Text = subtitle;
+        _window!.Hidden = false;
+        // A newer notice replaces the pending hide, so the panel stays up for its full time.
+        _hideTimer?.Invalidate();
+        _hideTimer = NSTimer.CreateScheduledTimer(seconds, OnHideTimer);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Dispose()
     {
+        AppEvents.ItemIngested -= OnItem;
+        AppEvents.SyncStateChanged -= OnSync;
+        _hideTimer?.Invalidate();
+        _hideTimer = null;
+        if (_window is not null) _window.Hidden = true;
+        _window = null;
+        if (ReferenceEquals(_instance, this)) _instance = null;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnHideTimer(NSTimer timer)
     {
+        if (!ReferenceEquals(timer, _hideTimer)) return;
+        _hideTimer = null;
+        if (_window is not null) _window.Hidden = true;
     }
 }

@@ -26,35 +26,43 @@ public class ItemRepository
     public ItemRepository(string dbPath) => Db.EnsureInitialized(dbPath);
 
     /// <summary>This user's item with the given id, or null.</summary>
-    public Item? Get(string id)
+    public Item? Get(string id) => Query(" AND id = @id", cmd => cmd.Parameters.AddWithValue("@id", id)).FirstOrDefault();
+
+    /// <summary>All of this user's items, oldest first.</summary>
+    public List<Item> All() => Query(" ORDER BY created_at", _ => { });
+
+    private List<Item> Query(string tail, Action<SqliteCommand> bind)
     {
         using var con = Db.Open();
         using var cmd = new SqliteCommand(@"
 SELECT id, content, type, burn_after_reading, reminded_at, created_at, source_hash, title, tags, meta,
        index_status, index_error, path, updated_at, done
-FROM item WHERE user_id = @uid AND id = @id;
-", con);
+FROM item WHERE user_id = @uid" + tail + ";", con);
         cmd.Parameters.AddWithValue("@uid", Uid);
-        cmd.Parameters.AddWithValue("@id", id);
+        bind(cmd);
         using var r = cmd.ExecuteReader();
-        if (!r.Read()) return null;
-        var item = Item.FromMetaJson(r.IsDBNull(9) ? null : r.GetString(9));
-        item.UserId = Uid;
-        item.Id = r.GetString(0);
-        item.Content = r.GetString(1);
-        item.Type = r.GetString(2);
-        item.BurnAfterReading = r.GetInt64(3) != 0;
-        item.RemindedAt = r.IsDBNull(4) ? null : ParseTime(r.GetString(4));
-        item.CreatedAt = ParseTime(r.GetString(5));
-        item.SourceHash = r.GetString(6);
-        item.Title = r.IsDBNull(7) ? null : r.GetString(7);
-        item.Tags = JsonSerializer.Deserialize<List<string>>(r.GetString(8));
-        item.IndexStatus = r.GetString(10);
-        item.IndexError = r.IsDBNull(11) ? null : r.GetString(11);
-        item.Path = r.IsDBNull(12) ? null : r.GetString(12);
-        item.UpdatedAt = r.IsDBNull(13) ? item.CreatedAt : ParseTime(r.GetString(13));
-        item.Done = r.GetInt64(14) != 0;
-        return item;
+        var items = new List<Item>();
+        while (r.Read())
+        {
+            var item = Item.FromMetaJson(r.IsDBNull(9) ? null : r.GetString(9));
+            item.UserId = Uid;
+            item.Id = r.GetString(0);
+            item.Content = r.GetString(1);
+            item.Type = r.GetString(2);
+            item.BurnAfterReading = r.GetInt64(3) != 0;
+            item.RemindedAt = r.IsDBNull(4) ? null : ParseTime(r.GetString(4));
+            item.CreatedAt = ParseTime(r.GetString(5));
+            item.SourceHash = r.GetString(6);
+            item.Title = r.IsDBNull(7) ? null : r.GetString(7);
+            item.Tags = JsonSerializer.Deserialize<List<string>>(r.GetString(8));
+            item.IndexStatus = r.GetString(10);
+            item.IndexError = r.IsDBNull(11) ? null : r.GetString(11);
+            item.Path = r.IsDBNull(12) ? null : r.GetString(12);
+            item.UpdatedAt = r.IsDBNull(13) ? item.CreatedAt : ParseTime(r.GetString(13));
+            item.Done = r.GetInt64(14) != 0;
+            items.Add(item);
+        }
+        return items;
     }
 
     /// <summary>Rewrites this user's row for item.Id (created_at stays) and bumps updated_at.</summary>

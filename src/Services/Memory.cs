@@ -13,9 +13,10 @@ public partial class Memory
 
     public Memory(List<Item> items) => _items = items;
 
-    public IEnumerable<Item> ActiveItems() => throw new NotImplementedException("issue 4");
+    /// <summary>Items that are neither done nor deleted.</summary>
+    public IEnumerable<Item> ActiveItems() => _items.Where(i => !i.Done && !i.Deleted);
 
-    public Item? GetItem(string id) => throw new NotImplementedException("issue 4");
+    public Item? GetItem(string id) => _items.FirstOrDefault(i => i.Id == id);
 
     /// <summary>一场会记落盘所需的全部内容。</summary>
     public sealed class SavedMeeting

@@ -106,15 +106,53 @@ public partial class MemoryService
         [MessageCategory.Info] = "信息",
     };
 
-    public Microsoft.Data.Sqlite.SqliteConnection Db => throw new NotImplementedException("issue 4");
+    /// <summary>A new open connection to the store's database; the caller disposes it.</summary>
+    public Microsoft.Data.Sqlite.SqliteConnection Db => Torveto.Data.Db.Open();
 
-    public void Initialize() => throw new NotImplementedException("issue 4");
-    public Memory Load() => throw new NotImplementedException("issue 4");
-    public Dictionary<string, ReminderService.State> GetState() => throw new NotImplementedException("issue 4");
-    public void SaveState(Dictionary<string, ReminderService.State> states) => throw new NotImplementedException("issue 4");
-    public void LogItemEvent(string itemId, string kind, string text) => throw new NotImplementedException("issue 4");
-    public IReadOnlyList<Memory.ItemEvent> RecentEvents() => throw new NotImplementedException("issue 4");
-    public IEnumerable<string> RepliesFor(string itemId, string kind, string question, int limit) => throw new NotImplementedException("issue 4");
+    private string StatePath => Path.Combine(Path.GetDirectoryName(_uploadsDir)!, "reminder_state.json");
+    private string EventsPath => Path.Combine(Path.GetDirectoryName(_uploadsDir)!, "item_events.jsonl");
+    private static readonly object FileGate = new();
+
+    /// <summary>Boot-time: items and files left "indexing" by an earlier run become "stale".</summary>
+    public void Initialize() => _repo.ResetStaleIndexing();
+
+    /// <summary>A snapshot of the signed-in user's stored items.</summary>
+    public Memory Load() => new(_repo.All());
+
+    /// <summary>Reminder states by item id, kept in a plain file so they survive a restart.</summary>
+    public Dictionary<string, ReminderService.State> GetState()
+    {
+        lock (FileGate)
+            return File.Exists(StatePath)
+                ? JsonSerializer.Deserialize<Dictionary<string, ReminderService.State>>(File.ReadAllText(StatePath)) ?? new()
+                : new();
+    }
+
+    public void SaveState(Dictionary<string, ReminderService.State> states)
+    {
+        lock (FileGate) File.WriteAllText(StatePath, JsonSerializer.Serialize(states));
+    }
+
+    /// <summary>Appends an event about an item; the text is what RecentEvents gives back as its tone.</summary>
+    public void LogItemEvent(string itemId, string kind, string text)
+    {
+        var line = JsonSerializer.Serialize(new Memory.ItemEvent(itemId, kind, text, DateTime.UtcNow));
+        lock (FileGate) File.AppendAllText(EventsPath, line + Environment.NewLine);
+    }
+
+    /// <summary>The events of the last seven days, oldest first.</summary>
+    public IReadOnlyList<Memory.ItemEvent> RecentEvents()
+    {
+        string[] lines;
+        lock (FileGate) lines = File.Exists(EventsPath) ? File.ReadAllLines(EventsPath) : [];
+        var since = DateTime.UtcNow.AddDays(-7);
+        return lines.Where(l => l.Length > 0).Select(l => JsonSerializer.Deserialize<Memory.ItemEvent>(l)!)
+            .Where(e => e.At >= since).ToList();
+    }
+
+    /// <summary>The newest texts logged for the item under kind (the user's replies to question).</summary>
+    public IEnumerable<string> RepliesFor(string itemId, string kind, string question, int limit) =>
+        RecentEvents().Where(e => e.ItemId == itemId && e.Kind == kind).Reverse().Take(limit).Select(e => e.Tone ?? "");
 
     public sealed record Merged(string Title, string Summary, List<string> Tags, List<string> People, string EventDate, string Todo, string ExtractedText);
 }

@@ -52,7 +52,7 @@ public class UIView : UIResponder
             UIApplication.CheckMainThread("UIView.Hidden");
             if (_hidden == value) return;
             _hidden = value;
-            if (Superview is { IsOnScreen: true })
+            if (Superview is { IsOnScreen: true } || this is UIWindow { WindowScene: null })
                 Host.Say($"{(value ? "hidden" : "shown")}: {DescribeContent()}");
         }
     }

@@ -15,6 +15,13 @@ public class UIWindow : UIView
         WindowScene = windowScene;
     }
 
+    /// <summary>A window of its own size, such as a floating panel; hiding or showing it prints its text.</summary>
+    public UIWindow(CGRect frame)
+        : base(frame)
+    {
+        WindowScene = null!;
+    }
+
     /// <summary>The window that is key (receives the person's input), once one was made visible.</summary>
     internal static UIWindow? KeyWindow { get; private set; }
 
