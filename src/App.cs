@@ -93,6 +93,8 @@ public static class App {
         Add("wechat", () => new WeChatMacSource());
         Add("qq", () => new QqMacSource());
         Add("telegram", () => new TelegramMacSource());
+        if (!string.IsNullOrEmpty(Config.MeetingFolder)) sources.Add(new LocalFileMeetingSource(Config.MeetingFolder, Config.MeetingPattern ?? "*.txt", Config.MeetingRecursive));
+        if (!string.IsNullOrEmpty(Config.SmsFolder)) sources.Add(new LocalFileQueueSmsSource(Config.SmsFolder, Config.SmsDeleteAfterProcess));
         App.Sources = sources;
         Collector.SetSources(App.Sources);
     }

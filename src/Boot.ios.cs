@@ -46,6 +46,7 @@ public static partial class BootiOS {
 
             App.Config = AppConfig.Load(App.DataDir);
             App.LogInfo("iOS config loaded");
+            Torveto.Services.MultiUser.AuthService.Initialize(App.DataDir);
             App.Memory = new MemoryService(App.DataDir, App.Config);
             App.Memory.Initialize();
             App.LogInfo("iOS memory ready");
@@ -54,6 +55,8 @@ public static partial class BootiOS {
             App.Collector = new CollectorService(App.Memory);
             App.Collector.EventBus = App.EventBus;
             App.RefreshSources();
+            App.Collector.Log += App.LogInfo;
+            if (App.Config.AutoCollect) App.Collector.Start(Math.Max(1, App.Config.CollectIntervalMinutes));
             App.Sync = new SyncService(App.Memory) { EventBus = App.EventBus, Collector = App.Collector };
             App.Reminder = new ReminderService(App.Memory);
             App.PresentReminder = (_, groups) => IosNotifications.ShowReminder(App.Reminder, groups);
@@ -70,6 +73,8 @@ public static partial class BootiOS {
             if (App.ConnectedPeer is { IsConfigured: true } peer) App.EventBus.AttachPeer(peer, deviceId);
             if (App.OpenClawPeer is { IsConfigured: true } claw) App.EventBus.AttachPeer(claw, deviceId);
             App.LogInfo("iOS event bus ready");
+            App.Sync.IntervalMinutes = App.Config.SyncIntervalMinutes;
+            if (App.Config.SyncEnabled) App.Sync.Start();
 
             App.Api = new LocalApi(App.Memory, App.Search, App.Memory.Repo);
             _server = new WebServer(App.Api, [], BackendFilesDir(), port: WebServer.BackendPort, bindHost: "127.0.0.1");

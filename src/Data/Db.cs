@@ -265,6 +265,7 @@ CREATE TABLE IF NOT EXISTS sync_tombstone (
         TryAddColumn(con, "done", "ALTER TABLE item ADD COLUMN done INTEGER NOT NULL DEFAULT 0;");
         TryAddColumn(con, "ai_digest_status", "ALTER TABLE meeting ADD COLUMN ai_digest_status TEXT;");
         CreateLocalTables(con);
+        CreateCollectorTables(con);
         MigrateUserScope(con);
         if (GetUserVersion(con) < 5) SetUserVersion(con, 5);
     }

@@ -27,6 +27,7 @@ public class AppConfig
         c.Model ??= BuildDefaults.Model;
         c.EmbeddingModel ??= BuildDefaults.EmbeddingModel;
         c.MeetingSttModel ??= BuildDefaults.SttModel;
+        c.SpeechBaseUrl ??= BuildDefaults.SpeechBaseUrl;
         c.AiRetryPolicy ??= new AiRetryPolicy();
         return c;
     }
@@ -51,6 +52,8 @@ public class AppConfig
     public string AiProxyBaseUrl { get; set; }
 
     public string AuthServerUrl { get; set; }
+    /// <summary>The account service's P-256 public key (base64 SubjectPublicKeyInfo) that session JWTs verify against.</summary>
+    public string AuthPublicKey { get; set; }
     /// <summary>Cloud relay base URL; empty means BuildDefaults.RelayBase (HostBridge).</summary>
     public string RelayBase { get; set; }
     public bool SyncEnabled { get; set; }
@@ -74,6 +77,10 @@ public class AppConfig
 
     public string SmsFolder { get; set; }
     public bool SmsDeleteAfterProcess { get; set; }
+    /// <summary>Folders where WeChat, QQ and Telegram leave their chat exports (*.jsonl).</summary>
+    public string WeChatFolder { get; set; }
+    public string QqFolder { get; set; }
+    public string TelegramFolder { get; set; }
     public int CollectIntervalMinutes { get; set; }
     public bool AutoCollect { get; set; }
 
@@ -83,6 +90,10 @@ public class AppConfig
     public int MeetingSummarizeEvery { get; set; }
     public int MeetingSampleRate { get; set; }
     public int MicrophoneDeviceNumber { get; set; }
+    /// <summary>会记用实时（WebSocket 流式）识别，否则按段识别。</summary>
+    public bool MeetingStreaming { get; set; }
+    /// <summary>Dashscope speech recognition WebSocket endpoint (both meeting paths).</summary>
+    public string SpeechBaseUrl { get; set; }
 
     /// <summary>
     /// This key and the other key and token properties are plain strings in this type, so

@@ -11,6 +11,7 @@ public static class BuildDefaults
     public const string Model = "qwen3.8-omni-flash";
     public const string EmbeddingModel = "qwen3.7-text-embedding";
     public const string SttModel = "qwen-audio-3.1-asr-flash-message";
+    public const string SpeechBaseUrl = "wss://workspace-placeholder.example/api-ws/v1/inference";
     /// <summary>
     /// Cloud relay the shell loads first; a run points the RelayBase setting at its own relay.
     /// </summary>

@@ -194,8 +194,8 @@ public class CollectorService : IDisposable
         // Layers only run once classification has caught up. Otherwise a synthesis
         // cycle could see rows matched but not yet committed and mark them processed
         // without ever generating a memory.
-        if (!ObservationPipeline.CountRaw.Equals(ObservationPipeline.CountClassified))
-            Log?.Invoke($"[Collector] 采集与分析未齐（{ObservationPipeline.CountRaw}/{ObservationPipeline.CountClassified}），本轮汇总延后");
+        if (ObservationPipeline.CountRaw?.Id != ObservationPipeline.CountClassified?.Id)
+            Log?.Invoke($"[Collector] 采集与分析未齐（{ObservationPipeline.CountRaw?.Id}/{ObservationPipeline.CountClassified?.Id}），本轮汇总延后");
         else try
         {
             _memory.SynthesisPipeline.Run();

@@ -5,5 +5,5 @@ public static partial class MultiUserPaths
     /// <summary>
     /// Null when nobody is logged in; the collector then skips its cycle.
     /// </summary>
-    public static string? CurrentCollectorUserId => throw new NotImplementedException("issue 8");
+    public static string? CurrentCollectorUserId => AuthService.CurrentUserId;
 }

@@ -6,6 +6,9 @@ public class QqMacSource : MessageSourceBase, IMessageSource
 {
     public string Name => "QQ";
 
+    /// <summary>Where QQ leaves its chat export; from the settings (QqFolder).</summary>
+    public string? Folder { get; set; } = App.Config?.QqFolder;
+
     public Task<IEnumerable<CollectedMessage>> FetchNewAsync(CancellationToken ct = default) =>
-        throw new NotImplementedException("issue 8");
+        ReadExportAsync(Folder, Name, MessageType.Text, ct);
 }

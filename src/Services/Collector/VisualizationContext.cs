@@ -1,8 +1,11 @@
 namespace Torveto.Services;
 
+/// <summary>
+/// What the visualisations are drawn from: the signed-in user's memory snapshot.
+/// </summary>
 public class VisualizationContext
 {
     public List<Memory> Memories { get; } = [];
 
-    public static VisualizationContext Build() => throw new NotImplementedException("issue 8");
+    public static VisualizationContext Build() => new() { Memories = { App.Memory.Load() } };
 }

@@ -2,6 +2,6 @@ namespace Torveto.Services.MultiUser;
 
 public static class AuthHarness
 {
-    /// <summary>Whether the unattended test harness is running.</summary>
-    public static bool Active => throw new NotImplementedException("issue 7");
+    /// <summary>Whether the unattended test harness is running (LYT_KEYSTORE=test).</summary>
+    public static bool Active => Environment.GetEnvironmentVariable("LYT_KEYSTORE") == "test";
 }

@@ -1,3 +1,6 @@
+using System.Globalization;
+using Torveto.Data.Sync;
+
 namespace Torveto.Services.MultiUser;
 
 public static partial class AuthService
@@ -8,13 +11,32 @@ public static partial class AuthService
     private static DateTime? CachedExpiresAt { get; set; }
 
     /// <summary>Records why the key store has to be opened again before a session can start.</summary>
-    private static void MarkNeedsOpen(string reason) => throw new NotImplementedException("issue 7");
+    private static void MarkNeedsOpen(string reason) => App.LogInfo($"[Auth] {reason}");
 
-    /// <summary>Adopts the session of a device restored from the stored sync token.</summary>
-    private static void ApplySession() => throw new NotImplementedException("issue 7");
+    /// <summary>
+    /// Adopts the session of a device restored from the stored sync token: the token has to
+    /// verify and name a stored user, and the session file is then written again.
+    /// </summary>
+    private static void ApplySession()
+    {
+        var token = Torveto.Services.SyncToken.LoadSafe();
+        var cred = token == null ? null : CloudApi.VerifySessionToken(token);
+        var user = cred == null ? null : Repo.GetById(cred.Sub);
+        if (user == null) { BlobCrypto.Close(); return; }
+        lock (Gate)
+        {
+            SetSession(user);
+            SyncToken = token;
+            CachedExpiresAt = SessionExpiresAt = cred!.ExpiresAt;
+            KeepLoggedIn = true;
+            SaveSession();
+        }
+    }
 
-    private static void RefreshSk() => throw new NotImplementedException("issue 7");
+    /// <summary>Scopes the repositories (and the collector) to the signed-in user.</summary>
+    private static void RefreshSk() => TorvetoDataPaths.Current = new(_dataDir, CurrentUserId);
 
     /// <summary>Returns the text for the current interface language.</summary>
-    private static string Pick(string zh, string en) => throw new NotImplementedException("issue 7");
+    private static string Pick(string zh, string en) =>
+        CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "zh" ? zh : en;
 }

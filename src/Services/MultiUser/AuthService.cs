@@ -29,14 +29,14 @@ public static partial class AuthService
     /// <summary>
     /// One shared client for the life of the process rather than one per call.
     /// </summary>
-    private static readonly HttpClient CloudHttp = new();
+    internal static readonly HttpClient CloudHttp = new();
 
     /// <summary>The data directory (for server-side files keyed by it).</summary>
     public static string DataDir => _dataDir;
 
     // Runtime state. Exposed read-only and mutated only through Initialize /
     // AcceptCloudSession / Logout / RestoreSession.
-    public static string? CurrentUserId { get; private set; }
+    public static string? CurrentUserId { get; private set { field = value; RefreshSk(); } }
     /// <summary>
     /// Authentication means only that a user id is set; a local account counts too.
     /// </summary>
@@ -61,11 +61,11 @@ public static partial class AuthService
     public static bool KeepLoggedIn { get; private set; }
 
     /// <summary>
-    /// The session file lives under the current user's root, or the local root when nobody is
-    /// signed in, so moving CurrentUserId changes which file is read or deleted.
+    /// The session file lives under the device (local) root whoever is signed in, so a restart
+    /// reads and Logout deletes the file the last login wrote.
     /// </summary>
     private static string SessionPath =>
-        Path.Combine(SyncAppSettings.UserRoot(CurrentUserId ?? LocalUserId), "auth_session.json");
+        Path.Combine(SyncAppSettings.UserRoot(LocalUserId), "auth_session.json");
 
     /// <summary>
     /// When a cloud session expires (UTC).

@@ -262,6 +262,8 @@ public sealed partial class SyncService
         // A null pattern list is treated the same as an empty one and skips the merge path.
         if ((p.LearnedPatternsJson ?? "[]") != "[]")
         {
+            // The incoming setting and letter are saved first, so the merge below keeps them.
+            _memory.SaveProfile(local);
             _memory.ApplyLearnPatterns(p.LearnedPatternsJson);
             // The profile is read again because ApplyLearnPatterns may have saved its own copy;
             // keeping the larger sequence stops the incoming one from being lost and the profile
@@ -302,7 +304,7 @@ public sealed partial class SyncService
         CreatedAt = FmtIso(rel.CreatedAt),
         UpdatedAt = FmtIso(rel.UpdatedAt),
         Deleted = rel.Deleted,
-        DeletedAt = FmtIso(rel.DeletedAt),
+        DeletedAt = rel.Deleted ? FmtIso(rel.DeletedAt) : null,
     }).ToList();
 
     // MARK: - Wire shape (same JSON as the PWA and Worker)
@@ -322,7 +324,7 @@ public sealed partial class SyncService
     private static List<WireItem> ItemsJson(List<Item> rows) => rows.Select(i => new WireItem
     {
         Id = i.Id, AppleEventid = i.AppleEventid, AppleCalendarId = i.AppleCalendarId, Category = i.Category,
-        Label = i.Label, Time = i.Time, Until = i.Until, Location = i.Location, Notes = i.NotesText,
+        Label = i.Title, Time = i.Time, Until = i.Until, Location = i.Location, Notes = i.Content,
         Recurrence = i.Recurrence, CreatedAt = ParseIso(i.CreatedAt), UpdatedAt = ParseIso(i.UpdatedAt),
         Deleted = i.Deleted, DeletedAt = ParseIso(i.DeletedAt), Done = i.Done,
         Starred = i.Starred, P2p = i.P2p, Seq = i.Seq, Reminded = i.RemindedJson,
@@ -346,7 +348,7 @@ public sealed partial class SyncService
             {
                 Id = msg.Id, Role = msg.Role, Content = msg.Content, ClientMsg = msg.ClientMsg,
                 CreatedAt = FmtIso(msg.CreatedAt), UpdatedAt = FmtIso(msg.UpdatedAt),
-                Deleted = msg.Deleted, DeletedAt = FmtIso(msg.DeletedAt), Seq = msg.Seq,
+                Deleted = msg.Deleted, DeletedAt = msg.Deleted ? FmtIso(msg.DeletedAt) : null, Seq = msg.Seq,
             };
             // The bubble fields are applied after the row is built because they are not columns of
             // the row itself.
