@@ -26,7 +26,7 @@ public sealed partial class SyncStore
     /// </summary>
     public SyncStore(string dbPath) => Db.EnsureInitialized(dbPath);
 
-    private SyncStore() { }
+    internal SyncStore() { }
 
     /// <summary>The user_id this store works under when no scope user is set.</summary>
     public static string WorkspaceId => Storage.UserRemoteScope.Of(null, Sync.TorvetoDataPaths.Current);
