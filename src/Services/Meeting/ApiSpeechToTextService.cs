@@ -1,4 +1,6 @@
+using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
+using System.Text;
 
 namespace Torveto.Services.Meeting;
 
@@ -22,6 +24,53 @@ public partial class ApiSpeechToTextService : ISpeechToTextService
         // An empty model argument falls back to the configured Dashscope ASR model, so callers can
         // pass "" to mean the default.
         _model = string.IsNullOrEmpty(model) ? _config.MeetingSttModel : model;
+    }
+
+    /// <summary>
+    /// Too short or too quiet audio is not sent and gives "". A failed attempt is retried up to
+    /// Retries times in all; the last failure leaves its audio in the meeting temp folder and throws.
+    /// </summary>
+    public async Task<string> TranscribeAsync(byte[] wavAudio, string language, CancellationToken cancellationToken = default)
+    {
+        Analyze(wavAudio, out var seconds, out var peak, out _, out var rate);
+        if (seconds < MinSeconds || peak < MinPeak) return "";
+        for (var attempt = 1; ; attempt++)
+        {
+            using var ws = new ClientWebSocket();
+            try
+            {
+                return await RecognizeAsync(ws, wavAudio, rate, language, cancellationToken);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                MeetingLog.W($"ASR 第 {attempt}/{Retries} 次失败: {ex.Message}");
+                if (attempt >= Retries)
+                {
+                    SaveFailureDiagnostics(wavAudio, (int)ws.HttpStatusCode, ex.Message);
+                    throw;
+                }
+            }
+            await Task.Delay(300 * attempt, cancellationToken);
+        }
+    }
+
+    /// <summary>One recognition task: the WAV in binary frames of 3200 bytes, then finish-task; the final sentences joined.</summary>
+    private async Task<string> RecognizeAsync(ClientWebSocket ws, byte[] wav, int rate, string language, CancellationToken ct)
+    {
+        var taskId = Guid.NewGuid().ToString("N");
+        await ApiStreamingSpeechToText.OpenAsync(ws, _config, _model, taskId, "wav", rate, language, ct);
+        for (var i = 0; i < wav.Length; i += 3200)
+            await ws.SendAsync(wav.AsMemory(i, Math.Min(3200, wav.Length - i)), WebSocketMessageType.Binary, true, ct);
+        await ApiStreamingSpeechToText.SendCommandAsync(ws, "finish-task", taskId, new { input = new { } }, ct);
+        var text = new StringBuilder();
+        while (await ApiStreamingSpeechToText.ReceiveEventAsync(ws, ct) is { } e)
+        {
+            if (e.Event == "task-finished") return text.ToString();
+            if (e.Event == "result-generated" && e.Payload.GetProperty("output").GetProperty("sentence") is var sentence
+                && sentence.TryGetProperty("sentence_end", out var end) && end.GetBoolean())
+                TranscriptFormatter.Append(text, sentence.GetProperty("text").GetString() ?? "");
+        }
+        throw new WebSocketException("识别服务在 task-finished 之前关闭了连接");
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -32,6 +32,7 @@ public sealed partial class ApiStreamingSpeechToText : IStreamingSpeechToText
     private Task? _sendTask;
     private Task? _receiveTask;
     private string? _taskId;
+    private DateTimeOffset _startedAt;
     private int _sentenceIndex;
 
     private long _pushed;
@@ -51,6 +52,120 @@ public sealed partial class ApiStreamingSpeechToText : IStreamingSpeechToText
         _model = string.IsNullOrWhiteSpace(model) ? Constants.QwenRealtimeModel : model;
         if (!_model.Contains("realtime", StringComparison.OrdinalIgnoreCase))
             _model = Constants.QwenRealtimeModel;
+    }
+
+    /// <summary>实时识别所需的设置是否齐全。</summary>
+    public static bool IsConfigured =>
+        !string.IsNullOrEmpty(App.Config?.ApiKey) && !string.IsNullOrEmpty(App.Config?.SpeechBaseUrl);
+
+    /// <summary>连上识别服务、开始任务，然后起发送循环与接收循环。</summary>
+    public async Task StartAsync(string language, CancellationToken cancellationToken = default)
+    {
+        _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _taskId = Guid.NewGuid().ToString("N");
+        _ws = new ClientWebSocket();
+        await OpenAsync(_ws, _config, _model, _taskId, "pcm", MeetingSettings.Load(out _).SampleRate, language, _cts.Token);
+        _started = true;
+        _startedAt = DateTimeOffset.Now;
+        _sendTask = SendLoopAsync(_cts.Token);
+        _receiveTask = ReceiveLoopAsync(_cts.Token);
+        MeetingLog.W($"实时识别已开始 task={_taskId} model={_model}");
+    }
+
+    /// <summary>
+    /// Closes the queue: the send loop sends what is left and finish-task, and the receive loop ends
+    /// at task-finished, so the last sentences arrive before this returns.
+    /// </summary>
+    public async Task StopAsync(CancellationToken cancellationToken = default)
+    {
+        if (!_started) return;
+        _started = false;
+        _queue.Writer.TryComplete();
+        try { await _receiveTask!.WaitAsync(TimeSpan.FromSeconds(15), cancellationToken); }
+        catch (TimeoutException ex) { RaiseError(ex); }
+        MeetingLog.W($"实时识别结束 pushed={_pushed} sent={_sent} results={_results}");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await StopAsync();
+        _cts?.Cancel();
+        if (_sendTask is not null) await _sendTask;
+        _ws?.Dispose();
+        _cts?.Dispose();
+    }
+
+    private async Task SendLoopAsync(CancellationToken ct)
+    {
+        try
+        {
+            await foreach (var pcm in _queue.Reader.ReadAllAsync(ct))
+            {
+                await _ws!.SendAsync(pcm, WebSocketMessageType.Binary, true, ct);
+                _sent++;
+            }
+            await SendCommandAsync(_ws!, "finish-task", _taskId!, new { input = new { } }, ct);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { RaiseError(ex); }
+    }
+
+    private async Task ReceiveLoopAsync(CancellationToken ct)
+    {
+        try
+        {
+            while (await ReceiveEventAsync(_ws!, ct) is { } e && e.Event != "task-finished")
+            {
+                if (e.Event != "result-generated") continue;
+                _results++;
+                HandleResult(e.Payload);
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { RaiseError(ex); }
+    }
+
+    // ---------- 协议（Dashscope 实时语音识别 WebSocket）----------
+
+    /// <summary>连接、发 run-task，等到 task-started 才返回（之后才可发音频）。</summary>
+    internal static async Task OpenAsync(ClientWebSocket ws, AppConfig config, string model, string taskId,
+        string format, int sampleRate, string language, CancellationToken ct)
+    {
+        ws.Options.SetRequestHeader("Authorization", $"Bearer {config.ApiKey}");
+        ws.Options.CollectHttpResponseDetails = true;
+        await ws.ConnectAsync(new Uri(config.SpeechBaseUrl), ct);
+        await SendCommandAsync(ws, "run-task", taskId, new
+        {
+            task_group = "audio", task = "asr", function = "recognition", model,
+            parameters = new { format, sample_rate = sampleRate, language_hints = new[] { language } },
+            input = new { },
+        }, ct);
+        var started = await ReceiveEventAsync(ws, ct);
+        if (started?.Event != "task-started")
+            throw new WebSocketException($"识别任务未开始: {started?.Event ?? "连接已关闭"}");
+    }
+
+    internal static Task SendCommandAsync(ClientWebSocket ws, string action, string taskId, object payload, CancellationToken ct) =>
+        ws.SendAsync(JsonSerializer.SerializeToUtf8Bytes(new { header = new { action, task_id = taskId, streaming = "duplex" }, payload }),
+            WebSocketMessageType.Text, true, ct);
+
+    /// <summary>One server event (its name and payload); null once the server closes; task-failed throws.</summary>
+    internal static async Task<(string Event, JsonElement Payload)?> ReceiveEventAsync(ClientWebSocket ws, CancellationToken ct)
+    {
+        var buffer = new byte[8192];
+        using var message = new System.IO.MemoryStream();
+        ValueWebSocketReceiveResult r;
+        do
+        {
+            r = await ws.ReceiveAsync(buffer.AsMemory(), ct);
+            if (r.MessageType == WebSocketMessageType.Close) return null;
+            message.Write(buffer, 0, r.Count);
+        } while (!r.EndOfMessage);
+        var root = JsonSerializer.Deserialize<JsonElement>(message.ToArray());
+        var header = root.GetProperty("header");
+        var name = header.GetProperty("event").GetString() ?? "";
+        if (name == "task-failed") throw new WebSocketException($"识别任务失败: {header}");
+        return (name, root.TryGetProperty("payload", out var payload) ? payload : default);
     }
 
     /// <summary>
@@ -79,8 +194,8 @@ public sealed partial class ApiStreamingSpeechToText : IStreamingSpeechToText
         var end = sentence.TryGetProperty("end_time", out var et) ? et.GetInt32() : 0;
         var text = Text(sentence).Trim();
 
-        // A missing is_sentence_end flag counts as an interim result.
-        var isEnd = sentence.TryGetProperty("is_sentence_end", out var ep) && ep.GetBoolean();
+        // A missing sentence_end flag counts as an interim result.
+        var isEnd = sentence.TryGetProperty("sentence_end", out var ep) && ep.GetBoolean();
         if (!isEnd)
         {
             // Interim results are keyed by begin time, so a later update for the same sentence
@@ -99,7 +214,7 @@ public sealed partial class ApiStreamingSpeechToText : IStreamingSpeechToText
         // Indexes count finalized sentences from zero in arrival order, not by begin time.
         var idx = _sentenceIndex++;
         SentenceFinalized?.Invoke(new TranscriptSegment { TaskId = _taskId ?? "", Index = idx,
-            BeginMs = begin, EndMs = end,
+            BeginMs = begin, EndMs = end, Timestamp = _startedAt.AddMilliseconds(begin),
             Text = text });
         PartialText?.Invoke(string.Join("", _partial.Values));
     }
@@ -114,6 +229,9 @@ public sealed partial class ApiStreamingSpeechToText : IStreamingSpeechToText
 public static partial class TranscriptFormatter
 {
     private static readonly Regex Spaces = new(@"\s+");
+    private static readonly Regex Speaker = new(@"^(说话人|发言人|Speaker)\s*\d+\s*[:：]", RegexOptions.IgnoreCase);
+
+    private static bool LooksLikeSpeakerText(string text) => Speaker.IsMatch(text);
 
     public static void Append(StringBuilder builder, string text)
     {
@@ -127,7 +245,7 @@ public static partial class TranscriptFormatter
         var hasSpace = builder.Length > 0 && builder[^1] == ' ';
         if (builder.Length == 0 || builder[^1] is '\n') { builder.Append(normalized); return; }
         if (hasSpace) builder.Remove(builder.Length - 1, 1);
-        else builder.Append(' ');
+        builder.Append(' ');
         builder.Append(normalized);
     }
 }

@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using AVFoundation;
 using Foundation;
 
@@ -51,6 +52,90 @@ public sealed partial class IosAudioRecorder : IAudioRecorder, IDisposable, IStr
     public IosAudioRecorder(MeetingSettings settings)
     {
         _settings = settings;
+    }
+
+    /// <summary>
+    /// Opens the audio session for recording, starts AVAudioRecorder on a mono 16-bit LinearPCM
+    /// WAV in the meeting temp folder and a pump that reads the file's new PCM every 200 ms.
+    /// </summary>
+    public Task StartAsync(CancellationToken cancellationToken = default)
+    {
+        var rate = _settings.SampleRate;
+        var session = AVAudioSession.SharedInstance();
+        session.SetCategory(AVAudioSessionCategory.PlayAndRecord);
+        session.SetActive(true, out _);
+        _recordPath = Path.Combine(AppPaths.MeetingTempDirectory, $"meeting-{DateTime.Now:yyyyMMdd-HHmmss}.wav");
+        var format = new AudioSettings
+        {
+            Format = AudioToolbox.AudioFormatType.LinearPCM, SampleRate = rate, NumberChannels = 1,
+            LinearPcmBitDepth = 16, LinearPcmFloat = false, LinearPcmBigEndian = false,
+        };
+        _recorder = AVAudioRecorder.Create(NSUrl.FromFilename(_recordPath), format, out var error)
+            ?? throw new InvalidOperationException($"录音器创建失败: {error}");
+        if (!_recorder.PrepareToRecord() || !_recorder.Record())
+            throw new InvalidOperationException("录音启动失败");
+        MeetingLog.W($"recording started: {_recordPath} ({rate} Hz)");
+
+        _readOffset = 0;
+        _headerParsed = false;
+        _segmentStart = DateTimeOffset.Now;
+        _isRecording = true;
+        _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var ct = _cts.Token;
+        _pump = Task.Run(async () =>
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                try { await Task.Delay(200, ct); } catch (OperationCanceledException) { break; }
+                ReadNewPcm(rate);
+            }
+        });
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Stops the pump and the recorder, reads the last PCM and returns what no segment took.</summary>
+    public async Task<AudioSegment> StopAsync()
+    {
+        var rate = _settings.SampleRate;
+        _cts?.Cancel();
+        if (_pump is not null) await _pump;
+        _recorder?.Stop();
+        ReadNewPcm(rate);
+        byte[] rest;
+        lock (_bufferLock)
+        {
+            rest = _buffer.ToArray();
+            _buffer.Clear();
+        }
+        var wav = new byte[44 + rest.Length];
+        WriteWav(wav, rest, rate);
+        var tail = new AudioSegment
+        {
+            SegmentIndex = _segmentIndex++, StartTime = _segmentStart,
+            DurationSeconds = rest.Length / (2.0 * rate), WavBytes = wav,
+        };
+        MeetingLog.W($"recording stopped: tail {rest.Length} bytes");
+        Dispose();
+        return tail;
+    }
+
+    /// <summary>Writes the canonical 44-byte header of mono 16-bit PCM at rate, then pcm, into wav.</summary>
+    private static void WriteWav(byte[] wav, byte[] pcm, int rate)
+    {
+        var s = wav.AsSpan();
+        "RIFF"u8.CopyTo(s);
+        BinaryPrimitives.WriteInt32LittleEndian(s[4..], 36 + pcm.Length);
+        "WAVEfmt "u8.CopyTo(s[8..]);
+        BinaryPrimitives.WriteInt32LittleEndian(s[16..], 16);
+        BinaryPrimitives.WriteInt16LittleEndian(s[20..], 1);
+        BinaryPrimitives.WriteInt16LittleEndian(s[22..], 1);
+        BinaryPrimitives.WriteInt32LittleEndian(s[24..], rate);
+        BinaryPrimitives.WriteInt32LittleEndian(s[28..], rate * 2);
+        BinaryPrimitives.WriteInt16LittleEndian(s[32..], 2);
+        BinaryPrimitives.WriteInt16LittleEndian(s[34..], 16);
+        "data"u8.CopyTo(s[36..]);
+        BinaryPrimitives.WriteInt32LittleEndian(s[40..], pcm.Length);
+        pcm.CopyTo(s[44..]);
     }
 
     /// <summary>
@@ -110,6 +195,7 @@ public sealed partial class IosAudioRecorder : IAudioRecorder, IDisposable, IStr
                 if (pcmCount > 0) LogPcm(pcm, (int)pcmCount);
             }
 
+            PcmChunkReady?.Invoke(pcm);
             AppendPcm(pcm, (int)pcmCount, rate);
         }
         catch (Exception ex)
@@ -217,4 +303,10 @@ public sealed partial class IosAudioRecorder : IAudioRecorder, IDisposable, IStr
         }
         MeetingLog.W("dispose: end");
     }
+}
+
+/// <summary>会记日志。</summary>
+internal static class MeetingLog
+{
+    public static void W(string message) => App.LogInfo($"[会记] {message}");
 }

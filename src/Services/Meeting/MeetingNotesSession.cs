@@ -157,6 +157,8 @@ public class MeetingNotesSession : IAsyncDisposable
 
         // 先停录音：最后一段不满时长的尾音也要转写
         var tail = await _recorder.StopAsync();
+        // 流式收尾：最后几句经 SentenceFinalized 进字幕，再出最终纪要
+        if (_streamingActive) await _streaming!.StopAsync();
         // While streaming is live the stream has already heard this audio, so the tail is only
         // transcribed in segmented mode.
         if (tail != null && !_streamingActive)

@@ -19,7 +19,30 @@ public sealed class MeetingSettings
     public string SystemPrompt { get; init; } = MeetingSummarizer.DefaultSystemPrompt;
 
     /// <summary>按当前设置读出会记参数；error 说明哪项设置无效而用了默认值。</summary>
-    public static MeetingSettings Load(out string? error) => throw new NotImplementedException("issue 6");
+    public static MeetingSettings Load(out string? error)
+    {
+        // 0 是未设置（取默认值）；负数无效，也取默认值，并在 error 里说明。
+        string? bad = null;
+        int Pick(int value, int fallback, string name)
+        {
+            if (value < 0) bad = $"{name}={value} 无效，已用默认值 {fallback}";
+            return value > 0 ? value : fallback;
+        }
+        var c = App.Config;
+        var d = new MeetingSettings();
+        var settings = new MeetingSettings
+        {
+            SampleRate = Pick(c.MeetingSampleRate, d.SampleRate, nameof(c.MeetingSampleRate)),
+            SegmentDurationSeconds = Pick(c.MeetingSegmentSeconds, d.SegmentDurationSeconds, nameof(c.MeetingSegmentSeconds)),
+            SummarizeEverySegments = Pick(c.MeetingSummarizeEvery, d.SummarizeEverySegments, nameof(c.MeetingSummarizeEvery)),
+            MicrophoneDeviceNumber = c.MicrophoneDeviceNumber,
+            Language = string.IsNullOrWhiteSpace(c.MeetingLanguage) ? d.Language : c.MeetingLanguage,
+            SttModel = c.MeetingSttModel ?? d.SttModel,
+            UseStreaming = c.MeetingStreaming,
+        };
+        error = bad;
+        return settings;
+    }
 }
 
 public class AudioSegment
@@ -68,5 +91,17 @@ public class MeetingSummary
     public string RawText { get; set; } = "";
     public string ActionItemsText { get; set; } = "";
 
-    public static MeetingSummary Parse(string raw) => throw new NotImplementedException("issue 6");
+    /// <summary>The model's reply as it is; ActionItemsText is its 待办事项 section.</summary>
+    public static MeetingSummary Parse(string raw)
+    {
+        var todo = System.Text.RegularExpressions.Regex.Match(raw, @"##\s*待办事项[^\n]*\n(.*?)(?=\n##|$)",
+            System.Text.RegularExpressions.RegexOptions.Singleline);
+        return new MeetingSummary
+        {
+            GeneratedAt = DateTimeOffset.Now,
+            Summary = raw.Trim(),
+            RawText = raw,
+            ActionItemsText = todo.Success ? todo.Groups[1].Value.Trim() : "",
+        };
+    }
 }

@@ -37,6 +37,21 @@ public sealed partial class RecordingHost : IAsyncDisposable
 
     public bool IsRecording => _session?.State == RecordingState.Recording;
 
+    /// <summary>麦克风尚未授权时为 true：宿主拿到授权后会再发一次开始。</summary>
+    public bool RecordingPermissionPending =>
+        AVFoundation.AVAudioSession.SharedInstance().RecordPermission != AVFoundation.AVAudioSessionRecordPermission.Granted;
+
+    /// <summary>页面消息入口：host:recording-start / host:recording-stop 转成录音命令。</summary>
+    public void Handle(string type, string json, Action<string, object> post)
+    {
+        switch (type)
+        {
+            // 未授权时不开始：宿主先请求麦克风权限，拿到授权后再发一次开始。
+            case "host:recording-start": if (!RecordingPermissionPending) HandleCommand("start-recording"); break;
+            case "host:recording-stop": HandleCommand("stop-recording"); break;
+        }
+    }
+
     /// <summary>处理一条来自前端录音栏的命令（start-recording / stop-recording）。</summary>
     public void HandleCommand(string type)
     {

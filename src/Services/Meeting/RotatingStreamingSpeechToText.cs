@@ -10,6 +10,7 @@ public sealed partial class RotatingStreamingSpeechToText : IStreamingSpeechToTe
 {
     private readonly AppConfig _config;
     private readonly string _model;
+    private readonly TimeSpan _rotateAfter;
 
     /// <summary>
     /// This lock guards the pending queue, since Push may be called from a different thread than
@@ -39,7 +40,85 @@ public sealed partial class RotatingStreamingSpeechToText : IStreamingSpeechToTe
     {
         _config = config;
         _model = model;
+        _rotateAfter = rotateAfter ?? TimeSpan.FromMinutes(25);
         _pending = new Queue<byte[]>();
+    }
+
+    public async Task StartAsync(string language, CancellationToken cancellationToken = default)
+    {
+        _language = language;
+        _inner = await StartInnerAsync(cancellationToken);
+        _started = true;
+        // The loop has its own token: stopping it must not cancel the inner session's finish-task.
+        _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _loop = LoopAsync(cancellationToken, _cts.Token);
+    }
+
+    public async Task StopAsync(CancellationToken cancellationToken = default)
+    {
+        if (!_started) return;
+        _started = false;
+        _cts!.Cancel();
+        await _loop!;
+        Drain();
+        await _inner!.StopAsync(cancellationToken);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        await StopAsync();
+        if (_inner is not null) await _inner.DisposeAsync();
+        _cts?.Dispose();
+    }
+
+    private async Task<IStreamingSpeechToText> StartInnerAsync(CancellationToken ct)
+    {
+        var inner = new ApiStreamingSpeechToText(_config, _model);
+        inner.PartialText += OnInnerPartial;
+        inner.SentenceFinalized += OnInnerSentence;
+        inner.Error += OnInnerError;
+        await inner.StartAsync(_language, ct);
+        return inner;
+    }
+
+    /// <summary>Moves pending audio to the current session; only the loop and StopAsync call it.</summary>
+    private void Drain()
+    {
+        while (true)
+        {
+            byte[] pcm;
+            lock (_gate) { if (!_pending.TryDequeue(out pcm!)) return; }
+            _inner!.Push(pcm);
+        }
+    }
+
+    /// <summary>
+    /// Every 100 ms hands pending audio on; after rotateAfter a new session is started and the old
+    /// one stopped (its last sentences still arrive). Audio pushed meanwhile waits in the pending
+    /// queue and goes to the new session.
+    /// </summary>
+    private async Task LoopAsync(CancellationToken sessionToken, CancellationToken ct)
+    {
+        var since = System.Diagnostics.Stopwatch.StartNew();
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                Drain();
+                if (since.Elapsed >= _rotateAfter)
+                {
+                    var old = _inner!;
+                    _inner = await StartInnerAsync(sessionToken);
+                    since.Restart();
+                    MeetingLog.W("实时识别会话已轮换");
+                    await old.StopAsync(sessionToken);
+                    await old.DisposeAsync();
+                }
+                await Task.Delay(100, ct);
+            }
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex) { OnInnerError(ex); }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

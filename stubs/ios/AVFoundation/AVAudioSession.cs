@@ -23,6 +23,14 @@ public enum AVAudioSessionCategoryOptions : ulong
     DefaultToSpeaker = 8,
 }
 
+/// <summary>The microphone permission as the person has answered so far.</summary>
+public enum AVAudioSessionRecordPermission : ulong
+{
+    Undetermined = 1970168948,
+    Denied = 1684369017,
+    Granted = 1735552628,
+}
+
 /// <summary>The app's audio session, and the microphone permission.</summary>
 public class AVAudioSession : NSObject
 {
@@ -70,6 +78,21 @@ public class AVAudioSession : NSObject
     /// person allows unless IOS_STUB_DENY names microphone; later calls answer with that choice.
     /// </summary>
     public Task<bool> RequestRecordPermissionAsync() => Task.Run(() => MicrophoneGranted);
+
+    /// <summary>The microphone answer so far, without asking.</summary>
+    public AVAudioSessionRecordPermission RecordPermission
+    {
+        get
+        {
+            lock (_gate)
+                return _micGranted switch
+                {
+                    true => AVAudioSessionRecordPermission.Granted,
+                    false => AVAudioSessionRecordPermission.Denied,
+                    null => AVAudioSessionRecordPermission.Undetermined,
+                };
+        }
+    }
 
     /// <summary>The microphone answer, asking first when nobody has asked yet.</summary>
     internal bool MicrophoneGranted
