@@ -60,6 +60,8 @@ public static partial class BootiOS {
             App.Sync = new SyncService(App.Memory) { EventBus = App.EventBus, Collector = App.Collector };
             App.Reminder = new ReminderService(App.Memory);
             App.PresentReminder = (_, groups) => IosNotifications.ShowReminder(App.Reminder, groups);
+            App.Reminder.Configure(App.Config.ReminderEnabled, App.Config.ReminderIntervalMinutes);
+            App.Reminder.Start();
             App.LogInfo("iOS services ready");
             IosNotifications.Bootstrap();
 

@@ -433,15 +433,9 @@ public sealed class MainViewController : UIViewController
         // action here.
         if (status == UNAuthorizationStatus.NotDetermined)
         {
-            UNUserNotificationCenter.Current.RequestAuthorization(
-                UNAuthorizationOptions.Alert | UNAuthorizationOptions.Sound | UNAuthorizationOptions.Badge,
-                (granted, error) =>
-                {
-                    if (error is not null)
-                        Console.Error.WriteLine($"[notify] request {error.LocalizedDescription}");
-                    // The page polls HostUi.hasPermission every 500 ms and enters the
-                    // connected state once this resolves, so no explicit callback here.
-                });
+            // The page polls HostUi.hasPermission every 500 ms and enters the connected state once
+            // this resolves; IosNotifications reports the answer through StatusChanged.
+            Services.IosNotifications.RequestAuthorization();
             return;
         }
         if (status == UNAuthorizationStatus.Denied)

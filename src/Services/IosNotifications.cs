@@ -78,7 +78,7 @@ public static partial class IosNotifications {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ShowReminder(ReminderService svc, IReadOnlyList<ReminderGroup> groups) {
         try {
-            if (!groups.SelectMany(g => g.Items).Any()) return;
+            if (!HasPermission || !groups.SelectMany(g => g.Items).Any()) return;
             var plans = new List<(string Id, string Pid, string Title, DateTime Trigger)>();
             foreach (var group in groups) {
                 foreach (var item in group.Items) {
@@ -98,16 +98,16 @@ public static partial class IosNotifications {
         catch (Exception ex) { App.LogInfo($"Notifications show failed: {ex.Message}"); }
     }
 
-    /// <summary>整表重建一次 pending 通知集合：先取消所有旧的 torveto-rem-* 通知，
+    /// <summary>整表重建一次 pending 通知集合：先取消所有旧的 prefix（默认 torveto-rem-）通知，
     /// 再按现在的 plans 全量重排。plans 为空表示没有待办，旧通知会被全部清掉。</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void ReplaceScheduled(IReadOnlyList<(string Id, string Pid, string Title, DateTime Trigger)> plans) {
+    public static void ReplaceScheduled(IReadOnlyList<(string Id, string Pid, string Title, DateTime Trigger)> plans, string prefix = ScheduledPrefix) {
         try {
             if (plans.Count == 0 && Interlocked.Exchange(ref _reconciling, 1) == 1) return;
             var center = UNUserNotificationCenter.Current;
             center.GetPendingNotificationRequests(pending => {
                 var oldKeys = pending
-                    .Where(r => r.Identifier.StartsWith(ScheduledPrefix, StringComparison.Ordinal))
+                    .Where(r => r.Identifier.StartsWith(prefix, StringComparison.Ordinal))
                     .Select(r => r.Identifier).ToArray();
                 if (oldKeys.Length > 0) center.RemovePendingNotificationRequests(oldKeys);
                 foreach (var plan in plans) {
@@ -120,7 +120,7 @@ public static partial class IosNotifications {
                         NSCalendarUnit.Year | NSCalendarUnit.Month | NSCalendarUnit.Day | NSCalendarUnit.Hour | NSCalendarUnit.Minute,
                         NSDate.FromTimeIntervalSince1970(new DateTimeOffset(plan.Trigger).ToUnixTimeSeconds()));
                     var trigger = UNCalendarNotificationTrigger.CreateTrigger(comps, false);
-                    var req = UNNotificationRequest.FromIdentifier($"{ScheduledPrefix}{plan.Id}", content, trigger);
+                    var req = UNNotificationRequest.FromIdentifier($"{prefix}{plan.Id}", content, trigger);
                     center.AddNotificationRequest(req, err => { if (err is not null) App.LogInfo($"Notifications add failed: {err.LocalizedDescription}"); });
                 }
                 if (plans.Count > 0) App.LogInfo($"Notifications reconciled {plans.Count} items");

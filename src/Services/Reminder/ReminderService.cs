@@ -42,10 +42,9 @@ public sealed partial class ReminderService : IDisposable
 
     public void Start()
     {
-        // Start runs only once, because a second call finds the timer already set. Configure is
-        // the path that rebuilds the timer.
-        if (_timer is not null) return;
-        Restart();
+        // Start builds the timer only when Configure has not, and always kicks a first pass.
+        // Configure is the path that rebuilds the timer.
+        if (_timer is null) Restart();
         Kick();
     }
 
