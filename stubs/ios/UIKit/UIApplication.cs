@@ -27,7 +27,6 @@ public class UIApplication : UIResponder
 {
     private const string SceneRole = "UIWindowSceneSessionRoleApplication";
     private static UIApplication? _shared;
-    private static bool _warnedOpenUrl;
 
     internal static bool LaunchFinished { get; private set; }
 
@@ -43,12 +42,6 @@ public class UIApplication : UIResponder
     {
         CheckMainThread("UIApplication.OpenUrl");
         Host.Say($"open url {url.AbsoluteString}");
-        if (!_warnedOpenUrl)
-        {
-            _warnedOpenUrl = true;
-            Console.Error.WriteLine("[ios] note: UIApplication.OpenUrl(NSUrl) is the deprecated one-argument form; "
-                                    + "iOS 18 answers it with false and opens nothing.");
-        }
         return true;
     }
 
