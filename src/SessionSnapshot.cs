@@ -10,7 +10,7 @@ public sealed record SessionSnapshot(string Id, string Variant, object? Context,
     public sealed record Message(string Id, string Role, string Content, long CreatedAt);
 
     public static SessionSnapshot Build(string id, bool preferNew) {
-        using var db = App.Memory.Sync.AcquireDb();
+        var db = App.Memory.Sync.AcquireDb();
         using var cmd = new SqliteCommand("SELECT id, role, content, created_at FROM chats ORDER BY created_at, rowid", db);
         using var rdr = cmd.ExecuteReader();
         var all = new List<Message>();

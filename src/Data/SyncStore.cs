@@ -31,8 +31,10 @@ public sealed partial class SyncStore
     /// <summary>The user_id this store works under when no scope user is set.</summary>
     public static string WorkspaceId => Storage.UserRemoteScope.Of(null, Sync.TorvetoDataPaths.Current);
 
-    /// <summary>A connection to the same database; the caller disposes it.</summary>
-    public SqliteConnection AcquireDb() => Db.Open();
+    private SqliteConnection? _db;
+
+    /// <summary>The store's one open connection to the same database, made on first use.</summary>
+    public SqliteConnection AcquireDb() => _db ??= Db.Open();
 
     /// <summary>A store over the same tables, scoped to ownerId.</summary>
     private SyncStore For(string ownerId) => new() { ScopeUserId = ownerId };

@@ -106,8 +106,10 @@ public partial class MemoryService
         [MessageCategory.Info] = "信息",
     };
 
-    /// <summary>A new open connection to the store's database; the caller disposes it.</summary>
-    public Microsoft.Data.Sqlite.SqliteConnection Db => Torveto.Data.Db.Open();
+    private Microsoft.Data.Sqlite.SqliteConnection? _db;
+
+    /// <summary>One open connection to the store's database, kept for the store's life.</summary>
+    public Microsoft.Data.Sqlite.SqliteConnection Db => _db ??= Torveto.Data.Db.Open();
 
     private string StatePath => Path.Combine(Path.GetDirectoryName(_uploadsDir)!, "reminder_state.json");
     private string EventsPath => Path.Combine(Path.GetDirectoryName(_uploadsDir)!, "item_events.jsonl");

@@ -1,6 +1,8 @@
 // Stand-in for the OpenAI-compatible AI service (chat completions and embeddings).
 // Answers are computed from each request: a prompt that ends with a JSON array gets an array of
-// the same length, a meeting-summary prompt gets a summary built from the transcript it carries,
+// the same length, one answer per element derived from it (an item dismissed twice or more is not
+// pinged, its state is kept as the mode, a longer title gets a longer interval), a meeting-summary
+// prompt gets a summary built from the transcript it carries,
 // anything else gets its question back; embeddings are one vector per input, hashed from its text.
 // POST /ai/_fail?status=500&count=1 makes the next requests answer that status (for retry runs).
 using System.Text;
@@ -53,11 +55,14 @@ static partial class StubRoutes
         var answers = new JsonArray();
         foreach (var item in items)
         {
-            var title = item is JsonObject o ? (string?)o["title"] : item?.ToString();
+            var o = item as JsonObject;
+            var title = o is null ? item?.ToString() ?? "" : (string?)o["title"] ?? "";
+            var dismissals = (int?)o?["dismissals"] ?? 0;
             answers.Add(new JsonObject
             {
-                ["title"] = title, ["plan"] = true, ["ping"] = true, ["mode"] = "active",
-                ["intervalMinutes"] = 30, ["firstAt"] = null, ["reason"] = $"提醒：{title}",
+                ["title"] = title, ["plan"] = title.Length > 0, ["ping"] = dismissals < 2,
+                ["mode"] = (string?)o?["state"] ?? "active", ["intervalMinutes"] = Math.Clamp(title.Length * 10, 15, 120),
+                ["firstAt"] = null, ["reason"] = dismissals < 2 ? $"提醒：{title}" : $"已忽略 {dismissals} 次",
             });
         }
         return answers.ToJsonString();
@@ -69,13 +74,16 @@ static partial class StubRoutes
         var at = prompt.LastIndexOf("会议转写全文：", StringComparison.Ordinal);
         var transcript = at >= 0 ? prompt[(at + "会议转写全文：".Length)..] : prompt;
         var sentences = transcript.Split(['。', '！', '？', '\n', '.', '!', '?'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var todos = sentences.Where(s => s.Contains("要") || s.Contains("请") || s.Contains("需")).Take(5).ToList();
+        string Section(IEnumerable<string> lines) => string.Concat(lines.Select(l => $"- {l}\n")) is { Length: > 0 } text ? text : "- 无\n";
+        var todos = sentences.Where(s => s.Contains("要") || s.Contains("请") || s.Contains("需")).Take(5);
+        var decisions = sentences.Where(s => s.Contains("决定") || s.Contains("确认") || s.Contains("同意")).Take(3);
+        var open = sentences.Where(s => s.EndsWith("吗") || s.EndsWith("呢")).Take(3);
         var sb = new StringBuilder();
         sb.Append("## 会议主题\n").Append(sentences.FirstOrDefault() is { } first ? first[..Math.Min(first.Length, 20)] : "无").Append('\n');
-        sb.Append("## 关键决定\n- 无\n");
-        sb.Append("## 待办事项\n").Append(todos.Count == 0 ? "- 无\n" : string.Concat(todos.Select(t => $"- {t}\n")));
-        sb.Append("## 讨论要点\n").Append(string.Concat(sentences.Take(5).Select(s => $"- {s}\n")));
-        sb.Append("## 未决问题\n- 无\n");
+        sb.Append("## 关键决定\n").Append(Section(decisions));
+        sb.Append("## 待办事项\n").Append(Section(todos));
+        sb.Append("## 讨论要点\n").Append(Section(sentences.Take(5)));
+        sb.Append("## 未决问题\n").Append(Section(open));
         return sb.ToString();
     }
 

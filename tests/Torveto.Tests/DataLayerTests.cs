@@ -27,13 +27,15 @@ public sealed class DataLayerTests
         return cmd.ExecuteScalar();
     }
 
-    private static List<string> Column(string sql, int index = 0)
+    /// <summary>The first column of sql's rows, with args bound as @p0, @p1, …</summary>
+    private static List<string> Column(string sql, params object[] args)
     {
         using var con = Db.Open();
         using var cmd = new SqliteCommand(sql, con);
+        for (var i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
         using var r = cmd.ExecuteReader();
         var list = new List<string>();
-        while (r.Read()) list.Add(Convert.ToString(r.GetValue(index))!);
+        while (r.Read()) list.Add(Convert.ToString(r.GetValue(0))!);
         return list;
     }
 
@@ -47,7 +49,7 @@ public sealed class DataLayerTests
             ["sync_cursor"] = "user_id,kind", ["synced_ack_file"] = "user_id,file_id", ["sync_tombstone"] = "user_id,item_id",
         };
         foreach (var (table, key) in keys)
-            Assert.Equal(key, string.Join(",", Column($"SELECT name FROM pragma_table_info('{table}') WHERE pk > 0 ORDER BY pk;")));
+            Assert.Equal(key, string.Join(",", Column("SELECT name FROM pragma_table_info(@p0) WHERE pk > 0 ORDER BY pk;", table)));
         Assert.Contains("updated_at", Column("SELECT name FROM pragma_table_info('item');"));
         Assert.Contains("done", Column("SELECT name FROM pragma_table_info('item');"));
         Assert.Contains("ai_digest_status", Column("SELECT name FROM pragma_table_info('meeting');"));
@@ -181,7 +183,7 @@ INSERT INTO sync_tombstone (item_id, deleted_at) VALUES ('gone', '2024-01-02T00:
         var other = new SyncStore(dir) { ScopeUserId = "u2" };
         var t = new DateTime(2024, 3, 4, 5, 6, 7, DateTimeKind.Utc);
         string? Cursor(string user, string kind) => Column(
-            $"SELECT seq || '|' || COALESCE(push_ts, '') FROM sync_cursor WHERE user_id = '{user}' AND kind = '{kind}';").SingleOrDefault();
+            "SELECT seq || '|' || COALESCE(push_ts, '') FROM sync_cursor WHERE user_id = @p0 AND kind = @p1;", user, kind).SingleOrDefault();
 
         // Setting the push time keeps the seq, and setting the seq keeps the push time.
         store.SetSeqCursor("item", 5);

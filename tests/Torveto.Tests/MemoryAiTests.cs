@@ -123,7 +123,7 @@ public sealed class MemoryAiTests
         Assert.Null(memory.Repo.Get("a"));
         Assert.Null(memory.Repo.Get("b"));
         Assert.False(File.Exists(file));
-        using var db = memory.Db;
+        var db = memory.Db;
         using var cmd = new SqliteCommand("SELECT item_id FROM sync_tombstone", db);
         Assert.Equal("a", cmd.ExecuteScalar());
         using var count = new SqliteCommand("SELECT COUNT(*) FROM sync_tombstone", db);

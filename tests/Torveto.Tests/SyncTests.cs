@@ -62,10 +62,13 @@ public sealed class SyncTests : IDisposable
         return list;
     }
 
-    private static void Exec(string sql)
+    /// <summary>Runs sql with args bound as @p0, @p1, …</summary>
+    private static void Exec(string sql, params object[] args)
     {
         using var con = Db.Open();
-        new SqliteCommand(sql, con).ExecuteNonQuery();
+        using var cmd = new SqliteCommand(sql, con);
+        for (var i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+        cmd.ExecuteNonQuery();
     }
 
     [Fact]
@@ -75,8 +78,8 @@ public sealed class SyncTests : IDisposable
         _memory.Repo.Insert(new Item { Id = "gone", Title = "旧", Content = "旧", Type = "note" });
         _memory.Delete(_memory.Repo.Get("gone")!);
         _memory.Repo.Insert(new Item { Id = "remote-dead", Title = "x", Content = "x", Type = "note" });
-        Exec($"INSERT INTO chats(id, role, content, created_at) VALUES('c1', 'user', '你好', {DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60})");
-        Exec($"INSERT INTO item_relation(user_id, id, source_id, target_id, relation_type, created_at) VALUES('', 'rel1', 'local1', 'gone', 'related_to', '{Timestamp.Now()}')");
+        Exec("INSERT INTO chats(id, role, content, created_at) VALUES('c1', 'user', '你好', @p0)", DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60);
+        Exec("INSERT INTO item_relation(user_id, id, source_id, target_id, relation_type, created_at) VALUES('', 'rel1', 'local1', 'gone', 'related_to', @p0)", Timestamp.Now());
         _answer = n => (200, n == 0 ? """
             {"items":[{"id":"r1","label":"周会","notes":"周一十点","done":true,"updated_at":"2025-01-02T03:04:05Z"},{"id":"remote-dead","deleted":true}],
              "chat":[{"id":"c9","role":"assistant","content":"好的","created_at":"2025-01-02T03:04:05Z"}],
@@ -170,7 +173,7 @@ public sealed class SyncTests : IDisposable
         foreach (var (id, mb) in new[] { ("f1", 10), ("f2", 10), ("f3", 10), ("big", 13) })
         {
             File.WriteAllBytes(Path.Combine(_memory.UploadsDir, id), new byte[mb << 20]);
-            Exec($"INSERT INTO file(user_id, id, original_filename, stored_filename, size, created_at) VALUES('', '{id}', '{id}', '{id}', {mb << 20}, '{Timestamp.Now()}')");
+            Exec("INSERT INTO file(user_id, id, original_filename, stored_filename, size, created_at) VALUES('', @p0, @p0, @p0, @p1, @p2)", id, mb << 20, Timestamp.Now());
         }
 
         await Client().SyncNowAsync();

@@ -7,9 +7,6 @@ public sealed class EventBus
 
     public Func<byte[]>? EncryptionKeyResolver { get; set; }
 
-    /// <summary>挂上的对端，以及挂上它们的本机设备 id。</summary>
-    public IReadOnlyList<(SyncPeer Peer, string DeviceId)> Peers => _peers;
-
     public void AttachPeer(SyncPeer peer, string deviceId)
     {
         lock (_peers) _peers.Add((peer, deviceId));

@@ -13,15 +13,20 @@ public sealed partial class SyncService
     public CollectorService? Collector { get; set; }
 
     /// <summary>
-    /// The end-to-end key is held in memory once unlocked. It is kept in sync_meta (e2e_key) and
-    /// made on the first unlock.
+    /// The end-to-end key is held in memory once unlocked. It is kept in the keychain, one per
+    /// user (e2e_key.&lt;user&gt;), and made on the first unlock.
     /// </summary>
     public bool IsLocked() => _key is null;
 
     public void Unlock()
     {
-        var stored = _store.GetSetting("e2e_key");
-        if (stored is null) _store.SetMeta("e2e_key", stored = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)));
+        var account = "e2e_key." + SyncStore.WorkspaceId;
+        var stored = IosKeychain.Get(account);
+        if (stored is null)
+        {
+            stored = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
+            if (IosKeychain.Set(account, stored) is { } error) throw new InvalidOperationException(error.LocalizedDescription);
+        }
         _key = Convert.FromBase64String(stored);
     }
 

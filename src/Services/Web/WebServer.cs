@@ -17,13 +17,11 @@ public sealed class WebServer
         [".svg"] = "image/svg+xml",
     };
 
-    private readonly LocalApi _api;
     private readonly string _filesDir;
     private readonly HttpListener _listener = new();
 
     public WebServer(LocalApi api, IReadOnlyList<string> prefixes, string filesDir, int port, string bindHost)
     {
-        _api = api;
         _filesDir = Path.GetFullPath(filesDir);
         _listener.Prefixes.Add($"http://{bindHost}:{port}/");
         foreach (var prefix in prefixes) _listener.Prefixes.Add(prefix);

@@ -153,7 +153,7 @@ public class UIApplication : UIResponder
         catch (Exception ex) { Host.ReportCrash("in a scene callback", ex); }
     }
 
-    /// <summary>Prints what Xcode's Main Thread Checker would when UIKit is used off the main thread.</summary>
+    /// <summary>Prints what a main-thread checker would when UIKit is used off the main thread.</summary>
     internal static void CheckMainThread(string api)
     {
         if (!MainLoop.OnMainThread)
