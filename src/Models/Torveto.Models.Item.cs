@@ -284,11 +284,9 @@ public class Item
     public string? Category { get; set; }
     public string? AppleEventid { get; set; }
     public string? AppleCalendarId { get; set; }
-    public string? Label { get; set; }
     public string? Time { get; set; }
     public string? Until { get; set; }
     public string? Location { get; set; }
-    public string? NotesText { get; set; }
     public string? Recurrence { get; set; }
     public bool Deleted { get; set; }
     public DateTime? DeletedAt { get; set; }
