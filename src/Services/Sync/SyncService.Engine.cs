@@ -80,7 +80,8 @@ public sealed partial class SyncService
 
     private (WireRequest Req, DateTime? FileMark, List<string> Tombstones) Gather()
     {
-        var items = ItemsJson(_store.ItemIdsSince(_store.GetCursor("item").PushTs).Select(_memory.Repo.Get).OfType<Item>().ToList());
+        var cursor = new[] { "item", "chat", "file", "profile", "relation" }.ToDictionary(k => k, _store.GetCursor);
+        var items = ItemsJson(_store.ItemIdsSince(cursor["item"].PushTs).Select(_memory.Repo.Get).OfType<Item>().ToList());
         var tombstones = _store.Tombstones();
         items.AddRange(tombstones.Select(t => new WireItem { Id = t.Id, Deleted = true, DeletedAt = ParseIso(t.DeletedAt) }));
         // Files go oldest first while they fit the budget; the watermark then stops at the last one
@@ -88,7 +89,7 @@ public sealed partial class SyncService
         var files = new List<FileRow>();
         long used = 0;
         DateTime? fileMark = null;
-        foreach (var (row, stored) in _store.FilesSince(_store.GetCursor("file").PushTs))
+        foreach (var (row, stored) in _store.FilesSince(cursor["file"].PushTs))
         {
             if (row.Size > MaxFileBytes) continue;
             if (used + row.Size > FileBudget) { fileMark = files[^1].CreatedAt; break; }
@@ -100,11 +101,11 @@ public sealed partial class SyncService
         var profile = _memory.GetProfile();
         var req = new WireRequest
         {
-            SinceSeqItems = _store.GetCursor("item").Seq, SinceSeqChat = _store.GetCursor("chat").Seq,
-            SinceSeqFiles = _store.GetCursor("file").Seq, SinceSeqProfile = _store.GetCursor("profile").Seq,
-            SinceSeqRelations = _store.GetCursor("relation").Seq,
-            Items = items, Chat = ChatJson(_store.ChatSince(_store.GetCursor("chat").PushTs)), Files = FilesJson(files),
-            Relations = RelationsJson(_store.RelationsSince(_store.GetCursor("relation").PushTs)),
+            SinceSeqItems = cursor["item"].Seq, SinceSeqChat = cursor["chat"].Seq,
+            SinceSeqFiles = cursor["file"].Seq, SinceSeqProfile = cursor["profile"].Seq,
+            SinceSeqRelations = cursor["relation"].Seq,
+            Items = items, Chat = ChatJson(_store.ChatSince(cursor["chat"].PushTs)), Files = FilesJson(files),
+            Relations = RelationsJson(_store.RelationsSince(cursor["relation"].PushTs)),
             Profile = profile.UpdatedAtSeq == 0 && profile.Setting is not null
                 ? new WireProfile { Setting = profile.Setting, TimezoneOffset = profile.TzOffset, UserLetter = profile.UserLetter } : null,
         };
