@@ -14,7 +14,7 @@ public partial class MemoryService
     {
         var id = Guid.NewGuid().ToString("N");
         var lines = meeting.RawTranscript.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        using var con = Db;
+        var con = Db;
         using var cmd = new SqliteCommand(@"
 INSERT INTO meeting (user_id, id, created_at_iso, title, duration_ms, language_hint, segments_json, plain_transcript,
                      ai_summary, ai_digested_at, chars)

@@ -176,28 +176,41 @@ public sealed class MeetingTests
         Assert.Equal("- 第2次", summary!.ActionItemsText);
     }
 
+    /// <summary>Two meetings in one app session: each is saved, and each row holds only its own sentences.</summary>
     [Fact]
-    public async Task RecordingHost_StartStop_TranscribesSummarizesSaves()
+    public async Task RecordingHost_StartStop_TranscribesSummarizesSaves_TwiceInOneSession()
     {
         using var speech = new SpeechPeer();
         using var ai = new AiPeer();
-        for (var i = 0; i < 4; i++) ai.Reply(200, """{"choices":[{"message":{"content":"## 待办事项\n- 整理纪要"}}]}""");
+        for (var i = 0; i < 8; i++) ai.Reply(200, """{"choices":[{"message":{"content":"## 待办事项\n- 整理纪要"}}]}""");
         Setup(speech, ai.Config());
         await UseMicrophone();
         var pushed = new List<string>();
         var host = new RecordingHost(json => { lock (pushed) pushed.Add(json); });
-        host.Handle("host:recording-start", "{}", null!);
-        await Until(() => host.IsRecording);
-        await Task.Delay(1200);
-        host.Handle("host:recording-stop", "{}", null!);
-        await Until(() => { lock (pushed) return pushed.Any(p => p.Contains("savedPath")); });
+        JsonNode Last() { lock (pushed) return JsonNode.Parse(pushed[^1])!; }
+        var saved = new List<string>();
+        for (var meeting = 0; meeting < 2; meeting++)
+        {
+            host.Handle("host:recording-start", "{}", null!);
+            await Until(() => host.IsRecording);
+            await Task.Delay(1200);
+            host.Handle("host:recording-stop", "{}", null!);
+            await Until(() => (string?)Last()["savedPath"] is { } id && !saved.Contains(id));
+            saved.Add((string)Last()["savedPath"]!);
+            Assert.Contains("整理纪要", (string?)Last()["summaryText"]);
+        }
 
-        var last = JsonNode.Parse(pushed.Last())!;
-        Assert.Contains("整理纪要", (string?)last["summaryText"]);
         using var con = Torveto.Data.Db.Open();
-        using var cmd = new SqliteCommand("SELECT plain_transcript FROM meeting WHERE id = @id;", con);
-        cmd.Parameters.AddWithValue("@id", (string?)last["savedPath"]);
-        Assert.Contains("共8044字节", (string?)cmd.ExecuteScalar());
+        string Transcript(string id)
+        {
+            using var cmd = new SqliteCommand("SELECT plain_transcript FROM meeting WHERE id = @id;", con);
+            cmd.Parameters.AddWithValue("@id", id);
+            return (string)cmd.ExecuteScalar()!;
+        }
+        var (first, second) = (Transcript(saved[0]), Transcript(saved[1]));
+        Assert.Contains("共8044字节", first);
+        Assert.Contains("共8044字节", second);
+        Assert.False(second.StartsWith(first));
     }
 
     [Fact]

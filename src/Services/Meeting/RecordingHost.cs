@@ -129,6 +129,8 @@ public sealed partial class RecordingHost : IAsyncDisposable
     {
         if (IsRecording || _busy) return;
         _busy = true;
+        // 每场会记从空白开始：上一场的转写、纪要、落盘位置、状态和错误不带进来。
+        _transcript.Clear(); _live = ""; _summary = _status = _saved = _error = null; _segments = 0;
         // Set before the session starts so elapsed time and the saved StartTime share one origin.
         _startedAt = DateTimeOffset.Now; // 在启动前定下开始时间，落盘时用作会议起点
         Push(); // 先把当前状态推到界面

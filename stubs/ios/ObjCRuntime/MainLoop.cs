@@ -1,4 +1,4 @@
-// Stand-in for the iOS SDK (ObjCRuntime): not Apple's code; the one main queue behind NSThread, DispatchQueue.MainQueue and NSTimer.
+// Stand-in for the iOS SDK (ObjCRuntime): not Apple's code; the one main queue behind NSThread, DispatchQueue.MainQueue, NSTimer and the main thread's SynchronizationContext.
 using System.Runtime.ExceptionServices;
 
 namespace ObjCRuntime;
@@ -36,6 +36,8 @@ internal static class MainLoop
             _running = true;
             _stopRequested = false;
         }
+        // As UIKit does, the main thread gets a context, so an await begun there resumes on the main queue.
+        SynchronizationContext.SetSynchronizationContext(new MainQueueContext());
     }
 
     /// <summary>Runs posted work until <see cref="RequestStop"/> and the queue is empty, then leaves the loop.</summary>
@@ -129,4 +131,10 @@ internal static class MainLoop
         try { work(); }
         catch (Exception ex) { Host.ReportCrash(where, ex); }
     }
+}
+
+/// <summary>The main thread's synchronization context: work posted to it goes to the main queue.</summary>
+internal sealed class MainQueueContext : SynchronizationContext
+{
+    public override void Post(SendOrPostCallback d, object? state) => MainLoop.Post(() => d(state));
 }
