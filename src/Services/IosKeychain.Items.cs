@@ -53,7 +53,11 @@ public static partial class IosKeychain {
         App.LogInfo($"iOS ios.keychain {what} failed: {ex.Message}");
 }
 
-/// <summary>原生唤醒通知：后台刷新醒来时发给页面侧的观察者。</summary>
+/// <summary>原生唤醒通知：后台刷新醒来时，观察者跑一轮采集（与定时器同一个 collector、同一组 source）。</summary>
 public static class AppClickObserver {
     public const string NativeWakeNotification = "TorvetoNativeWake";
+
+    /// <summary>启动时调用一次：此后每次唤醒跑一轮 CollectorService.RunCycleAsync。</summary>
+    public static void Start() =>
+        NSNotificationCenter.DefaultCenter.AddObserver(new NSString(NativeWakeNotification), wake => _ = App.Collector.RunCycleAsync());
 }

@@ -25,6 +25,18 @@ public sealed class CollectorTests
         return dir;
     }
 
+    /// <summary>Signs u1 in through the account service's path, with a cloud session signed by a new key.</summary>
+    internal static void SignIn(string dir)
+    {
+        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        App.Config.AuthPublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo());
+        AuthService.Initialize(dir);
+        AuthService.Logout(); // drops the key pinned by an earlier sign-in
+        string Part(object o) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(o));
+        var input = Part(new { alg = "ES256", typ = "JWT" }) + "." + Part(new { sub = "u1", exp = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600 });
+        AuthService.AcceptCloudSession(input + "." + Base64Url.EncodeToString(key.SignData(Encoding.ASCII.GetBytes(input), HashAlgorithmName.SHA256)), "u1", "Ann", "", null);
+    }
+
     /// <summary>
     /// Signed in through the account service's path, two meeting notes, an SMS drop without a time
     /// and a WeChat export line with a malformed one: the first cycle saves, analyses and makes
@@ -36,12 +48,8 @@ public sealed class CollectorTests
     {
         var dir = NewDir();
         Environment.SetEnvironmentVariable("IOS_STUB_HOME", Path.Combine(dir, "stub"));
-        var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        App.Config = new AppConfig { AuthPublicKey = Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()) };
-        AuthService.Initialize(dir);
-        string Part(object o) => Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(o));
-        var input = Part(new { alg = "ES256", typ = "JWT" }) + "." + Part(new { sub = "u1", exp = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 3600 });
-        AuthService.AcceptCloudSession(input + "." + Base64Url.EncodeToString(key.SignData(Encoding.ASCII.GetBytes(input), HashAlgorithmName.SHA256)), "u1", "Ann", "", null);
+        App.Config = new AppConfig();
+        SignIn(dir);
 
         string Folder(string name, string file, string text)
         {
