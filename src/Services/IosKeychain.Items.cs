@@ -8,12 +8,16 @@ public static partial class IosKeychain {
 
     /// <summary>设备 id 存在 Keychain 里，重装 app 也不变；第一次读时生成。Keychain 不可用时抛出。</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static string GetOrCreateDeviceId() {
+    public static string GetOrCreateDeviceId() => GetOrCreate(DeviceIdAccount, () => Guid.NewGuid().ToString("N"));
+
+    /// <summary>account 的值；第一次读时用 make 生成并写入。Keychain 不可用或写入失败时抛出。</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static string GetOrCreate(string account, Func<string> make) {
         if (_unavailable) throw new InvalidOperationException("keychain unavailable");
-        var existing = Get(DeviceIdAccount);
+        var existing = Get(account);
         if (!string.IsNullOrEmpty(existing)) return existing;
-        var id = Guid.NewGuid().ToString("N");
-        var error = Set(DeviceIdAccount, id);
+        var id = make();
+        var error = Set(account, id);
         if (error is not null) throw new InvalidOperationException($"keychain set failed: {error.LocalizedDescription}");
         return id;
     }

@@ -18,17 +18,8 @@ public sealed partial class SyncService
     /// </summary>
     public bool IsLocked() => _key is null;
 
-    public void Unlock()
-    {
-        var account = "e2e_key." + SyncStore.WorkspaceId;
-        var stored = IosKeychain.Get(account);
-        if (stored is null)
-        {
-            stored = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
-            if (IosKeychain.Set(account, stored) is { } error) throw new InvalidOperationException(error.LocalizedDescription);
-        }
-        _key = Convert.FromBase64String(stored);
-    }
+    public void Unlock() => _key = Convert.FromBase64String(IosKeychain.GetOrCreate(
+        "e2e_key." + SyncStore.WorkspaceId, () => Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))));
 
     public byte[]? GetKey() => _key;
 
