@@ -27,12 +27,19 @@ public sealed class DataLayerTests
         return cmd.ExecuteScalar();
     }
 
+    /// <summary>A command for sql on con, with args bound as @p0, @p1, …</summary>
+    internal static SqliteCommand Command(SqliteConnection con, string sql, object[] args)
+    {
+        var cmd = new SqliteCommand(sql, con);
+        for (var i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+        return cmd;
+    }
+
     /// <summary>The first column of sql's rows, with args bound as @p0, @p1, …</summary>
     private static List<string> Column(string sql, params object[] args)
     {
         using var con = Db.Open();
-        using var cmd = new SqliteCommand(sql, con);
-        for (var i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+        using var cmd = Command(con, sql, args);
         using var r = cmd.ExecuteReader();
         var list = new List<string>();
         while (r.Read()) list.Add(Convert.ToString(r.GetValue(0))!);

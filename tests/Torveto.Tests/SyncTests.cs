@@ -66,8 +66,7 @@ public sealed class SyncTests : IDisposable
     private static void Exec(string sql, params object[] args)
     {
         using var con = Db.Open();
-        using var cmd = new SqliteCommand(sql, con);
-        for (var i = 0; i < args.Length; i++) cmd.Parameters.AddWithValue("@p" + i, args[i]);
+        using var cmd = DataLayerTests.Command(con, sql, args);
         cmd.ExecuteNonQuery();
     }
 
