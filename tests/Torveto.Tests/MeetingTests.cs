@@ -10,13 +10,14 @@ using Xunit;
 
 namespace Torveto.Tests;
 
-/// <summary>A Dashscope-style peer: interim "N" per audio frame, "共N字节" at finish-task.</summary>
+/// <summary>A Dashscope-style peer: interim "N" per audio frame, "共N字节" (or <see cref="Final"/>) at finish-task.</summary>
 internal sealed class SpeechPeer : IDisposable
 {
     private readonly HttpListener _listener = new();
     public readonly List<JsonNode> RunTasks = new();
     public readonly string Url;
     public int Failures;
+    public string? Final;
 
     public SpeechPeer()
     {
@@ -33,7 +34,7 @@ internal sealed class SpeechPeer : IDisposable
         {
             if (r.MessageType == WebSocketMessageType.Binary) { await Send(ws, "result-generated", Sentence($"{bytes += r.Count}", false)); continue; }
             var message = JsonNode.Parse(buffer.AsSpan(0, r.Count))!;
-            if ((string?)message["header"]!["action"] != "run-task") { await Send(ws, "result-generated", Sentence($"共{bytes}字节", true)); await Send(ws, "task-finished"); continue; }
+            if ((string?)message["header"]!["action"] != "run-task") { await Send(ws, "result-generated", Sentence(Final ?? $"共{bytes}字节", true)); await Send(ws, "task-finished"); continue; }
             RunTasks.Add(message);
             await Send(ws, Failures-- > 0 ? "task-failed" : "task-started");
         }
@@ -76,11 +77,11 @@ public sealed class MeetingTests
         Assert.True(done());
     }
 
-    /// <summary>A loud 2 s microphone, allowed.</summary>
+    /// <summary>A loud 4 s microphone, allowed.</summary>
     private static async Task UseMicrophone()
     {
         var path = Path.Combine(App.DataDir, "mic.wav");
-        File.WriteAllBytes(path, Wav(8000, 16000, 8000));
+        File.WriteAllBytes(path, Wav(8000, 32000, 8000));
         Environment.SetEnvironmentVariable("IOS_STUB_MIC_WAV", path);
         Assert.True(await AVAudioSession.SharedInstance().RequestRecordPermissionAsync());
     }
@@ -176,7 +177,10 @@ public sealed class MeetingTests
         Assert.Equal("- 第2次", summary!.ActionItemsText);
     }
 
-    /// <summary>Two meetings in one app session: each is saved, and each row holds only its own sentences.</summary>
+    /// <summary>
+    /// Two meetings in one app session: each is saved, and each row holds only its own sentences, a short one merged
+    /// into the line before; a refresh after three sentences and the final summary each replace the summary shown.
+    /// </summary>
     [Fact]
     public async Task RecordingHost_StartStop_TranscribesSummarizesSaves_TwiceInOneSession()
     {
@@ -193,11 +197,14 @@ public sealed class MeetingTests
         {
             host.Handle("host:recording-start", "{}", null!);
             await Until(() => host.IsRecording);
-            await Task.Delay(1200);
+            speech.Final = null;
+            await Until(() => Last()["summaryText"] is not null);
+            speech.Final = "好的";
+            await Until(() => ((string)Last()["transcript"]!).Contains("好的"));
             host.Handle("host:recording-stop", "{}", null!);
             await Until(() => (string?)Last()["savedPath"] is { } id && !saved.Contains(id));
             saved.Add((string)Last()["savedPath"]!);
-            Assert.Contains("整理纪要", (string?)Last()["summaryText"]);
+            Assert.Equal("- 整理纪要", (string?)Last()["summaryText"]);
         }
 
         using var con = Torveto.Data.Db.Open();
@@ -208,8 +215,8 @@ public sealed class MeetingTests
             return (string)cmd.ExecuteScalar()!;
         }
         var (first, second) = (Transcript(saved[0]), Transcript(saved[1]));
-        Assert.Contains("共8044字节", first);
-        Assert.Contains("共8044字节", second);
+        // Three sentences, the short fourth merged into the third's line.
+        Assert.All([first, second], text => Assert.Equal(3, text.Split('\n').Count(line => line.Contains("共8044字节"))));
         Assert.False(second.StartsWith(first));
     }
 

@@ -44,7 +44,7 @@ public class MeetingNotesSession : IAsyncDisposable
     private readonly List<TranscriptSegment> _transcriptSegments = new();
     /// <summary>
     /// Serialises every write to _transcriptSegments from the streaming callbacks and the segment
-    /// worker. The merge-into-last step reads and replaces the last element, and needs a single
+    /// worker, and the summary's read of it. The merge-into-last step reads and replaces the last element, and needs a single
     /// writer to do that.
     /// </summary>
     private readonly SemaphoreSlim _transcribeLock = new(1, 1);
@@ -118,6 +118,7 @@ public class MeetingNotesSession : IAsyncDisposable
 
         // The link lets StopAsync cancel the session's own work without touching the caller's
         // token.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
         State = RecordingState.Preparing;
 
@@ -145,7 +146,19 @@ public class MeetingNotesSession : IAsyncDisposable
 
         // 音频录制：每录满 SendEverySeconds 秒 OnSegmentReady 收到一段；
         // 流式模式下若讯飞没连上，仍用分段音频兜底。
-        await _recorder.StartAsync(_cts.Token);
+        try
+        {
+            await _recorder.StartAsync(_cts.Token);
+        }
+        catch
+        {
+            // A recorder that cannot start leaves the session idle, with the stream closed, so it
+            // can be started again.
+            if (_recorder is IStreamingAudioSource source) source.PcmChunkReady -= OnPcmChunk;
+            if (_streamingActive) { _streamingActive = false; await _streaming!.StopAsync(); }
+            State = RecordingState.Idle;
+            throw;
+        }
         State = RecordingState.Recording;
     }
 
@@ -255,6 +268,8 @@ public class MeetingNotesSession : IAsyncDisposable
                 var merged = last with { Text = last.Text + segment.Text };
                 _transcriptSegments[^1] = merged;
                 TranscriptUpdated?.Invoke(this, merged);
+                App.Memory.AppendTranscriptSegment(
+                    SessionStart, segment.Text, segment.Timestamp.ToUnixTimeSeconds());
                 return;
             }
 
@@ -372,6 +387,8 @@ public class MeetingNotesSession : IAsyncDisposable
                 var merged = last with { Text = last.Text + text };
                 _transcriptSegments[^1] = merged;
                 TranscriptUpdated?.Invoke(this, merged);
+                App.Memory.AppendTranscriptSegment(
+                    SessionStart, text, segment.StartTime.ToUnixTimeSeconds());
                 return merged;
             }
 
@@ -424,7 +441,11 @@ public class MeetingNotesSession : IAsyncDisposable
         await _summarizeLock.WaitAsync(ct);
         try
         {
-            var transcript = FullTranscript;
+            // Read under the transcribe lock, since sentences are added on other threads.
+            string transcript;
+            await _transcribeLock.WaitAsync(ct);
+            try { transcript = FullTranscript; }
+            finally { _transcribeLock.Release(); }
             // With no transcript yet, the model is not called and the previous summary, possibly
             // null, is returned.
             if (string.IsNullOrWhiteSpace(transcript))
@@ -459,5 +480,6 @@ public class MeetingNotesSession : IAsyncDisposable
             await streamingDisposable.DisposeAsync();
         lock (_queueLock)
             _audioQueue.Clear();
+        _cts?.Dispose();
     }
 }

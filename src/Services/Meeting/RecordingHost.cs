@@ -18,6 +18,7 @@ public sealed partial class RecordingHost : IAsyncDisposable
     private DateTimeOffset _startedAt;
     private bool _busy;
     private readonly StringBuilder _transcript = new();
+    private int _lastLineStart;
     private volatile string _live = "";
     /// <summary>
     /// 0 means no push is pending and 1 means one is already queued on the main thread. Events
@@ -65,9 +66,16 @@ public sealed partial class RecordingHost : IAsyncDisposable
     // TUER 事件：转写句子 / 纪要更新
     private void OnTranscript(object? sender, TranscriptSegment seg)
     {
-        _transcript.AppendLine($"[{seg.Timestamp:mm:ss}] {seg.Text}");
-        // Streaming merges keep the last index, so the count shows segments rather than events.
-        _segments = seg.Index + 1;
+        // Events arrive on the transcription threads while Push reads on the main thread.
+        lock (_transcript)
+        {
+            // A merge keeps the last index and replaces that segment's line instead of adding one.
+            if (seg.Index < _segments) _transcript.Length = _lastLineStart;
+            _lastLineStart = _transcript.Length;
+            _transcript.AppendLine($"[{seg.Timestamp:mm:ss}] {seg.Text}");
+            // Streaming merges keep the last index, so the count shows segments rather than events.
+            _segments = seg.Index + 1;
+        }
         PushThrottled();
     }
 
@@ -91,9 +99,8 @@ public sealed partial class RecordingHost : IAsyncDisposable
     // 纪要更新（增量刷新）
     private void OnSummary(object? sender, MeetingSummary summary)
     {
-        // Each refresh appends its action items with a newline instead of replacing them. Text
-        // from earlier rounds stays in the pushed summary.
-        _summary = (_summary ?? "") + "\n" + summary.ActionItemsText;
+        // Each refresh is a full summary of the meeting so far, so it replaces the earlier one.
+        _summary = summary.ActionItemsText;
         Push();
     }
 
@@ -102,6 +109,8 @@ public sealed partial class RecordingHost : IAsyncDisposable
         _error = ex.Message;
         Push();
     }
+
+    private string TranscriptText { get { lock (_transcript) return _transcript.ToString(); } }
 
     /// <summary>
     /// Null fields are omitted by JsonOpts, so the front end sees summaryText, statusMessage,
@@ -113,7 +122,7 @@ public sealed partial class RecordingHost : IAsyncDisposable
         kind = _session?.State.ToString().ToLowerInvariant() ?? "ready",
         elapsed = _session is null ? 0 : (int)(DateTimeOffset.Now - _startedAt).TotalSeconds,
 
-        transcript = _transcript.ToString(),
+        transcript = TranscriptText,
         liveText = _live,
         summaryText = _summary,
         statusMessage = _status,
@@ -134,10 +143,11 @@ public sealed partial class RecordingHost : IAsyncDisposable
         // Set before the session starts so elapsed time and the saved StartTime share one origin.
         _startedAt = DateTimeOffset.Now; // 在启动前定下开始时间，落盘时用作会议起点
         Push(); // 先把当前状态推到界面
+        MeetingNotesSession? session = null;
         try
         {
             var torveto = App.Memory;
-            var session = new MeetingNotesSession(torveto.Meeting, App.Ai);
+            session = new MeetingNotesSession(torveto.Meeting, App.Ai);
             session.TranscriptUpdated  += (s, t) => OnTranscript(s!, t);
             session.LiveTranscriptUpdated += (s, t) => OnLiveTranscript(s!, t);
             session.SummaryUpdated     += (s, m) => OnSummary(s!, m);
@@ -152,6 +162,8 @@ public sealed partial class RecordingHost : IAsyncDisposable
         catch (Exception ex)
         {
             _error = ex.Message;
+            // A session that failed to start is released, so a later start begins a fresh one.
+            if (session is not null) { _session = null; await session.DisposeAsync(); }
             Push();
         }
         finally { _busy = false; }
@@ -173,7 +185,7 @@ public sealed partial class RecordingHost : IAsyncDisposable
                 StartTime = _startedAt,
                 EndTime = DateTimeOffset.Now,
                 Summary = summary,
-                RawTranscript = _transcript.ToString(),
+                RawTranscript = TranscriptText,
             });
 
             _status = $"会复盘已保存 {_saved},可在「会记列表」查看";
