@@ -67,11 +67,11 @@ public static class IosReminderScheduler
         // Include PendingConfirm so a just-fired (or scheduled) reminder stays mirrored
         // on iOS even if the desktop user is still looking at it.
         var todo = ReminderStore.ListAll()
-            .Where(r => ReminderScheduler.IsLive(r.State) && r.FireAt > now)
+            .Where(r => ReminderScheduler.IsLive(r.State) && (r.FireAt > now || r.State == "PendingConfirm"))
             .Select(r => (r.Id, r.Label, r.FireAt))
             .ToList();
-        // Only reminders whose fire time is still in the future are passed, so a reminder that is
-        // due now or already past drops out here.
+        // A scheduled reminder is passed only while its fire time is still in the future, so one
+        // that is due now or already past drops out here; a PendingConfirm one stays.
         Torveto.Services.IosNotifications.ReconcilePending(todo);
     }
 }

@@ -220,6 +220,7 @@ public class AiService
             if (e is IOException io && io.Message.Contains("SocketException", StringComparison.OrdinalIgnoreCase)) return true;
             if (e is TimeoutException) return true;
         }
-        return true;
+        // A reply the code itself rejects (no embeddings, wrong count) fails at once.
+        return ex is not InvalidOperationException;
     }
 }

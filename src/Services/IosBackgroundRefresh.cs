@@ -58,6 +58,8 @@ public static class IosBackgroundRefresh {
         task.ExpirationHandler = () => {
             try { cts.Cancel(); } catch { }
         };
-        task.SetTaskCompleted(true);
+        // 等这次唤醒跑的那一轮采集结束再报完成；超时或 iOS 收回时间时提前结束，报 false。
+        try { AppClickObserver.Cycle.Wait(cts.Token); } catch { }
+        task.SetTaskCompleted(AppClickObserver.Cycle.IsCompletedSuccessfully);
     }
 }

@@ -106,11 +106,13 @@ public sealed class ReminderTests : IDisposable
         Until(() => Pending().Any(r => r.Identifier == "torveto-rem-" + ids[0]));
         var live = Guid.NewGuid().ToString("N");
         var acked = Guid.NewGuid().ToString("N");
+        var fired = Guid.NewGuid().ToString("N");
         using (var con = Db.Open())
-        using (var cmd = new SqliteCommand("INSERT INTO reminder(id, text, fire_at, created_at, acked_at) VALUES (@a, '取快递', @t, @t, NULL), (@b, '已确认', @t, @t, @t);", con))
+        using (var cmd = new SqliteCommand("INSERT INTO reminder(id, text, fire_at, created_at, acked_at, nagging) VALUES (@a, '取快递', @t, @t, NULL, 0), (@b, '已确认', @t, @t, @t, 0), (@c, '待确认', '2020-01-01T00:00:00Z', @t, NULL, 1);", con))
         {
             cmd.Parameters.AddWithValue("@a", live);
             cmd.Parameters.AddWithValue("@b", acked);
+            cmd.Parameters.AddWithValue("@c", fired);
             cmd.Parameters.AddWithValue("@t", DateTime.UtcNow.AddHours(1).ToString(Db.IsoFormat));
             cmd.ExecuteNonQuery();
         }
@@ -119,6 +121,7 @@ public sealed class ReminderTests : IDisposable
 
         Until(() => Pending().Any(r => r.Identifier == "torveto-row-" + live && r.Content.Title.EndsWith("取快递")));
         Assert.DoesNotContain(Pending(), r => r.Identifier == "torveto-row-" + acked);
+        Assert.Contains(Pending(), r => r.Identifier == "torveto-row-" + fired);
         Assert.Contains(Pending(), r => r.Identifier == "torveto-rem-" + ids[0]);
     }
 
@@ -170,6 +173,25 @@ public sealed class ReminderTests : IDisposable
         _svc.Start();
         Until(() => _memory.GetState().Count == 2);
         Assert.Equal((15, 120), (_memory.GetState()["快"].IntervalMinutes, _memory.GetState()["慢"].IntervalMinutes));
+    }
+
+    [Fact]
+    public void Pass_FiresOnlyEventsAndItemsWithAReminder()
+    {
+        var ids = DueNow("交周报");
+        _memory.Repo.Insert(new Item { Id = "t", Content = "t", Type = "note", Title = "t", Kind = ItemKind.Task });
+        _memory.SaveState(new() { ["t"] = new ReminderService.State("t", DateTime.UtcNow.AddHours(-1), null, null, Reminders.Smart, 30, 0, "") });
+        Assert.Equal(ids, Pass(new[] { new { ping = true } }));
+    }
+
+    [Fact]
+    public void Plan_FalseGivesUpAStoredReminder()
+    {
+        _memory.Repo.Insert(new Item { Id = "a", Content = "a", Type = "note", Title = "a", Kind = ItemKind.Event });
+        _memory.SaveState(new() { ["a"] = new ReminderService.State("a", DateTime.UtcNow.AddHours(1), null, null, Reminders.Smart, 30, 0, "") });
+        _peer.Reply(200, Ai(new[] { new { plan = false } }));
+        _svc.Start();
+        Until(() => _memory.GetState()["a"].NextAt is null);
     }
 
     [Fact]

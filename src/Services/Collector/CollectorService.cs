@@ -139,7 +139,7 @@ public class CollectorService : IDisposable
                         step = 4;
                         ObservationPipeline.CountClassified = ToItem(record);
                     }
-                    catch (Exception ex) when (ex.GetType().Name.StartsWith("SqliteException"))
+                    catch (SqliteException ex) when (ex.SqliteErrorCode == 19) // SQLITE_CONSTRAINT: the id is already stored
                     {
                         deduped++;
                     }

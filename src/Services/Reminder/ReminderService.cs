@@ -113,7 +113,7 @@ public sealed partial class ReminderService : IDisposable
             var now = DateTime.UtcNow;
             states = _memory.GetState();
             List<ReminderDispatch.Due> due = new();
-            foreach (var item in _memory.Load().ActiveItems())
+            foreach (var item in _memory.Load().ActiveItems().Where(i => i.Kind == ItemKind.Event || i.Reminder is not null))
             {
                 if (!states.TryGetValue(item.Id, out var state) || state.NextAt is not { } next || next > now) continue;
                 due.Add(new ReminderDispatch.Due(item.Id, ReminderMessages.Localize(item, now), state.Mode));
@@ -277,19 +277,19 @@ public sealed partial class ReminderService : IDisposable
                 if (index >= items.Count) break;
                 var item = items[index++];
                 // A missing "plan" counts as yes. When present, only a JSON true keeps the item,
-                // so a string such as "true" skips it.
+                // so a string such as "true" gives it up: a stored NextAt is cleared and it stops firing.
                 var plan = !e.TryGetProperty("plan", out var p) || p.ValueKind == JsonValueKind.True;
-                if (!plan) continue;
-                var mode = e.TryGetProperty("mode", out var m) ? Reminders.NormalizeMode(m.GetString()) : Reminders.Smart;
+                if (!plan) { if (_memory.GetState().GetValueOrDefault(item.Id)?.NextAt is not null) Drop(item.Id, "ai_plan:false"); continue; }
+                var mode = e.TryGetProperty("mode", out var m) && m.ValueKind == JsonValueKind.String ? Reminders.NormalizeMode(m.GetString()) : Reminders.Smart;
                 // A model-given interval is clamped to 15–120. The mode defaults range 30–240, but
                 // the clamp in the Plan constructor below caps quiet's 240 at 120.
-                var interval = e.TryGetProperty("intervalMinutes", out var n) && n.TryGetInt32(out var i)
+                var interval = e.TryGetProperty("intervalMinutes", out var n) && n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out var i)
                     ? Math.Clamp(i, 15, 120)
                     : Reminders.NormalizeMode(mode) switch { Reminders.Aggressive => 30, Reminders.Active => 60, Reminders.Quiet => 240, _ => 120 };
                 // A time already past is simply due; RunOnce fires it on the next poll.
                 DateTime? firstAt = e.TryGetProperty("firstAt", out var f) && f.ValueKind == JsonValueKind.String
                     && DateTimeOffset.TryParse(f.GetString(), out var first) ? first.UtcDateTime : null;
-                var reason = e.TryGetProperty("reason", out var r) ? r.GetString() ?? "" : "";
+                var reason = e.TryGetProperty("reason", out var r) && r.ValueKind == JsonValueKind.String ? r.GetString() ?? "" : "";
                 plans[item.Id] = new Plan(mode, Math.Clamp(interval, 15, 120), firstAt ?? NextAt(now, 120, item.Due), reason);
             }
         }

@@ -106,7 +106,7 @@ public sealed class LocalApi
                 // distinct note survives once. Rows whose note is NULL form one group, so only one
                 // of them is kept.
                 var sql = "DELETE FROM mems WHERE cat=@cat AND id NOT IN (SELECT MIN(id) FROM mems WHERE cat=@cat GROUP BY note)";
-                var cmd = new SqliteCommand(sql, App.Memory.Db);
+                using var cmd = new SqliteCommand(sql, App.Memory.Db);
                 cmd.Parameters.AddWithValue("@cat", v);
                 cmd.ExecuteNonQuery();
             }
@@ -131,7 +131,7 @@ public sealed class LocalApi
             var msgId = "m_" + Guid.NewGuid().ToString("N").Substring(0, 16);
             var now = DateTimeOffset.Now.ToUnixTimeSeconds();
             var q = question;
-            var cmd = new SqliteCommand("INSERT INTO chats (id, role, content, created_at, question) VALUES (@id, @role, @content, @ts, @q)", db);
+            using var cmd = new SqliteCommand("INSERT INTO chats (id, role, content, created_at, question) VALUES (@id, @role, @content, @ts, @q)", db);
             cmd.Parameters.AddWithValue("@id", msgId);
             cmd.Parameters.AddWithValue("@role", role);
             // Content is cut to its first 2000 chars and the question to its first 1000; a null
