@@ -241,15 +241,15 @@ CREATE TABLE IF NOT EXISTS sync_tombstone (
         MigrateSearchIndex(con);
         MigrateRelations(con);
         MigrateMeetingPlain(con);
+        // Skipped once user_version is at least 1, so this body only runs on files that start with
+        // user_version 0; it has to run before the gate below raises the version to 2.
+        MigrateEscapedLists(con);
         // The version gates run in ascending order; MigrateEscapedLists checks user_version >= 1,
-        // so anything gated above it must set a higher number.
+        // so anything gated after it must set a higher number.
         if (GetUserVersion(con) < 2) SetUserVersion(con, 2);
         MigrateReminderState(con);
         MigrateTimestamps(con);
         CreateSyncTables(con);
-        // Skipped once user_version is at least 1; on a fresh database the gates above have
-        // already set it to 2, so this body only runs on files that start with user_version 0.
-        MigrateEscapedLists(con);
         // v4: Todo gains createdAt (pull ordering + baseline).
         TryAddColumn(con, "created_at", "ALTER TABLE todo ADD COLUMN created_at TEXT;");
         // Sets the version only when it is lower, so a file that is already at a higher version is
@@ -393,7 +393,7 @@ DROP TABLE {table}_old;", con, tx))
 
     private static void MigrateReference(SqliteConnection con)
     {
-        var t = new SqliteCommand("SELECT type FROM item LIMIT 1;", con).ExecuteScalar();
+        var t = new SqliteCommand("SELECT type FROM item WHERE type = 'reference' LIMIT 1;", con).ExecuteScalar();
         if (t is string typeName && typeName == "reference")
         {
             new SqliteCommand("UPDATE item SET type='file' WHERE type='reference';", con).ExecuteNonQuery();

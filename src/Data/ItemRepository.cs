@@ -111,7 +111,7 @@ WHERE user_id = @uid AND id = @id;
         var sql = !string.IsNullOrEmpty(item.SourceHash)
             ? """
             INSERT INTO item (user_id,id,content,type,burn_after_reading,reminded_at,created_at,source_hash,title,tags,meta,index_status,path)
-            VALUES (@uid,@id,@content,@type,@burn,@remindedAt,@createdAt,@sh,@title,@tags,@meta,@is,@path)
+            VALUES (@uid,COALESCE((SELECT id FROM item WHERE user_id = @uid AND source_hash = @sh LIMIT 1),@id),@content,@type,@burn,@remindedAt,@createdAt,@sh,@title,@tags,@meta,@is,@path)
             ON CONFLICT(user_id,id) DO UPDATE SET
               content = excluded.content, source_hash = excluded.source_hash,
               title = COALESCE(COALESCE(json_extract(excluded.meta,'$.aiTitle'),json_extract(excluded.meta,'$.title')),
@@ -133,7 +133,7 @@ WHERE user_id = @uid AND id = @id;
     public void Insert(Item item)
     {
         using var con = Db.Open();
-        var cmd = new SqliteCommand("""
+        using var cmd = new SqliteCommand("""
             INSERT INTO item (user_id,id,content,type,burn_after_reading,reminded_at,created_at,source_hash,title,tags,meta,index_status,path)
             VALUES (@uid,@id,@content,@type,@burn,@remindedAt,@createdAt,@sh,@title,@tags,@meta,@is,@path)
             """, con);

@@ -92,6 +92,7 @@ CREATE TABLE sync_tombstone (item_id TEXT PRIMARY KEY, deleted_at TEXT NOT NULL)
 INSERT INTO item (id, content, type, created_at) VALUES ('z', 'zzz', 'text', '2024-01-01');
 INSERT INTO item (id, content, type, created_at, source_hash, tags) VALUES ('a', 'hello world', 'text', '2024-01-02T03:04:05.000000Z', 'h-a', '["x"]');
 DELETE FROM item WHERE id = 'z';
+INSERT INTO item (id, content, type, created_at) VALUES ('n', 'n', 'note', '2024-01-02'), ('r', '[!NOTE] a\nb', 'reference', '2024-01-02');
 INSERT INTO note (id, content, created_at) VALUES ('n1', 'note', '2024-01-02T03:04:05.000000Z');
 INSERT INTO file (id, original_filename, stored_filename, size, created_at, index_status) VALUES ('f1', 'a.txt', 's.txt', 3, '2024-01-02', 'indexing');
 INSERT INTO meeting (id, created_at_iso, duration_ms, segments_json) VALUES ('m1', '2024-01-02', 10, '[]');
@@ -131,6 +132,7 @@ INSERT INTO sync_tombstone (item_id, deleted_at) VALUES ('gone', '2024-01-02T00:
         var a = repo.Get("a")!;
         Assert.Equal(("hello world", "h-a", "x"), (a.Content, a.SourceHash, a.Tags!.Single()));
         Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5, DateTimeKind.Utc), a.CreatedAt);
+        Assert.Equal(("file", "a\nb"), (repo.Get("r")!.Type, repo.Get("r")!.Content));
         Assert.Equal("", Scalar("SELECT user_id FROM note WHERE id = 'n1';"));
         Assert.Equal(7L, Scalar("SELECT seq FROM sync_cursor WHERE kind = 'item';"));
         Assert.Equal("tok", new SyncStore(dir).GetSetting("sync_token"));
@@ -159,6 +161,10 @@ INSERT INTO sync_tombstone (item_id, deleted_at) VALUES ('gone', '2024-01-02T00:
         Assert.Throws<SqliteException>(() => repo.Insert(new Item { Id = "x", Content = "v3", Type = "text" }));
         Assert.Throws<SqliteException>(() => repo.UpsertBySource(new Item { Id = "x", Content = "v3", Type = "text" }));
         Assert.Equal("v2", repo.Get("x")!.Content);
+
+        // A fresh id with a stored hash updates the row that holds the hash.
+        repo.UpsertBySource(new Item { Id = "y", Content = "v4", Type = "text", SourceHash = "h2" });
+        Assert.Equal(("v4", 1L), (repo.Get("x")!.Content, Scalar("SELECT COUNT(*) FROM item;")));
     }
 
     [Fact]
