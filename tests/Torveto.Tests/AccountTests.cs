@@ -20,6 +20,7 @@ public sealed class AccountTests : IDisposable
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "torveto-account-" + Guid.NewGuid().ToString("N"));
     private readonly HttpListener _peer = new();
     private readonly AppConfig _config = App.Config;
+    private int _asked;
 
     public AccountTests()
     {
@@ -56,7 +57,7 @@ public sealed class AccountTests : IDisposable
         Assert.True(done());
     }
 
-    /// <summary>An account service on loopback: a live token is refreshed for an hour, a dead one answers token_expired.</summary>
+    /// <summary>An account service on loopback: after 300 ms a live token is refreshed for an hour, a dead one answers token_expired.</summary>
     private void StartRefreshPeer()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -72,6 +73,8 @@ public sealed class AccountTests : IDisposable
             {
                 var ctx = await _peer.GetContextAsync();
                 var token = (string?)JsonNode.Parse(ctx.Request.InputStream)!["token"] ?? "";
+                Interlocked.Increment(ref _asked);
+                await Task.Delay(300);
                 var cred = CloudApi.VerifySessionToken(token);
                 var answer = cred == null ? new JsonObject { ["error"] = "token_expired" } : new JsonObject { ["token"] = Token(cred.Sub, 3600) };
                 await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(answer.ToJsonString()));
@@ -118,8 +121,32 @@ public sealed class AccountTests : IDisposable
         Accept("u1", 1);
         Thread.Sleep(1500);
         AuthService.RefreshSessionInBackground();
-        Until(() => AuthService.CurrentUserId == null);
-        Assert.False(File.Exists(SessionFile));
+        // Logout clears the user id before it deletes the file, so both are awaited.
+        Until(() => AuthService.CurrentUserId == null && !File.Exists(SessionFile));
+    }
+
+    [Fact]
+    public void LogoutWhileARefreshIsOutStaysSignedOut()
+    {
+        StartRefreshPeer();
+        Accept("u1");
+        AuthService.RefreshSessionInBackground();
+        Until(() => _asked > 0);
+        AuthService.Logout();
+        Thread.Sleep(1000);
+        Assert.Null(AuthService.SyncToken);
+    }
+
+    [Fact]
+    public void LogoutRaisesSessionChanged()
+    {
+        Accept("u1");
+        var changes = 0;
+        Action count = () => changes++;
+        AuthService.SessionChanged += count;
+        AuthService.Logout();
+        AuthService.SessionChanged -= count;
+        Assert.Equal(1, changes);
     }
 
     [Fact]

@@ -320,12 +320,19 @@ public static partial class AuthService
             // The old expiry is captured first so a response without ExpiresAt keeps it.
             var expires = SessionExpiresAt;
             // This reads SyncToken again after the null check; a Logout in between can change it.
-            var r = await CloudApi.RefreshAsync(SyncToken);
+            var sent = SyncToken;
+            var r = await CloudApi.RefreshAsync(sent);
             if (r.Ok)
             {
-                SyncToken = r.Token;
-                SessionExpiresAt = r.ExpiresAt ?? expires;
-                lock (Gate) { try { SaveSession(); } catch (Exception ex) { _ = ex; } }
+                lock (Gate)
+                {
+                    // A Logout or another login while the request was out replaced the token; the
+                    // answer then belongs to no current session.
+                    if (SyncToken != sent) return;
+                    SyncToken = r.Token;
+                    SessionExpiresAt = r.ExpiresAt ?? expires;
+                    try { SaveSession(); } catch (Exception ex) { _ = ex; }
+                }
             }
             else
             {
@@ -381,6 +388,7 @@ public static partial class AuthService
         }
         // Runs outside the lock, after the session state is already gone.
         CloudApi.ClearClosed();
+        SessionChanged?.Invoke();
     }
 
     /// <summary>
