@@ -184,9 +184,12 @@ public sealed class SyncTests : IDisposable
     public async Task Profile_WithAnOlderSeq_IsIgnored()
     {
         _memory.SaveProfile(new Memory.Profile { UpdatedAtSeq = 5, UserLetter = "A" });
-        _answer = n => (200, n == 0
-            ? """{"profile":{"updated_at_seq":3,"user_letter":"B","setting":{"timezoneOffset":"+08:00"}}}"""
-            : """{"profile":{"updated_at_seq":6,"user_letter":"C","setting":{"timezoneOffset":"+08:00"}}}""");
+        _answer = n => (200, n switch
+        {
+            0 => """{"profile":{"updated_at_seq":3,"user_letter":"B","setting":{"timezoneOffset":"+08:00"}}}""",
+            1 => """{"profile":{"updated_at_seq":6,"user_letter":"C","setting":{"timezoneOffset":"+08:00"}}}""",
+            _ => """{"profile":{"updated_at_seq":7,"user_letter":"D","setting":{"timezoneOffset":"+09:00"},"learned_patterns_json":"[\"p\"]"}}""",
+        });
 
         await Client().SyncNowAsync();
         Assert.Equal("A", _memory.GetProfile().UserLetter);
@@ -194,6 +197,10 @@ public sealed class SyncTests : IDisposable
 
         var profile = _memory.GetProfile();
         Assert.Equal(("C", 6L, 480), (profile.UserLetter, profile.UpdatedAtSeq, profile.TzOffset));
+        // With learned patterns the incoming letter and timezone are kept too.
+        await Client().SyncNowAsync();
+        profile = _memory.GetProfile();
+        Assert.Equal(("D", 7L, 540), (profile.UserLetter, profile.UpdatedAtSeq, profile.TzOffset));
     }
 
     [Fact]

@@ -211,9 +211,9 @@ public sealed partial class SyncService
     /// </summary>
     private async Task<WireResponse?> PostSyncAsync(WireRequest body, CancellationToken ct)
     {
-        // With an injected endpoint the stored settings are ignored, so the properties' trimming
-        // of a trailing "/api/sync" does not apply to it.
-        var (baseUrl, token) = _endpoint is null ? (BaseUrl, Token) : (_endpoint.BaseUrl, _endpoint.Token);
+        // The properties take an injected endpoint before the stored settings, and trim a trailing
+        // "/api/sync" from either.
+        var (baseUrl, token) = (BaseUrl, Token);
         try
         {
             using var req = new HttpRequestMessage(HttpMethod.Post,
@@ -228,7 +228,7 @@ public sealed partial class SyncService
             }
             // The error text carries at most 160 characters of the response body; for example a
             // 1,000-character HTML error page is cut to its first 160.
-            LastError = BuildTorvetoError("token_missing", $"http_{(int)resp.StatusCode}") + " · " + raw[..Math.Min(raw.Length, 160)];
+            LastError = BuildTorvetoError(resp.StatusCode == HttpStatusCode.Unauthorized ? "token_missing" : "http", $"http_{(int)resp.StatusCode}") + " · " + raw[..Math.Min(raw.Length, 160)];
             return null;
         }
         catch (OperationCanceledException)
