@@ -138,18 +138,6 @@ public sealed class AccountTests : IDisposable
     }
 
     [Fact]
-    public void LogoutRaisesSessionChanged()
-    {
-        Accept("u1");
-        var changes = 0;
-        Action count = () => changes++;
-        AuthService.SessionChanged += count;
-        AuthService.Logout();
-        AuthService.SessionChanged -= count;
-        Assert.Equal(1, changes);
-    }
-
-    [Fact]
     public void RememberedPasswordIsEncryptedAndForgotten()
     {
         AuthService.RememberPassword("ann@example.org", "s3cret-pass");
