@@ -205,6 +205,8 @@ public sealed class MeetingTests
             await Until(() => (string?)Last()["savedPath"] is { } id && !saved.Contains(id));
             saved.Add((string)Last()["savedPath"]!);
             Assert.Equal("- 整理纪要", (string?)Last()["summaryText"]);
+            // A short sentence merges into the line before it: one line per segment.
+            Assert.Equal((int)Last()["segments"]!, ((string)Last()["transcript"]!).Split('\n', StringSplitOptions.RemoveEmptyEntries).Length);
         }
 
         using var con = Torveto.Data.Db.Open();
@@ -215,8 +217,8 @@ public sealed class MeetingTests
             return (string)cmd.ExecuteScalar()!;
         }
         var (first, second) = (Transcript(saved[0]), Transcript(saved[1]));
-        // Three sentences, the short fourth merged into the third's line.
-        Assert.All([first, second], text => Assert.Equal(3, text.Split('\n').Count(line => line.Contains("共8044字节"))));
+        Assert.Contains("共8044字节", first);
+        Assert.Contains("共8044字节", second);
         Assert.False(second.StartsWith(first));
     }
 
