@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using Torveto.Services;
 using Torveto.Services.Collector;
 using Torveto.Services.Reminder;
@@ -12,15 +11,15 @@ namespace Torveto;
 
 /// <summary>全局单例容器：启动时装配的服务都从这里取。</summary>
 public static class App {
-    public static string DataDir { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
-    public static AppConfig Config { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
-    public static MemoryService Memory { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
-    public static SearchService Search { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
-    public static CollectorService Collector { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
-    public static LocalApi Api { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
-    public static SyncService Sync { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
-    public static ReminderService Reminder { get; [MethodImpl(MethodImplOptions.NoInlining)] set; } = null!;
-    public static Action<ReminderService, IReadOnlyList<ReminderGroup>>? PresentReminder { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
+    public static string DataDir { get; set; } = null!;
+    public static AppConfig Config { get; set; } = null!;
+    public static MemoryService Memory { get; set; } = null!;
+    public static SearchService Search { get; set; } = null!;
+    public static CollectorService Collector { get; set; } = null!;
+    public static LocalApi Api { get; set; } = null!;
+    public static SyncService Sync { get; set; } = null!;
+    public static ReminderService Reminder { get; set; } = null!;
+    public static Action<ReminderService, IReadOnlyList<ReminderGroup>>? PresentReminder { get; set; }
     public static List<IMessageSource> Sources { get; set; } = new();
     public static EventBus EventBus { get; } = new();
     public static SyncPeer? ConnectedPeer { get; set; }
@@ -35,16 +34,14 @@ public static class App {
         new Torveto.Services.Meeting.RotatingStreamingSpeechToText(Config, "", TimeSpan.FromMinutes(25));
 
     /// <summary>WebView 是否已 Navigate 到后端 Origin（启动页据此结束轮询）。</summary>
-    public static bool UiReady { get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
+    public static bool UiReady { get; set; }
 
     private static string? _logPath;
     private static readonly object _logGate = new();
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SetLogPath(string path) => _logPath = path;
 
     /// <summary>写诊断日志。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void LogInfo(string msg) {
         try {
             var line = $"{DateTime.UtcNow:O} {msg}";
@@ -58,7 +55,6 @@ public static class App {
     }
 
     /// <summary>桥调用：从系统通知按钮标记已读（在主线程上同步执行）。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void MarkReminderDone(string itemId) {
         void Run() {
             try { Reminder.Complete(itemId); LogInfo($"notify action read item={itemId}"); }
@@ -69,7 +65,6 @@ public static class App {
     }
 
     /// <summary>桥调用：推迟所有待办提醒，避免稍后再次弹同一条提醒。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SnoozeAllReminders(int minutes) {
         void Run() {
             try { LogInfo($"notify action snooze minutes={Reminder.SnoozeAll("peek", minutes)}"); }
@@ -79,7 +74,6 @@ public static class App {
         else NSThread.MainThread.InvokeOnMainThread(Run);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RefreshSources() {
         var all = new Torveto.Data.Repositories.SourceRepository().GetAll();
         string[] wanted;
@@ -97,10 +91,5 @@ public static class App {
         if (!string.IsNullOrEmpty(Config.SmsFolder)) sources.Add(new LocalFileQueueSmsSource(Config.SmsFolder, Config.SmsDeleteAfterProcess));
         App.Sources = sources;
         Collector.SetSources(App.Sources);
-    }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    static App()
-    {
     }
 }

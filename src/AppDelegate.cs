@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Foundation;
 using UIKit;
 
@@ -13,7 +12,6 @@ public class AppDelegate : UIApplicationDelegate {
         return true;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DidDiscardSceneSessions(UIApplication application, NSSet<UISceneSession> sceneSessions) {
     }
 }

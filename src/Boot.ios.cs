@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Torveto.Data;
@@ -19,25 +18,22 @@ namespace Torveto;
 
 /// <summary>iOS 原生启动：后端在进程内运行，WKWebView 访问 localhost。</summary>
 public static partial class BootiOS {
-    public static string Origin { get; [MethodImpl(MethodImplOptions.NoInlining)] private set; } = WebServer.OriginFor(WebServer.BackendPort);
-    public static bool Ready { get; [MethodImpl(MethodImplOptions.NoInlining)] private set; } = false;
-    public static string LastError { get; [MethodImpl(MethodImplOptions.NoInlining)] private set; } = "";
+    public static string Origin { get; private set; } = WebServer.OriginFor(WebServer.BackendPort);
+    public static bool Ready { get; private set; } = false;
+    public static string LastError { get; private set; } = "";
     private static WebServer? _server;
     private static readonly object _gate = new();
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Start() {
         lock (_gate) { if (Ready || _server is not null) return; }
         Task.Run(RunCore);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Run() {
         lock (_gate) { if (Ready || _server is not null) return; }
         RunCore();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void RunCore() {
         try {
             App.DataDir = FileBackup.DataDirFor(AppEnv.IosPlatform.ResolveDataRoot());
@@ -95,13 +91,10 @@ public static partial class BootiOS {
         }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void OnForeground() { }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void OnBackground() { }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Shutdown() { }
 
     static BootiOS() {

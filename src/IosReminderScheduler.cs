@@ -16,8 +16,7 @@ public static class IosReminderScheduler
     [System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage(
         "Trimming",
         "IL2026:RequiresUnreferencedCode",
-        Justification = "NoInlining keeps the lambda-triggered SafeReconcile call inside its own method; the static constructor is already AOT/trim-safe.")]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        Justification = "The timer's lambda only calls SafeReconcile; the static constructor is already AOT/trim-safe.")]
     public static void Start()
     {
         // Start and Stop share this lock, so a Start racing a Stop cannot leave a second timer
@@ -34,7 +33,6 @@ public static class IosReminderScheduler
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void Stop()
     {
         lock (_gate)
@@ -44,7 +42,6 @@ public static class IosReminderScheduler
         }
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static void SafeReconcile()
     {
         // Exceptions end here so a failing store read cannot tear down the timer thread or the
@@ -57,7 +54,6 @@ public static class IosReminderScheduler
         "Trimming",
         "IL2026:RequiresUnreferencedCode",
         Justification = "Full app; ReminderStore.ListAll reflection is preserved.")]
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void Reconcile()
     {
         // Without notification permission nothing is scheduled or removed, so pending

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using CoreGraphics;
 using Foundation;
 using UIKit;
@@ -29,14 +28,12 @@ public sealed class MacIslandController : IDisposable
     /// </summary>
     private NSTimer? _hideTimer;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Install()
     {
         // A second Install keeps the panel that is already there.
         _instance ??= new MacIslandController();
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private MacIslandController()
     {
         _window = new UIWindow(new CGRect(0, 0, 360, 72)) { Hidden = true, BackgroundColor = UIColor.SecondarySystemBackground };
@@ -52,14 +49,12 @@ public sealed class MacIslandController : IDisposable
         AppEvents.SyncStateChanged += OnSync;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Position()
     {
         // Centred at the top of the 390-point screen, below the status bar.
         _window!.Frame = new CGRect((390 - 360) / 2.0, 12, 360, 72);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnItem(string title, string id)
     {
         // Events come from the collector and sync threads; the panel is UIKit, so it is updated on
@@ -71,7 +66,6 @@ public sealed class MacIslandController : IDisposable
         });
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnSync(bool syncing, string detail)
     {
         NSThread.MainThread.BeginInvokeOnMainThread(() =>
@@ -81,7 +75,6 @@ public sealed class MacIslandController : IDisposable
         });
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void Show(string title, string subtitle, int seconds)
     {
         _title!.Text = title;
@@ -92,7 +85,6 @@ public sealed class MacIslandController : IDisposable
         _hideTimer = NSTimer.CreateScheduledTimer(seconds, OnHideTimer);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Dispose()
     {
         AppEvents.ItemIngested -= OnItem;
@@ -104,7 +96,6 @@ public sealed class MacIslandController : IDisposable
         if (ReferenceEquals(_instance, this)) _instance = null;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnHideTimer(NSTimer timer)
     {
         if (!ReferenceEquals(timer, _hideTimer)) return;

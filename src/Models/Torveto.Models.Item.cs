@@ -5,7 +5,6 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
-using System.Runtime.CompilerServices;
 
 namespace Torveto.Models;
 
@@ -20,7 +19,6 @@ public class Item
     public string? Id
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -30,7 +28,6 @@ public class Item
     public string? Title
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -40,7 +37,6 @@ public class Item
     public string? Content
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -50,7 +46,6 @@ public class Item
     public string? Summary
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -63,7 +58,6 @@ public class Item
     public List<string>? Tags
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -73,7 +67,6 @@ public class Item
     public List<string>? People
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -83,7 +76,6 @@ public class Item
     public string? EventDate
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -93,7 +85,6 @@ public class Item
     public string? Todo
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -103,7 +94,6 @@ public class Item
     public string? FileName
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -113,7 +103,6 @@ public class Item
     public string? StoredName
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -123,7 +112,6 @@ public class Item
     public string? MimeType
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -133,7 +121,6 @@ public class Item
     public string? Status
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -143,7 +130,6 @@ public class Item
     public string? ContentType
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -153,7 +139,6 @@ public class Item
     public string? SourceType
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -163,7 +148,6 @@ public class Item
     public string? IndexStatus
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -177,7 +161,6 @@ public class Item
     public DateTime? IndexedAt
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -187,7 +170,6 @@ public class Item
     public string? IndexError
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -201,7 +183,6 @@ public class Item
     public DateTime CreatedAt
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -211,7 +192,6 @@ public class Item
     public DateTime UpdatedAt
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -221,7 +201,6 @@ public class Item
     public string? Origin
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -231,7 +210,6 @@ public class Item
     public string? SourceId
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -241,7 +219,6 @@ public class Item
     public string? UserId
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -253,7 +230,6 @@ public class Item
     /// </summary>
     public bool HasFile
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         get => !string.IsNullOrEmpty(StoredName) || !string.IsNullOrEmpty(FilePath);
     }
 
@@ -262,7 +238,6 @@ public class Item
     /// </summary>
     public string? SearchText
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         get => string.Join("\n", new[] { Title, Summary, Content, Tags is null ? null : string.Join(" ", Tags) }
             .Where(s => !string.IsNullOrWhiteSpace(s))) is { Length: > 0 } text ? text : null;
     }
@@ -330,7 +305,6 @@ public class Item
         "title", "tags", "indexStatus", "indexError", "path", "done", "userId", "hasFile", "searchText",
     };
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public Item()
     {
         // The index_status column is NOT NULL and starts at 'pending'.
@@ -342,7 +316,6 @@ public class Item
     /// Static constructor runs once, before the first use of Item, so ListJson is ready before any
     /// instance needs it.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     static Item()
     {
         ListJson = new JsonSerializerOptions

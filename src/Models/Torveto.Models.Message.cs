@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using System.Runtime.CompilerServices;
 
 namespace Torveto.Models;
 
@@ -15,7 +14,6 @@ public class CollectedMessage
     public string Id
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -26,7 +24,6 @@ public class CollectedMessage
     public MessageType Type
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -37,7 +34,6 @@ public class CollectedMessage
     public string Source
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -51,7 +47,6 @@ public class CollectedMessage
     public string? SourceId
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -62,7 +57,6 @@ public class CollectedMessage
     public string From
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -73,7 +67,6 @@ public class CollectedMessage
     public string To
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -87,7 +80,6 @@ public class CollectedMessage
     public string? Subject
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -98,7 +90,6 @@ public class CollectedMessage
     public string Body
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -113,7 +104,6 @@ public class CollectedMessage
     public DateTimeOffset OccurredAt
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -128,7 +118,6 @@ public class CollectedMessage
     public DateTimeOffset CollectedAt
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -139,7 +128,6 @@ public class CollectedMessage
     public MessageStatus Status
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -150,7 +138,6 @@ public class CollectedMessage
     public List<string> Attachments
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -161,7 +148,6 @@ public class CollectedMessage
     public MessageCategory Category
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -172,7 +158,6 @@ public class CollectedMessage
     public List<string> Tags
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -186,7 +171,6 @@ public class CollectedMessage
     public Dictionary<string, List<string>> Entities
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -197,7 +181,6 @@ public class CollectedMessage
     public Dictionary<string, string> Metadata
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -228,7 +211,6 @@ public class CollectedMessage
     [JsonIgnore]
     public string Author { get => From; set => From = value; }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public CollectedMessage()
     {
         Id = Source = From = To = Body = "";
@@ -248,7 +230,6 @@ public class AnalysisResult
     public MessageCategory Category
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -262,7 +243,6 @@ public class AnalysisResult
     public double Confidence
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -272,7 +252,6 @@ public class AnalysisResult
     public List<string> Tags
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -282,7 +261,6 @@ public class AnalysisResult
     public Dictionary<string, List<string>> Entities
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -294,7 +272,6 @@ public class AnalysisResult
     /// </summary>
     public Dictionary<string, List<string>> RuleBasedExtraction { get; set; } = new();
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public AnalysisResult()
     {
         Tags = new();

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace Torveto.Models;
 
@@ -14,7 +13,6 @@ public class RecordRelation
     public string RelationId
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -24,7 +22,6 @@ public class RecordRelation
     public string? UserId
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -38,7 +35,6 @@ public class RecordRelation
     public string FromRecordId
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -48,7 +44,6 @@ public class RecordRelation
     public string ToRecordId
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -60,7 +55,6 @@ public class RecordRelation
     {
         get;
         // Values are expected to be one of the RelationTypes constants.
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -70,7 +64,6 @@ public class RecordRelation
     public string? ProjectId
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -80,7 +73,6 @@ public class RecordRelation
     public string? EventId
     {
         get => _eventId;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             _eventId = value;
@@ -90,7 +82,6 @@ public class RecordRelation
     public DateTime CreatedAt
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -100,7 +91,6 @@ public class RecordRelation
     public DateTime UpdatedAt
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -110,7 +100,6 @@ public class RecordRelation
     public DateTime? DeletedAt
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         set
         {
             field = value;
@@ -133,7 +122,6 @@ public class RecordRelation
 
     public bool Deleted { get; set; }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public RecordRelation()
     {
         RelationId = FromRecordId = ToRecordId = RelationType = "";
@@ -162,7 +150,6 @@ public static class RelationTypes
     /// </summary>
     public static readonly string[] All;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     static RelationTypes()
     {
         All = new[] { RelatedTo, DerivedFrom, Continues, Contradicts, BelongsTo };

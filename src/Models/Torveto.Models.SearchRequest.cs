@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace Torveto.Models;
 
@@ -26,14 +25,12 @@ public sealed record SearchFilters
     /// </summary>
     private Type EqualityContract
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         get => typeof(SearchFilters);
     }
 
     public DateTime? From
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
             field = value;
@@ -43,7 +40,6 @@ public sealed record SearchFilters
     public DateTime? To
     {
         get;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
             field = value;
@@ -53,7 +49,6 @@ public sealed record SearchFilters
     public string? ContentType
     {
         get => _contentType;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
             _contentType = value;
@@ -63,7 +58,6 @@ public sealed record SearchFilters
     public string? SourceType
     {
         get => _sourceType;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
             _sourceType = value;
@@ -73,7 +67,6 @@ public sealed record SearchFilters
     public string? Tag
     {
         get => _tag;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
             _tag = value;
@@ -83,7 +76,6 @@ public sealed record SearchFilters
     public bool TodoOnly
     {
         get => _todoOnly;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
             _todoOnly = value;
@@ -93,7 +85,6 @@ public sealed record SearchFilters
     public string? ProjectId
     {
         get => _projectId;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
             _projectId = value;
@@ -103,7 +94,6 @@ public sealed record SearchFilters
     public string? EventId
     {
         get => _eventId;
-        [MethodImpl(MethodImplOptions.NoInlining)]
         init
         {
             _eventId = value;
@@ -116,12 +106,10 @@ public sealed record SearchFilters
     /// </summary>
     public bool IsEmpty
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         get => From is null && To is null && string.IsNullOrEmpty(ContentType) && string.IsNullOrEmpty(SourceType)
             && string.IsNullOrEmpty(Tag) && !TodoOnly && string.IsNullOrEmpty(ProjectId) && string.IsNullOrEmpty(EventId);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public SearchFilters(DateTime? From = default, DateTime? To = default, string? ContentType = default, string? SourceType = default, string? Tag = default, bool TodoOnly = false, string? ProjectId = default, string? EventId = default)
     {
         this.From = From;
@@ -138,7 +126,6 @@ public sealed record SearchFilters
     /// Copy constructor used by with expressions; every field copied here keeps its value in the
     /// copy.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private SearchFilters(SearchFilters original)
     {
         From = original.From;
@@ -155,7 +142,6 @@ public sealed record SearchFilters
     /// Parameter order matches the constructor, so positional patterns must list the eight values
     /// in that same order.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Deconstruct(out DateTime? From, out DateTime? To, out string? ContentType, out string? SourceType, out string? Tag, out bool TodoOnly, out string? ProjectId, out string? EventId)
     {
         From = this.From;

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using BackgroundTasks;
 using Foundation;
 using Torveto;
@@ -15,9 +14,8 @@ namespace Torveto.Services;
 public static class IosBackgroundRefresh {
     public const string TaskIdentifier = "com.torveto.recollect.refresh";
 
-    public static string LastRegisterResult { get; [MethodImpl(MethodImplOptions.NoInlining)] private set; } = "";
+    public static string LastRegisterResult { get; private set; } = "";
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Register() {
         bool ok = false;
         try {
@@ -31,7 +29,6 @@ public static class IosBackgroundRefresh {
         App.LogInfo($"iOS backgroundInline bgRegister {TaskIdentifier} -> {LastRegisterResult}");
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Schedule() {
         try {
             var request = new BGAppRefreshTaskRequest(TaskIdentifier) {
@@ -45,7 +42,6 @@ public static class IosBackgroundRefresh {
         catch (Exception ex) { App.LogInfo($"iOS BGAppRefreshTask submit exception: {ex.Message}"); }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void Handle(BGAppRefreshTask task) {
         if (task is null) {
             App.LogInfo("iOS BGAppRefreshTask wake but task unavailable");

@@ -7,11 +7,9 @@ public static partial class IosKeychain {
     const string DeviceIdAccount = "device_id";
 
     /// <summary>设备 id 存在 Keychain 里，重装 app 也不变；第一次读时生成。Keychain 不可用时抛出。</summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static string GetOrCreateDeviceId() => GetOrCreate(DeviceIdAccount, () => Guid.NewGuid().ToString("N"));
 
     /// <summary>account 的值；第一次读时用 make 生成并写入。Keychain 不可用或写入失败时抛出。</summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static string GetOrCreate(string account, Func<string> make) {
         if (_unavailable) throw new InvalidOperationException("keychain unavailable");
         var existing = Get(account);
@@ -22,7 +20,6 @@ public static partial class IosKeychain {
         return id;
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static string? Get(string account) {
         if (_unavailable) return null;
         try {
@@ -37,7 +34,6 @@ public static partial class IosKeychain {
     }
 
     /// <summary>写入（先删旧值）；失败时返回带状态码的 NSError。</summary>
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static NSError? Set(string account, string value) {
         var q = new SecRecord(SecKind.GenericPassword) {
             Service = Service,
@@ -52,7 +48,6 @@ public static partial class IosKeychain {
         return status == SecStatusCode.Success ? null : new NSError(new NSString("TorvetoKeychain"), (nint)(int)status);
     }
 
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static void LogError(string what, Exception ex) =>
         App.LogInfo($"iOS ios.keychain {what} failed: {ex.Message}");
 }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Foundation;
 using Security;
 
@@ -12,7 +11,6 @@ public static partial class IosKeychain {
     static bool _unavailable;
 
     /// <summary>探测 Keychain 是否可用。发现一次失败后标记为不可用，之后所有 Get/Set/Delete 直接跳过。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void SelfTest() {
         if (_unavailable) return;
         try {
@@ -31,14 +29,12 @@ public static partial class IosKeychain {
         }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void MarkUnavailable() {
         if (_unavailable) return;
         _unavailable = true;
         App.LogInfo("iOS ios.keychain unavailable: entitlement error");
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Delete(string account) {
         if (_unavailable) return;
         try {

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using UserNotifications;
 using Foundation;
 using Torveto.Data;
@@ -28,7 +27,6 @@ public static partial class IosNotifications {
 
     /// <summary>App 一启动就调用一次：设置通知中心代理（之后 app 在前台时一样弹横幅，否则系统默认吞掉前台通知）
     /// 并读一次现有授权状态上报给 UI。真触发授权弹窗只在 RequestAuthorization 里做一次。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void Bootstrap() {
         try {
             _delegate ??= new IosNotificationDelegate();
@@ -41,7 +39,6 @@ public static partial class IosNotifications {
     }
 
     /// <summary>用户第一次开“推送提醒”开关时调用：申请授权（.Denied 时系统会直接返回而不再弹窗）。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RequestAuthorization() {
         if (Interlocked.Exchange(ref _authRequested, 1) == 1) return;
         try {
@@ -57,12 +54,10 @@ public static partial class IosNotifications {
         catch (Exception ex) { App.LogInfo($"Notifications request auth failed: {ex.Message}"); }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RunSelfTest() {
     }
 
     /// <summary>注册锁屏/下拉可用的动作按钮（标记已读、推迟 3 分钟）。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void RegisterCategories() {
         try {
             var done = UNNotificationAction.FromIdentifier(ActionDone, "标记已读", UNNotificationActionOptions.None);
@@ -75,7 +70,6 @@ public static partial class IosNotifications {
     }
 
     /// <summary>把待办分组转成本地通知计划，交给 ReplaceScheduled 整表重建。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ShowReminder(ReminderService svc, IReadOnlyList<ReminderGroup> groups) {
         try {
             if (!HasPermission || !groups.SelectMany(g => g.Items).Any()) return;
@@ -100,7 +94,6 @@ public static partial class IosNotifications {
 
     /// <summary>整表重建一次 pending 通知集合：先取消所有旧的 prefix（默认 torveto-rem-）通知，
     /// 再按现在的 plans 全量重排。plans 为空表示没有待办，旧通知会被全部清掉。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ReplaceScheduled(IReadOnlyList<(string Id, string Pid, string Title, DateTime Trigger)> plans, string prefix = ScheduledPrefix) {
         try {
             if (plans.Count == 0 && Interlocked.Exchange(ref _reconciling, 1) == 1) return;
@@ -131,7 +124,6 @@ public static partial class IosNotifications {
     }
 
     /// <summary>把所有已送达但尚未清掉的 torveto-rem-* 通知数量记一条日志。</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void LogDelivered() {
         try {
             UNUserNotificationCenter.Current.GetDeliveredNotifications(list => {
@@ -142,7 +134,6 @@ public static partial class IosNotifications {
         catch { }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public static void CancelAllScheduled() {
         try {
             var center = UNUserNotificationCenter.Current;

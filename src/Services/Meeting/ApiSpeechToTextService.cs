@@ -1,5 +1,4 @@
 using System.Net.WebSockets;
-using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace Torveto.Services.Meeting;
@@ -17,7 +16,6 @@ public partial class ApiSpeechToTextService : ISpeechToTextService
     private const int MinPeak = 800;
     private const int RequiredSampleRate = 16000;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public ApiSpeechToTextService(AppConfig config, string model = "")
     {
         _config = config;
@@ -73,7 +71,6 @@ public partial class ApiSpeechToTextService : ISpeechToTextService
         throw new WebSocketException("识别服务在 task-finished 之前关闭了连接");
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void SaveFailureDiagnostics(byte[] wavAudio, int code, string body)
     {
         try
@@ -89,7 +86,6 @@ public partial class ApiSpeechToTextService : ISpeechToTextService
         catch { /* diagnostics failure does not affect the main flow */ }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private static void Analyze(byte[] wav, out double seconds, out int peak, out int rms, out int sampleRate)
     {
         // Assumes a canonical 44-byte header with 16-bit PCM samples.

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 
 namespace Torveto.Services.Meeting;
 
@@ -35,7 +34,6 @@ public sealed partial class RotatingStreamingSpeechToText : IStreamingSpeechToTe
     /// <summary>错误，透传自当前会话。</summary>
     public event Action<Exception>? Error;
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public RotatingStreamingSpeechToText(AppConfig config, string model = "", TimeSpan? rotateAfter = null)
     {
         _config = config;
@@ -121,7 +119,6 @@ public sealed partial class RotatingStreamingSpeechToText : IStreamingSpeechToTe
         catch (Exception ex) { OnInnerError(ex); }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Push(byte[] pcm)
     {
         // Push only enqueues under the lock and never touches the inner session, so pushing audio
@@ -133,13 +130,10 @@ public sealed partial class RotatingStreamingSpeechToText : IStreamingSpeechToTe
     /// Inner events are forwarded through these handlers so subscribers attach once to this wrapper
     /// and keep receiving events after sessions are replaced.
     /// </summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnInnerPartial(string text) => PartialText?.Invoke(text);
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnInnerSentence(TranscriptSegment seg) => SentenceFinalized?.Invoke(seg);
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnInnerError(Exception ex) => Error?.Invoke(ex);
 
     /// <summary>
