@@ -1,4 +1,3 @@
-
 namespace Torveto.Services.Meeting;
 
 /// <summary>
