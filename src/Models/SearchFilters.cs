@@ -19,15 +19,6 @@ public sealed record SearchFilters
 
     private readonly string _eventId;
 
-    /// <summary>
-    /// Record equality checks this type as well as the values; the record is sealed, so no subtype
-    /// can change it.
-    /// </summary>
-    private Type EqualityContract
-    {
-        get => typeof(SearchFilters);
-    }
-
     public DateTime? From
     {
         get;
