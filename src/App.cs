@@ -26,7 +26,7 @@ public static class App {
     public static SyncPeer? OpenClawPeer { get; set; }
     public static Torveto.Data.RelationRepository Relations { get; } = new();
     /// <summary>数据库文件路径：SyncStore 与 MemoryService 打开的是同一个库。</summary>
-    public static string Backups => Path.Combine(DataDir, "torveto.db");
+    public static string DatabasePath => Path.Combine(DataDir, "torveto.db");
     public static MainViewController? MainController { get; set; }
     public static AiService Ai => Memory.Ai;
     public static Torveto.Services.Meeting.IAudioRecorder Recorder => new Torveto.Services.Meeting.IosAudioRecorder(Memory.Meeting);

@@ -53,7 +53,7 @@ public sealed class LocalApi
         // With the core active its token is shared; otherwise 24 random bytes give a fresh
         // 48-character lowercase hex token on each construction.
         _token = Torveto.Services.Core.TorvetoCore.IsActive ? Torveto.Services.Core.TorvetoCore.LocalToken : Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
-        _sync = new SyncStore(App.Backups);
+        _sync = new SyncStore(App.DatabasePath);
         LoadStaticFiles();
     }
 
