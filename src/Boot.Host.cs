@@ -34,7 +34,7 @@ public static partial class BootiOS {
     private static string BackendFilesDir() => Path.Combine(AppContext.BaseDirectory, "Content");
 }
 
-public static class FileBackup {
+public static class DataDirectory {
     /// <summary>数据根目录下 app 自己的数据目录（不存在时创建）。</summary>
     public static string DataDirFor(string root) {
         var dir = Path.Combine(root, "Torveto");

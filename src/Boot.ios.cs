@@ -36,7 +36,7 @@ public static partial class BootiOS {
 
     private static void RunCore() {
         try {
-            App.DataDir = FileBackup.DataDirFor(AppEnv.IosPlatform.ResolveDataRoot());
+            App.DataDir = DataDirectory.DataDirFor(AppEnv.IosPlatform.ResolveDataRoot());
             App.SetLogPath(Path.Combine(App.DataDir, "torveto-boot.log"));
             App.LogInfo($"iOS boot start pid={Environment.ProcessId}");
 
