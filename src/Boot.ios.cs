@@ -96,9 +96,6 @@ public static partial class BootiOS {
     public static void OnBackground() { }
 
     public static void Shutdown() { }
-
-    static BootiOS() {
-    }
 }
 
 /// <summary>JS → Native 通道。</summary>
