@@ -34,7 +34,7 @@ public static partial class AuthService
     }
 
     /// <summary>Scopes the repositories (and the collector) to the signed-in user.</summary>
-    private static void RefreshSk() => TorvetoDataPaths.Current = new(_dataDir, CurrentUserId);
+    private static void RefreshDataPaths() => TorvetoDataPaths.Current = new(_dataDir, CurrentUserId);
 
     /// <summary>Returns the text for the current interface language.</summary>
     private static string Pick(string zh, string en) =>

@@ -36,7 +36,7 @@ public static partial class AuthService
 
     // Runtime state. Exposed read-only and mutated only through Initialize /
     // AcceptCloudSession / Logout / RestoreSession.
-    public static string? CurrentUserId { get; private set { field = value; RefreshSk(); } }
+    public static string? CurrentUserId { get; private set { field = value; RefreshDataPaths(); } }
     /// <summary>
     /// Authentication means only that a user id is set; a local account counts too.
     /// </summary>
@@ -269,7 +269,7 @@ public static partial class AuthService
         // Raised outside the lock so handlers can call back into this service without blocking on
         // Gate.
         SessionChanged?.Invoke();
-        RefreshSk();
+        RefreshDataPaths();
     }
 
     /// <summary>
