@@ -436,7 +436,7 @@ public static partial class AuthService
     {
         // Only a signed-in cloud account claims items; a local or signed-out session does nothing.
         if (CurrentUserId == null || CurrentUserId == LocalUserId) return;
-        try { Torveto.Services.YMigrations.Run(); } catch { }
+        try { Torveto.Services.WorkspaceMigrations.Run(); } catch { }
         const string parent = "local::history";
         try
         {

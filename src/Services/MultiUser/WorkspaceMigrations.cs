@@ -5,7 +5,7 @@ namespace Torveto.Services;
 /// <summary>
 /// One-time workspace migrations for a signed-in cloud account.
 /// </summary>
-public static class YMigrations
+public static class WorkspaceMigrations
 {
     /// <summary>
     /// Moves the local (signed-out) workspace's items onto the signed-in account, then empties it,
