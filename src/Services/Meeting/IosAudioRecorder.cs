@@ -222,7 +222,7 @@ public sealed partial class IosAudioRecorder : IAudioRecorder, IDisposable, IStr
     {
         // The segment size in bytes is rate × seconds, e.g. 16000 × 30 = 480000. The minimum of 1
         // keeps GetRange and RemoveRange from seeing zero.
-        int bytesPerSecond = Math.Max(1, rate * _settings.SegmentDurationSeconds);
+        int segmentBytes = Math.Max(1, rate * _settings.SegmentDurationSeconds);
         if (_settings.SegmentDurationSeconds > 0)
         {
             lock (_bufferLock)
@@ -240,10 +240,10 @@ public sealed partial class IosAudioRecorder : IAudioRecorder, IDisposable, IStr
 
                 lock (_bufferLock)
                 {
-                    if (_buffer.Count >= bytesPerSecond)
+                    if (_buffer.Count >= segmentBytes)
                     {
-                        toEmit = new List<byte>(_buffer.GetRange(0, bytesPerSecond));
-                        _buffer.RemoveRange(0, bytesPerSecond);
+                        toEmit = new List<byte>(_buffer.GetRange(0, segmentBytes));
+                        _buffer.RemoveRange(0, segmentBytes);
                         oversize = _buffer.Count;
                         _segmentIndex++;
                         // The index is taken before the event fires, so segments are numbered 0,
@@ -255,7 +255,7 @@ public sealed partial class IosAudioRecorder : IAudioRecorder, IDisposable, IStr
                         // captured.
                         _segmentStart = DateTimeOffset.Now;
 
-                        MeetingLog.W($"Flushing segment #{_segmentIndex - 1} ({bytesPerSecond} bytes), remainingOversize={oversize}");
+                        MeetingLog.W($"Flushing segment #{_segmentIndex - 1} ({segmentBytes} bytes), remainingOversize={oversize}");
                     }
                 }
 
