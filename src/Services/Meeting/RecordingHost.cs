@@ -146,8 +146,7 @@ public sealed partial class RecordingHost : IAsyncDisposable
         MeetingNotesSession? session = null;
         try
         {
-            var torveto = App.Memory;
-            session = new MeetingNotesSession(torveto.Meeting, App.Ai);
+            session = new MeetingNotesSession(App.Memory.Meeting, App.Ai);
             session.TranscriptUpdated  += (s, t) => OnTranscript(s!, t);
             session.LiveTranscriptUpdated += (s, t) => OnLiveTranscript(s!, t);
             session.SummaryUpdated     += (s, m) => OnSummary(s!, m);
@@ -178,9 +177,8 @@ public sealed partial class RecordingHost : IAsyncDisposable
         try
         {
             var summary = await session.StopAsync(); // 等待最终纪要
-            var torveto = App.Memory;
 
-            _saved = torveto.SaveMeeting(new Torveto.Services.Memory.SavedMeeting
+            _saved = App.Memory.SaveMeeting(new Torveto.Services.Memory.SavedMeeting
             {
                 StartTime = _startedAt,
                 EndTime = DateTimeOffset.Now,
