@@ -476,8 +476,8 @@ public class MeetingNotesSession : IAsyncDisposable
         // detached.
         await StopAsync();
         _recorder.SegmentReady -= OnSegmentReady;
-        if (_streaming is IAsyncDisposable streamingDisposable)
-            await streamingDisposable.DisposeAsync();
+        if (_streaming != null)
+            await _streaming.DisposeAsync();
         lock (_queueLock)
             _audioQueue.Clear();
         _cts?.Dispose();
