@@ -239,12 +239,12 @@ public static partial class AuthService
         if (cred.Sub != userId)
             throw new InvalidOperationException("Session JWT does not match user_id");
         // Blank or whitespace values fall back: the username to the user id, the email to "".
-        string n(string? a, string b) => string.IsNullOrWhiteSpace(a) ? b : a!;
+        string NonBlankOr(string? value, string fallback) => string.IsNullOrWhiteSpace(value) ? fallback : value;
         var user = new User
         {
             Id = userId,
-            Username = n(username, userId),
-            Email = n(email, ""),
+            Username = NonBlankOr(username, userId),
+            Email = NonBlankOr(email, ""),
             PasswordHash = "",
             Salt = "",
             CreatedAt = DateTime.UtcNow
