@@ -151,7 +151,7 @@ public static partial class AuthService
             // Assigned even when the cloud session was refused above.
             SessionExpiresAt = sess.ExpiresAt;
         }
-        catch (Exception ex) { _ = ex; ClearRuntimeSession(); }
+        catch { ClearRuntimeSession(); }
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ public static partial class AuthService
                 if (File.Exists(path))
                     File.Delete(path);
             }
-            catch (Exception ex) { _ = ex; }
+            catch { }
             return;
         }
         s.Token = SyncToken;
@@ -219,7 +219,7 @@ public static partial class AuthService
             // Remote users have an empty hash here, so this is normally called with "".
             BlobCrypto.RestoreDeviceKeyIfNeeded(user.PasswordHash ?? "");
             try { Torveto.PersonalInfo.BlobMigration.MigrateDeviceUserBlobs(); }
-            catch (Exception ex) { _ = ex; }
+            catch { }
         }
     }
 
@@ -264,7 +264,7 @@ public static partial class AuthService
             SaveSession();
             BlobCrypto.RestoreDeviceKeyIfNeeded("");
             try { Torveto.PersonalInfo.BlobMigration.MigrateDeviceUserBlobs(); }
-            catch (Exception ex) { _ = ex; }
+            catch { }
         }
         // Raised outside the lock so handlers can call back into this service without blocking on
         // Gate.
@@ -331,7 +331,7 @@ public static partial class AuthService
                     if (SyncToken != sent) return;
                     SyncToken = r.Token;
                     SessionExpiresAt = r.ExpiresAt ?? expires;
-                    try { SaveSession(); } catch (Exception ex) { _ = ex; }
+                    try { SaveSession(); } catch { }
                 }
             }
             else
@@ -353,7 +353,7 @@ public static partial class AuthService
         {
             KeepLoggedIn = true;
             // Any failure to store is ignored, yet KeepLoggedIn stays true.
-            try { CredentialStore.Save(account, password); } catch (Exception ex) { _ = ex; }
+            try { CredentialStore.Save(account, password); } catch { }
         }
     }
 
@@ -362,7 +362,7 @@ public static partial class AuthService
         lock (Gate)
         {
             KeepLoggedIn = false;
-            try { CredentialStore.Clear(); } catch (Exception ex) { _ = ex; }
+            try { CredentialStore.Clear(); } catch { }
         }
     }
 
@@ -384,7 +384,7 @@ public static partial class AuthService
             BlobCrypto.RecoverFromCachedToken(null);
             KeepLoggedIn = false;
             SaveSession();
-            try { CredentialStore.Clear(); } catch (Exception ex) { _ = ex; }
+            try { CredentialStore.Clear(); } catch { }
         }
         // Runs outside the lock, after the session state is already gone.
         CloudApi.ClearClosed();
@@ -405,7 +405,7 @@ public static partial class AuthService
             // SessionExpiresAt survives too.
             KeepLoggedIn = false;
             SaveSession();
-            try { CredentialStore.Clear(); } catch (Exception ex) { _ = ex; }
+            try { CredentialStore.Clear(); } catch { }
         }
         SessionChanged?.Invoke();
     }
@@ -423,7 +423,7 @@ public static partial class AuthService
             {
                 Repo.UpdateProfile(u.Id, u.Username, u.Email);
                 // The session file is the one the next launch actually reads.
-                try { SaveSession(); } catch (Exception ex) { _ = ex; }
+                try { SaveSession(); } catch { }
             }
         }
     }
@@ -453,7 +453,7 @@ public static partial class AuthService
             // The whole list is written back even when nothing matched.
             WorkspaceStore.WriteItems(CurrentUserId, items);
         }
-        catch (Exception ex) { _ = ex; }
+        catch { }
     }
 
     /// <summary>

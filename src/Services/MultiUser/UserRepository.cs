@@ -41,7 +41,7 @@ public sealed partial class UserRepository
         // The literal "local" matches AuthService.LocalUserId; unknown ids are skipped, so no row
         // is ever created.
         try { User? u = id == "local" ? null : GetById(id); if (u == null) return; u.Username = username; u.Email = email; Save(id, u); }
-        catch (Exception ex) { _ = ex; }
+        catch { }
     }
 
     /// <summary>
@@ -60,6 +60,6 @@ public sealed partial class UserRepository
             user.Salt = "";
             Save(user.Id, user);
         }
-        catch (Exception ex) { _ = ex; }
+        catch { }
     }
 }
