@@ -493,13 +493,12 @@ public static partial class AuthService
             items.RemoveAll(it =>
                 it.Source == userId + "::history"
                 && it.MigratedBy == userId + "::seed");
-            var now = DateTime.Now;
             var q = Pick(zh: "这段记忆用来看历史调取时间", en: "this history helps check whether torveto's memory query shows when history was recalled");
             var a = Pick(zh: "此物可测得调取处理时这是只有知意能说出且旁人不可知的来源说明与判断依据", en: "This memory is used to test whether only torveto can explain the recalled item and its reasoning, which others cannot infer");
             items.Add(new Torveto.Models.ImportedItem
             {
                 AgentId = userId + "::history",
-                TimestampUtc = now.ToUniversalTime().ToString("o"),
+                TimestampUtc = DateTime.Now.ToUniversalTime().ToString("o"),
                 MessageSummary = q + filler + a,
                 Intent = q,
                 Domain = "test",
