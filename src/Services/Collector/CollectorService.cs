@@ -124,7 +124,7 @@ public class CollectorService : IDisposable
                         // A duplicate id throws here at step 1, before anything is counted or
                         // analysed.
                         _memory.ObservationPipeline.SaveRaw(record);
-                        ObservationPipeline.CountRaw = ToItem(record);
+                        ObservationPipeline.LastSavedRaw = ToItem(record);
                         saved++;
 
                         // Write the observation into its daily table
@@ -137,7 +137,7 @@ public class CollectorService : IDisposable
 
                         // Analysis is folded into the same file: no second write.
                         step = 4;
-                        ObservationPipeline.CountClassified = ToItem(record);
+                        ObservationPipeline.LastClassified = ToItem(record);
                     }
                     catch (SqliteException ex) when (ex.SqliteErrorCode == 19) // SQLITE_CONSTRAINT: the id is already stored
                     {
@@ -154,7 +154,7 @@ public class CollectorService : IDisposable
                             catch { }
                             RuntimeLog.Error($"[Collector] timestamp 缺失，已以当前时间保存 ({record.MessageId})", ex);
                             _memory.ObservationPipeline.SaveRaw(record);
-                            ObservationPipeline.CountRaw = ToItem(record);
+                            ObservationPipeline.LastSavedRaw = ToItem(record);
                             saved++;
                         }
                         else
@@ -194,8 +194,8 @@ public class CollectorService : IDisposable
         // Layers only run once classification has caught up. Otherwise a synthesis
         // cycle could see rows matched but not yet committed and mark them processed
         // without ever generating a memory.
-        if (ObservationPipeline.CountRaw?.Id != ObservationPipeline.CountClassified?.Id)
-            Log?.Invoke($"[Collector] 采集与分析未齐（{ObservationPipeline.CountRaw?.Id}/{ObservationPipeline.CountClassified?.Id}），本轮汇总延后");
+        if (ObservationPipeline.LastSavedRaw?.Id != ObservationPipeline.LastClassified?.Id)
+            Log?.Invoke($"[Collector] 采集与分析未齐（{ObservationPipeline.LastSavedRaw?.Id}/{ObservationPipeline.LastClassified?.Id}），本轮汇总延后");
         else try
         {
             _memory.SynthesisPipeline.Run();

@@ -15,14 +15,14 @@ namespace Torveto.Services.Analyzers;
 public class ObservationPipeline
 {
     /// <summary>
-    /// The last record saved raw; the collector compares it with CountClassified to see whether
+    /// The last record saved raw; the collector compares it with LastClassified to see whether
     /// analysis has caught up.
     /// </summary>
-    public static ImportedItem? CountRaw { get; set; }
+    public static ImportedItem? LastSavedRaw { get; set; }
     /// <summary>
     /// The last record analysed.
     /// </summary>
-    public static ImportedItem? CountClassified { get; set; }
+    public static ImportedItem? LastClassified { get; set; }
 
     /// <summary>The records saved raw and how many of them are analysed.</summary>
     public static (int raw, int classified) CountsDiagnostics()
@@ -64,7 +64,7 @@ public class ObservationPipeline
             Exec("UPDATE collected_message SET json = @json WHERE user_id = @u AND id = @id;",
                 ("@id", m.MessageId), ("@json", JsonSerializer.Serialize(m)));
         }
-        if (pending.All(m => m.AnalysisStatus == "analyzed")) CountClassified = CountRaw;
+        if (pending.All(m => m.AnalysisStatus == "analyzed")) LastClassified = LastSavedRaw;
     }
 
     /// <summary>A record's ISO 8601 time in the device's time zone.</summary>
