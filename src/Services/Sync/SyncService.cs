@@ -299,8 +299,8 @@ public sealed partial class SyncService
         ToRecordId = rel.ToRecordId,
         Kind = string.IsNullOrWhiteSpace(rel.RelationType) ? "explicit"
             : RecordRelations.Normalize(rel.RelationType) ?? throw new InvalidOperationException($"invalid relation_type '{rel.RelationType}'"),
-        ProjectId = NotNull(rel.ProjectId),
-        EventId = NotNull(rel.EventId),
+        ProjectId = NullIfBlank(rel.ProjectId),
+        EventId = NullIfBlank(rel.EventId),
         CreatedAt = FmtIso(rel.CreatedAt),
         UpdatedAt = FmtIso(rel.UpdatedAt),
         Deleted = rel.Deleted,
@@ -328,7 +328,7 @@ public sealed partial class SyncService
         Recurrence = i.Recurrence, CreatedAt = ParseIso(i.CreatedAt), UpdatedAt = ParseIso(i.UpdatedAt),
         Deleted = i.Deleted, DeletedAt = ParseIso(i.DeletedAt), Done = i.Done,
         Starred = i.Starred, P2p = i.P2p, Seq = i.Seq, Reminded = i.RemindedJson,
-        ProjectId = NotNull(i.ProjectName), ChecklistJson = i.ChecklistJson, LinksJson = i.Links,
+        ProjectId = NullIfBlank(i.ProjectName), ChecklistJson = i.ChecklistJson, LinksJson = i.Links,
         AttachmentsJson = AttachmentSync.ToSync(i.AttachmentsJson),
     }).ToList();
 
@@ -360,5 +360,5 @@ public sealed partial class SyncService
     /// <summary>
     /// Whitespace-only strings count as absent and become null.
     /// </summary>
-    static string? NotNull(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
+    static string? NullIfBlank(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
 }
