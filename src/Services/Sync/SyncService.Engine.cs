@@ -74,7 +74,7 @@ public sealed partial class SyncService
         var cursor = new[] { "item", "chat", "file", "profile", "relation" }.ToDictionary(k => k, _store.GetCursor);
         var items = ItemsJson(_store.ItemIdsSince(cursor["item"].PushTs).Select(_memory.Repo.Get).OfType<Item>().ToList());
         var tombstones = _store.Tombstones();
-        items.AddRange(tombstones.Select(t => new WireItem { Id = t.Id, Deleted = true, DeletedAt = ParseIso(t.DeletedAt) }));
+        items.AddRange(tombstones.Select(t => new WireItem { Id = t.Id, Deleted = true, DeletedAt = ToWireTime(t.DeletedAt) }));
         // Files go oldest first while they fit the budget; the watermark then stops at the last one
         // sent, so the rest go in the next round. A file above MaxFileBytes is never sent.
         var files = new List<FileRow>();
@@ -131,7 +131,7 @@ public sealed partial class SyncService
     {
         var item = _memory.Repo.Get(w.Id);
         var isNew = item is null;
-        item ??= new Item { Id = w.Id, Type = "note", CreatedAt = FmtIso(w.CreatedAt) };
+        item ??= new Item { Id = w.Id, Type = "note", CreatedAt = FromWireTime(w.CreatedAt) };
         item.Title = w.Label;
         item.Content = w.Notes ?? w.Label ?? "";
         item.AppleEventid = w.AppleEventid; item.AppleCalendarId = w.AppleCalendarId; item.Category = w.Category;
@@ -141,7 +141,7 @@ public sealed partial class SyncService
         item.AttachmentsJson = w.AttachmentsJson;
         if (isNew) _memory.Repo.Insert(item);
         else _memory.Repo.Update(item);
-        _store.StampItem(w.Id, w.Done, FmtIso(w.UpdatedAt ?? w.CreatedAt));
+        _store.StampItem(w.Id, w.Done, FromWireTime(w.UpdatedAt ?? w.CreatedAt));
     }
 
     /// <summary>A file replaces the local one of the same id: its content goes to uploads/&lt;id&gt;.&lt;ext&gt;.</summary>
@@ -153,15 +153,15 @@ public sealed partial class SyncService
         if (f.DataB64 is not null) File.WriteAllBytes(Path.Combine(_memory.UploadsDir, stored), Convert.FromBase64String(f.DataB64));
         _store.InsertFile(new FileRow
         {
-            Id = f.Id, Name = f.Name ?? stored, Mime = f.Mime, Size = f.Size, CreatedAt = FmtIso(f.CreatedAt),
+            Id = f.Id, Name = f.Name ?? stored, Mime = f.Mime, Size = f.Size, CreatedAt = FromWireTime(f.CreatedAt),
         }, stored);
     }
 
     /// <summary>A model's time as the wire's UTC time; a zero time counts as absent.</summary>
-    private static DateTime? ParseIso(DateTime? value) => value is { } v && v != default ? AsUtc(v) : null;
+    private static DateTime? ToWireTime(DateTime? value) => value is { } v && v != default ? AsUtc(v) : null;
 
     /// <summary>A wire time as a model's UTC time; an absent one is now.</summary>
-    private static DateTime FmtIso(DateTime? value) => value is { } v ? AsUtc(v) : DateTime.UtcNow;
+    private static DateTime FromWireTime(DateTime? value) => value is { } v ? AsUtc(v) : DateTime.UtcNow;
 
     private static DateTime AsUtc(DateTime v) =>
         v.Kind == DateTimeKind.Local ? v.ToUniversalTime() : DateTime.SpecifyKind(v, DateTimeKind.Utc);

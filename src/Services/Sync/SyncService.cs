@@ -286,10 +286,10 @@ public sealed partial class SyncService
         RelationType = r.Kind,
         ProjectId = r.ProjectId,
         EventId = r.EventId,
-        CreatedAt = ParseIso(r.CreatedAt),
-        UpdatedAt = ParseIso(r.UpdatedAt),
+        CreatedAt = ToWireTime(r.CreatedAt),
+        UpdatedAt = ToWireTime(r.UpdatedAt),
         Deleted = r.Deleted,
-        DeletedAt = ParseIso(r.DeletedAt),
+        DeletedAt = ToWireTime(r.DeletedAt),
     }).ToList();
 
     private static List<RecordRelation> ApplyRelations(List<WireRelation> relations) => relations.Select(rel => new RecordRelation
@@ -301,10 +301,10 @@ public sealed partial class SyncService
             : RecordRelations.Normalize(rel.RelationType) ?? throw new InvalidOperationException($"invalid relation_type '{rel.RelationType}'"),
         ProjectId = NullIfBlank(rel.ProjectId),
         EventId = NullIfBlank(rel.EventId),
-        CreatedAt = FmtIso(rel.CreatedAt),
-        UpdatedAt = FmtIso(rel.UpdatedAt),
+        CreatedAt = FromWireTime(rel.CreatedAt),
+        UpdatedAt = FromWireTime(rel.UpdatedAt),
         Deleted = rel.Deleted,
-        DeletedAt = rel.Deleted ? FmtIso(rel.DeletedAt) : null,
+        DeletedAt = rel.Deleted ? FromWireTime(rel.DeletedAt) : null,
     }).ToList();
 
     // MARK: - Wire shape (same JSON as the PWA and Worker)
@@ -315,8 +315,8 @@ public sealed partial class SyncService
         return new WireChat
         {
             Id = r.Id, Role = r.Role, Content = r.Content, ClientMsg = r.ClientMsg,
-            CreatedAt = ParseIso(r.CreatedAt), UpdatedAt = ParseIso(r.UpdatedAt),
-            Deleted = r.Deleted, DeletedAt = ParseIso(r.DeletedAt), Seq = r.Seq,
+            CreatedAt = ToWireTime(r.CreatedAt), UpdatedAt = ToWireTime(r.UpdatedAt),
+            Deleted = r.Deleted, DeletedAt = ToWireTime(r.DeletedAt), Seq = r.Seq,
             BubbleMode = bm, BubbleTap = bt, BubbleAlert = al,
         };
     }).ToList();
@@ -325,8 +325,8 @@ public sealed partial class SyncService
     {
         Id = i.Id, AppleEventid = i.AppleEventid, AppleCalendarId = i.AppleCalendarId, Category = i.Category,
         Label = i.Title, Time = i.Time, Until = i.Until, Location = i.Location, Notes = i.Content,
-        Recurrence = i.Recurrence, CreatedAt = ParseIso(i.CreatedAt), UpdatedAt = ParseIso(i.UpdatedAt),
-        Deleted = i.Deleted, DeletedAt = ParseIso(i.DeletedAt), Done = i.Done,
+        Recurrence = i.Recurrence, CreatedAt = ToWireTime(i.CreatedAt), UpdatedAt = ToWireTime(i.UpdatedAt),
+        Deleted = i.Deleted, DeletedAt = ToWireTime(i.DeletedAt), Done = i.Done,
         Starred = i.Starred, P2p = i.P2p, Seq = i.Seq, Reminded = i.RemindedJson,
         ProjectId = NullIfBlank(i.ProjectName), ChecklistJson = i.ChecklistJson, LinksJson = i.Links,
         AttachmentsJson = AttachmentSync.ToSync(i.AttachmentsJson),
@@ -336,8 +336,8 @@ public sealed partial class SyncService
     {
         Id = f.Id, Name = f.Name, Mime = f.Mime, DataB64 = f.DataB64, BlobPath = f.BlobPath,
         BlobSha256 = f.BlobSha256, BlobSize = f.BlobSize,
-        Ext = f.Ext, Size = f.Size, CreatedAt = ParseIso(f.CreatedAt), UpdatedAt = ParseIso(f.UpdatedAt),
-        Deleted = f.Deleted, DeletedAt = ParseIso(f.DeletedAt), Seq = f.Seq, Special = f.SpecialName,
+        Ext = f.Ext, Size = f.Size, CreatedAt = ToWireTime(f.CreatedAt), UpdatedAt = ToWireTime(f.UpdatedAt),
+        Deleted = f.Deleted, DeletedAt = ToWireTime(f.DeletedAt), Seq = f.Seq, Special = f.SpecialName,
     }).ToList();
 
     private void ApplyChat(List<WireChat> chat)
@@ -347,8 +347,8 @@ public sealed partial class SyncService
             var c = new ChatRow
             {
                 Id = msg.Id, Role = msg.Role, Content = msg.Content, ClientMsg = msg.ClientMsg,
-                CreatedAt = FmtIso(msg.CreatedAt), UpdatedAt = FmtIso(msg.UpdatedAt),
-                Deleted = msg.Deleted, DeletedAt = msg.Deleted ? FmtIso(msg.DeletedAt) : null, Seq = msg.Seq,
+                CreatedAt = FromWireTime(msg.CreatedAt), UpdatedAt = FromWireTime(msg.UpdatedAt),
+                Deleted = msg.Deleted, DeletedAt = msg.Deleted ? FromWireTime(msg.DeletedAt) : null, Seq = msg.Seq,
             };
             // The bubble fields are applied after the row is built because they are not columns of
             // the row itself.
