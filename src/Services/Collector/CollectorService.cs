@@ -54,7 +54,7 @@ public class CollectorService : IDisposable
         Running = true;
         // The timer cannot await, so the task is discarded; the cycle gate serialises overlapping
         // ticks.
-        void tick(object? a) => _ = RunCycleAsync(a);
+        void tick(object? state) => _ = RunCycleAsync(state);
         // The due time is zero, so the first cycle starts at once. intervalMinutes must be
         // positive.
         _timer = new System.Threading.Timer(tick, null,
