@@ -5,6 +5,7 @@ using Torveto.Models;
 using Torveto.Services.MultiUser;
 using Torveto.Services.Analyzers;
 using Torveto.Services.Providers;
+using Torveto.Services.Sync;
 
 namespace Torveto.Services.Collector;
 
@@ -30,7 +31,7 @@ public class CollectorService : IDisposable
 
     public event Action<string>? Log;
 
-    public Torveto.Services.Sync.EventBus? EventBus { get; set; }
+    public EventBus? EventBus { get; set; }
 
     public bool Running { get; private set; }
 
@@ -201,7 +202,7 @@ public class CollectorService : IDisposable
             _memory.SynthesisPipeline.Run();
             int drifted = _memory.Adapt();
             Log?.Invoke($"[Collector] memory: storyStates={_memory.DebugCountState()} " + $"summaries={_memory.DebugCountSummaries()} adaptations={drifted} model={ModelDb.CurrentModel}/{ModelDb.CurrentLang}({ModelDb.CharsPerToken}/{ModelDb.ClassifierFactor})");
-            var (tNow, sNow, tChanged, sChanged) = Torveto.Services.UserStatsService.Recompute();
+            var (tNow, sNow, tChanged, sChanged) = UserStatsService.Recompute();
             // Viz artifacts are written in the same tick as the rows they summarise.
             // Pass just-adapted memories so both use the same per-entry characteristic set.
             VisualizationContext vctx; List<Memory> annotateMem;
@@ -234,7 +235,7 @@ public class CollectorService : IDisposable
         Source = m.Source,
         Observations = new[]
         {
-            new Observation { Feature = m.Subject ?? "", Value = Torveto.Services.Providers.SimpleLocalProvider.Abstract(m.Content, 30) }
+            new Observation { Feature = m.Subject ?? "", Value = SimpleLocalProvider.Abstract(m.Content, 30) }
         }
     };
 
