@@ -54,10 +54,9 @@ public partial class LocalFileMeetingSource : MessageSourceBase, IMessageSource
 
                         // The id comes from the full path, so an edited file keeps the same id,
                         // and the raw save's UNIQUE constraint then treats it as a duplicate.
-                        var stableId = MessageSourceBase.MakeStableId(MessageType.MeetingNote, info.FullName);
                         results.Add(new CollectedMessage
                         {
-                            MessageId = stableId,
+                            MessageId = MakeStableId(MessageType.MeetingNote, info.FullName),
                             Source = info.FullName,
                             Type = MessageType.MeetingNote,
                             TimestampUtc = info.LastWriteTimeUtc.ToString("o"),
