@@ -311,13 +311,13 @@ public sealed partial class SyncService
 
     private static List<WireChat> ChatJson(List<ChatRow> rows) => rows.Select(r =>
     {
-        var (bm, bt, al) = SyncBlobSupport.ExtractChat(r);
+        var (mode, tap, alert) = SyncBlobSupport.ExtractChat(r);
         return new WireChat
         {
             Id = r.Id, Role = r.Role, Content = r.Content, ClientMsg = r.ClientMsg,
             CreatedAt = ToWireTime(r.CreatedAt), UpdatedAt = ToWireTime(r.UpdatedAt),
             Deleted = r.Deleted, DeletedAt = ToWireTime(r.DeletedAt), Seq = r.Seq,
-            BubbleMode = bm, BubbleTap = bt, BubbleAlert = al,
+            BubbleMode = mode, BubbleTap = tap, BubbleAlert = alert,
         };
     }).ToList();
 
