@@ -52,7 +52,7 @@ public sealed class SyncTests : IDisposable
 
     private SyncService Client() => new(_memory, new SyncService.Endpoint(_base, "tok", "u1"));
 
-    private static List<string> Column(string sql)
+    private static List<string> Rows(string sql)
     {
         using var con = Db.Open();
         using var cmd = new SqliteCommand(sql, con);
@@ -104,12 +104,12 @@ public sealed class SyncTests : IDisposable
         Assert.Equal(7, (long)_requests[1].Body["since_seq_items"]!);
         Assert.Empty(_requests[1].Body["items"]!.AsArray());
         Assert.Empty(_requests[1].Body["chat"]!.AsArray());
-        Assert.Equal("周会|周一十点|1", Column("SELECT title, content, done FROM item WHERE id = 'r1'").Single());
+        Assert.Equal("周会|周一十点|1", Rows("SELECT title, content, done FROM item WHERE id = 'r1'").Single());
         Assert.Null(_memory.Repo.Get("remote-dead"));
-        Assert.Contains("assistant|好的", Column("SELECT role, content FROM chats"));
+        Assert.Contains("assistant|好的", Rows("SELECT role, content FROM chats"));
         Assert.Equal("abc", File.ReadAllText(Path.Combine(_memory.UploadsDir, "f1.txt")));
-        Assert.Equal("r1|local1|belongs_to", Column("SELECT source_id, target_id, relation_type FROM item_relation WHERE id = 'rel9'").Single());
-        Assert.Equal(["chat|3", "file|4", "item|9", "relation|5"], Column("SELECT kind, seq FROM sync_cursor WHERE seq > 0 ORDER BY kind"));
+        Assert.Equal("r1|local1|belongs_to", Rows("SELECT source_id, target_id, relation_type FROM item_relation WHERE id = 'rel9'").Single());
+        Assert.Equal(["chat|3", "file|4", "item|9", "relation|5"], Rows("SELECT kind, seq FROM sync_cursor WHERE seq > 0 ORDER BY kind"));
         Assert.Empty(_memory.Sync.Tombstones());
         Assert.Equal((5, 5), (sync.LastPushed, sync.LastPulled));
         Assert.NotNull(sync.LastSyncUtc);
@@ -163,7 +163,7 @@ public sealed class SyncTests : IDisposable
         Assert.Contains("invalid sync token", sync.LastError);
         Assert.Null(sync.LastSyncUtc);
         Assert.Single(_memory.Sync.Tombstones());
-        Assert.Empty(Column("SELECT kind FROM sync_cursor WHERE seq > 0 OR push_ts IS NOT NULL"));
+        Assert.Empty(Rows("SELECT kind FROM sync_cursor WHERE seq > 0 OR push_ts IS NOT NULL"));
     }
 
     [Fact]
@@ -214,7 +214,7 @@ public sealed class SyncTests : IDisposable
         await sync.SyncNowAsync();
 
         Assert.Contains("invalid relation_type 'likes'", sync.LastError);
-        Assert.Empty(Column("SELECT id FROM item_relation"));
+        Assert.Empty(Rows("SELECT id FROM item_relation"));
         Assert.Equal(0, _memory.Sync.GetCursor("relation").Seq);
     }
 
