@@ -65,7 +65,7 @@ public sealed class DataLayerTests
         Assert.Equal(5L, Scalar("PRAGMA user_version;"));
     }
 
-    /// <summary>The first commit's base DDL for the tables Initialize rebuilds, with a few rows.</summary>
+    /// <summary>The base DDL of a user_version 0 file for the tables Initialize rebuilds, with a few rows.</summary>
     private const string OldLayout = """
 CREATE TABLE item (id TEXT PRIMARY KEY, content TEXT NOT NULL, type TEXT NOT NULL, burn_after_reading INTEGER NOT NULL DEFAULT 0,
   reminded_at TEXT, created_at TEXT NOT NULL, source_hash TEXT NOT NULL DEFAULT '', title TEXT, tags TEXT NOT NULL DEFAULT '[]',
@@ -118,7 +118,7 @@ INSERT INTO sync_tombstone (item_id, deleted_at) VALUES ('gone', '2024-01-02T00:
     }
 
     [Fact]
-    public void Initialize_FirstCommitLayout_IsMigrated_AndKeepsRows()
+    public void Initialize_VersionZeroLayout_IsMigrated_AndKeepsRows()
     {
         var dir = NewDir();
         using (var con = new SqliteConnection($"Data Source={Path.Combine(dir, "torveto.db")};Pooling=False"))
