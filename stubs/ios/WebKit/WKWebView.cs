@@ -1,5 +1,4 @@
 // Stand-in for the iOS SDK (WebKit): not Apple's code; only the members this app calls.
-using System.Net;
 using CoreGraphics;
 using Foundation;
 using ObjCRuntime;
