@@ -1,5 +1,4 @@
 using Torveto.Data;
-using Torveto.Helpers;
 using Torveto.Models;
 
 namespace Torveto.Services;

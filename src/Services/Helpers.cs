@@ -1,2 +1,0 @@
-// Namespace of the shared helpers that SearchService and VectorStore import.
-namespace Torveto.Helpers;
