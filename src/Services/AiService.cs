@@ -12,7 +12,7 @@ namespace Torveto.Services;
 /// <summary>OpenAI-compatible chat + embeddings client (HttpClient).</summary>
 public class AiService
 {
-    // TorvetoProxy token provider (Stage 3 service-dev). When set and the token is
+    // TorvetoProxy token provider. When set and the token is
     // non-empty, every outbound AI request carries X-Auth-Token. Desktop clients
     // have no login — they only ever send the same legacy SM_SYNC_SECRET value as
     // the iOS proxy token, or no token at all (legacy clients still accepted).
@@ -69,7 +69,7 @@ public class AiService
         return ChatAsync(new[] { new ChatMessage("system", systemPrompt), new ChatMessage("user", user) }, false, ct);
     }
 
-    /// <summary>Semantic chunk-vector version (Phase 4): EmbeddingModelName + Dim.</summary>
+    /// <summary>Semantic chunk-vector version: EmbeddingModelName + Dim.</summary>
     public const int EmbeddingVersion = 1;
     private const int EmbedRetries = 2;
 
