@@ -164,7 +164,7 @@ public class AiService
             catch (Exception ex)
             {
                 last = ex;
-                if (!ShouldTransientRetry(ex) || attempt >= EmbedRetries) break;
+                if (!IsTransient(ex) || attempt >= EmbedRetries) break;
                 // Backoff with jitter: 0.5–0.85 s after the first attempt, 1.0–1.35 s after the
                 // second; cancelling ct stops the wait.
                 var delay = TimeSpan.FromSeconds(0.5 + attempt * 0.5 + Random.Shared.NextDouble() * 0.35);
@@ -199,19 +199,19 @@ public class AiService
             .GetProperty("message").GetProperty("content").GetString() ?? "";
     }
 
-    private static bool ShouldTransientStatus(HttpStatusCode code)
+    private static bool IsTransientStatus(HttpStatusCode code)
     {
         var n = (int)code;
         // Rate limit, request timeout and 500/502/504 count as transient.
         return n is 429 or 502 or 504 or 408 or 500;
     }
 
-    private static bool ShouldTransientRetry(Exception ex)
+    private static bool IsTransient(Exception ex)
     {
         // Status errors retry only on the transient codes above; 400 and 401, for example, stop at
         // once.
         if (ex is HttpRequestException hre && hre.StatusCode is HttpStatusCode code)
-            return ShouldTransientStatus(code);
+            return IsTransientStatus(code);
         // This includes the per-attempt timeout; caller cancellation also ends up here but stops
         // at the next delay.
         if (ex is OperationCanceledException) return true;
