@@ -96,7 +96,7 @@ public class AiService
         if (maxTokens.HasValue) payload["max_tokens"] = maxTokens.Value;
         if (jsonMode) payload["response_format"] = new { type = "json_object" };
 
-        return PostWithPolicyAsync(_config.BaseUrl, _config.ApiKey, payload, Http, ct);
+        return PostChatCompletionsAsync(_config.BaseUrl, _config.ApiKey, payload, Http, ct);
     }
 
     private async Task<List<float[]>> PostEmbeddingsAsync(IReadOnlyList<string> texts, CancellationToken ct)
@@ -175,7 +175,7 @@ public class AiService
         throw last ?? new InvalidOperationException("embedding failed");
     }
 
-    private async Task<string> PostWithPolicyAsync(string baseUrl, string apiKey, Dictionary<string, object?> payload, HttpClient client, CancellationToken ct)
+    private async Task<string> PostChatCompletionsAsync(string baseUrl, string apiKey, Dictionary<string, object?> payload, HttpClient client, CancellationToken ct)
     {
         using var req = new HttpRequestMessage(HttpMethod.Post, $"{baseUrl.TrimEnd('/')}/chat/completions");
         // Canonical bearer in Authorization, plus the project's X-Auth-Token
