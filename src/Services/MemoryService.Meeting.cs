@@ -14,11 +14,10 @@ public partial class MemoryService
     {
         var id = Guid.NewGuid().ToString("N");
         var lines = meeting.RawTranscript.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        var con = Db;
         using var cmd = new SqliteCommand(@"
 INSERT INTO meeting (user_id, id, created_at_iso, title, duration_ms, language_hint, segments_json, plain_transcript,
                      ai_summary, ai_digested_at, chars)
-VALUES (@uid, @id, @created, @title, @duration, @lang, @segments, @plain, @summary, @digested, @chars);", con);
+VALUES (@uid, @id, @created, @title, @duration, @lang, @segments, @plain, @summary, @digested, @chars);", Db);
         cmd.Parameters.AddWithValue("@uid", Data.Storage.UserRemoteScope.Of(null, Data.Sync.TorvetoDataPaths.Current));
         cmd.Parameters.AddWithValue("@id", id);
         cmd.Parameters.AddWithValue("@created", meeting.StartTime.UtcDateTime.ToString(Data.Db.IsoFormat, System.Globalization.CultureInfo.InvariantCulture));

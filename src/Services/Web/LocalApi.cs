@@ -130,7 +130,6 @@ public sealed class LocalApi
             // The id is "m_" plus the first 16 hex digits of a new GUID, 18 chars in all.
             var msgId = "m_" + Guid.NewGuid().ToString("N").Substring(0, 16);
             var now = DateTimeOffset.Now.ToUnixTimeSeconds();
-            var q = question;
             using var cmd = new SqliteCommand("INSERT INTO chats (id, role, content, created_at, question) VALUES (@id, @role, @content, @ts, @q)", db);
             cmd.Parameters.AddWithValue("@id", msgId);
             cmd.Parameters.AddWithValue("@role", role);
@@ -138,7 +137,7 @@ public sealed class LocalApi
             // question is stored as SQL NULL.
             cmd.Parameters.AddWithValue("@content", content[..Math.Min(content.Length, 2000)]);
             cmd.Parameters.AddWithValue("@ts", now);
-            cmd.Parameters.AddWithValue("@q", q is null ? (object)DBNull.Value : q[..Math.Min(q.Length, 1000)]);
+            cmd.Parameters.AddWithValue("@q", question is null ? (object)DBNull.Value : question[..Math.Min(question.Length, 1000)]);
             cmd.ExecuteNonQuery();
         }
         catch (Exception ex) { Console.Error.WriteLine("[chat-save] " + ex.Message); }
