@@ -45,7 +45,7 @@ public static partial class IosKeychain {
             Account = account,
             ValueData = NSData.FromString(value)
         });
-        return status == SecStatusCode.Success ? null : new NSError(new NSString("TorvetoKeychain"), (nint)(int)status);
+        return status == SecStatusCode.Success ? null : new NSError(new NSString("TorvetoKeychain"), (nint)status);
     }
 
     private static void LogError(string what, Exception ex) =>

@@ -137,7 +137,7 @@ public sealed class LocalApi
             // question is stored as SQL NULL.
             cmd.Parameters.AddWithValue("@content", content[..Math.Min(content.Length, 2000)]);
             cmd.Parameters.AddWithValue("@ts", now);
-            cmd.Parameters.AddWithValue("@q", question is null ? (object)DBNull.Value : question[..Math.Min(question.Length, 1000)]);
+            cmd.Parameters.AddWithValue("@q", question is null ? DBNull.Value : question[..Math.Min(question.Length, 1000)]);
             cmd.ExecuteNonQuery();
         }
         catch (Exception ex) { Console.Error.WriteLine("[chat-save] " + ex.Message); }
