@@ -18,7 +18,7 @@ public static partial class IosNotifications {
     public const string ActionDone = "done";
     public const string ActionSnooze = "snooze";
     public const string UserInfoItemId = "item_id";
-    const string ScheduledPrefix = "torveto-rem-";
+    internal const string ScheduledPrefix = "torveto-rem-";
 
     static IosNotificationDelegate? _delegate;
     static int _reconciling;
@@ -158,7 +158,7 @@ public sealed class IosNotificationDelegate : UNUserNotificationCenterDelegate {
     public override void DidReceiveNotificationResponse(UNUserNotificationCenter center, UNNotificationResponse response, Action completionHandler) {
         try {
             var req = response.Notification.Request;
-            if (req.Identifier.StartsWith("torveto-rem-", StringComparison.Ordinal)) {
+            if (req.Identifier.StartsWith(IosNotifications.ScheduledPrefix, StringComparison.Ordinal)) {
                 var itemId = response.Notification.Request.Content.UserInfo.TryGetValue(
                     Foundation.NSString.FromObject(IosNotifications.UserInfoItemId), out var raw) ? raw?.Description : null;
                 if (response.ActionIdentifier == IosNotifications.ActionDone) {
