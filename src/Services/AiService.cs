@@ -145,21 +145,21 @@ public class AiService
                 using var doc = await resp.Content.ReadFromJsonAsync<JsonDocument>(cts.Token);
                 if (doc is null) throw new InvalidOperationException("Embedding response missing embeddings.");
 
-                var out_ = new List<float[]>(texts.Count);
+                var vectors = new List<float[]>(texts.Count);
                 // Dense `[[f32 x dim]]` rejected by /embed-to-bytes; keep objects for Qdrant.
                 if (doc.RootElement.TryGetProperty("data", out var dataEl)) {
                     foreach (var item in dataEl.EnumerateArray())
                         if (item.TryGetProperty("embedding", out var embEl) && embEl.ValueKind == JsonValueKind.Array)
-                            out_.Add(embEl.EnumerateArray().Select(e => e.TryGetSingle(out var f) ? f : 0f).ToArray());
+                            vectors.Add(embEl.EnumerateArray().Select(e => e.TryGetSingle(out var f) ? f : 0f).ToArray());
                 } else if (doc.RootElement.TryGetProperty("embedding", out var singleEl) && singleEl.ValueKind == JsonValueKind.Array) {
-                    out_.Add(singleEl.EnumerateArray().Select(e => e.TryGetSingle(out var f) ? f : 0f).ToArray());
+                    vectors.Add(singleEl.EnumerateArray().Select(e => e.TryGetSingle(out var f) ? f : 0f).ToArray());
                 } else {
                     throw new InvalidOperationException("Embedding response missing embeddings.");
                 }
                 // Each vector must line up with its input text, so a short or long reply is
                 // treated as a failure.
-                if (out_.Count != texts.Count) throw new InvalidOperationException($"Embedding response count mismatch: {out_.Count} != {texts.Count}");
-                return out_;
+                if (vectors.Count != texts.Count) throw new InvalidOperationException($"Embedding response count mismatch: {vectors.Count} != {texts.Count}");
+                return vectors;
             }
             catch (Exception ex)
             {
