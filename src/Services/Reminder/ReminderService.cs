@@ -97,8 +97,8 @@ public sealed partial class ReminderService : IDisposable
         try
         {
             // Only events and items that carry a Reminder take part in planning and firing.
-            static bool Takes(Item i) => i.Kind == ItemKind.Event || i.Reminder is not null;
-            var items = _memory.Load().ActiveItems().Where(Takes).ToList();
+            static bool TakesPart(Item i) => i.Kind == ItemKind.Event || i.Reminder is not null;
+            var items = _memory.Load().ActiveItems().Where(TakesPart).ToList();
             var plans = await PlanAsync(items).ConfigureAwait(false);
             SavePlans(plans, DateTime.UtcNow);
 
@@ -114,7 +114,7 @@ public sealed partial class ReminderService : IDisposable
             var now = DateTime.UtcNow;
             states = _memory.GetState();
             List<ReminderDispatch.Due> due = new();
-            foreach (var item in _memory.Load().ActiveItems().Where(Takes))
+            foreach (var item in _memory.Load().ActiveItems().Where(TakesPart))
             {
                 if (!states.TryGetValue(item.Id, out var state) || state.NextAt is not { } next || next > now) continue;
                 due.Add(new ReminderDispatch.Due(item.Id, ReminderMessages.Localize(item, now), state.Mode));
