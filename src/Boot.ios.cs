@@ -53,7 +53,7 @@ public static partial class BootiOS {
             App.RefreshSources();
             App.Collector.Log += App.LogInfo;
             if (App.Config.AutoCollect) App.Collector.Start(Math.Max(1, App.Config.CollectIntervalMinutes));
-            AppClickObserver.Start();
+            NativeWakeObserver.Start();
             App.Sync = new SyncService(App.Memory) { EventBus = App.EventBus, Collector = App.Collector };
             App.Reminder = new ReminderService(App.Memory);
             App.PresentReminder = (_, groups) => IosNotifications.ShowReminder(App.Reminder, groups);

@@ -16,7 +16,7 @@ public static class IosReminderScheduler
     [System.Diagnostics.CodeAnalysis.UnconditionalSuppressMessage(
         "Trimming",
         "IL2026:RequiresUnreferencedCode",
-        Justification = "The timer's lambda only calls SafeReconcile; the static constructor is already AOT/trim-safe.")]
+        Justification = "The timer's lambda only calls SafeReconcile.")]
     public static void Start()
     {
         // Start and Stop share this lock, so a Start racing a Stop cannot leave a second timer

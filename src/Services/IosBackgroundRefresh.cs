@@ -49,13 +49,13 @@ public static class IosBackgroundRefresh {
         }
         App.LogInfo("iOS BGAppRefreshTask woke");
         NSNotificationCenter.DefaultCenter.PostNotificationName(
-            AppClickObserver.NativeWakeNotification, null, NSDictionary.FromObjectAndKey(Foundation.NSString.FromObject("bgRefresh"), Foundation.NSString.FromObject("flow")));
+            NativeWakeObserver.NativeWakeNotification, null, NSDictionary.FromObjectAndKey(Foundation.NSString.FromObject("bgRefresh"), Foundation.NSString.FromObject("flow")));
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(28));
         task.ExpirationHandler = () => {
             try { cts.Cancel(); } catch { }
         };
         // 等这次唤醒跑的那一轮采集结束再报完成；超时或 iOS 收回时间时提前结束，报 false。
-        try { AppClickObserver.Cycle.Wait(cts.Token); } catch { }
-        task.SetTaskCompleted(AppClickObserver.Cycle.IsCompletedSuccessfully);
+        try { NativeWakeObserver.Cycle.Wait(cts.Token); } catch { }
+        task.SetTaskCompleted(NativeWakeObserver.Cycle.IsCompletedSuccessfully);
     }
 }
