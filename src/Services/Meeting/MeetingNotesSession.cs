@@ -144,7 +144,7 @@ public class MeetingNotesSession : IAsyncDisposable
             }
         }
 
-        // 音频录制：每录满 SendEverySeconds 秒 OnSegmentReady 收到一段；
+        // 音频录制：每录满 SegmentDurationSeconds 秒 OnSegmentReady 收到一段；
         // 流式模式下若讯飞没连上，仍用分段音频兜底。
         try
         {
